@@ -1,0 +1,6 @@
+using UnityEngine;
+
+namespace WaterTD.FluidRendering
+{
+    public enum DotShape { Round, Square, PixelSquare }
+}
