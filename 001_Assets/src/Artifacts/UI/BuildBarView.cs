@@ -4,7 +4,6 @@ using UnityEngine.UI;
 using WaterTD.Buildables;
 using WaterTD.ArtPipeline;
 using WaterTD.Localization;
-using WaterTD.Text;
 
 namespace WaterTD.Game
 {

@@ -27,7 +27,6 @@ namespace WaterTD.Game
         public static Vector2 Clear(Language l) => l switch
         {
             Language.English => new Vector2(5f, 2f),
-            Language.Pidgin => new Vector2(6f, 2f),
             _ => new Vector2(7f, 2.25f),
         };
 

@@ -1,6 +1,4 @@
 using UnityEngine;
-using WaterTD.Rivers;
-using WaterTD.World;
 
 namespace WaterTD.Terrain
 {

@@ -35,7 +35,7 @@ namespace WaterTD.Buildables
         /// Turns to a bearing. Other kinds never turn.
         public static bool Aims(BuildableKind kind) => kind switch
         {
-            BuildableKind.Turret or BuildableKind.Flame or BuildableKind.Auto or
+            BuildableKind.Flame or BuildableKind.Auto or
             BuildableKind.Laser or BuildableKind.Mortar => true,
             _ => false,
         };

@@ -6,9 +6,10 @@ namespace WaterTD.Buildables {
     public static class Roster {
         public static readonly BuildableKind[] TurretOrder = {
             BuildableKind.Auto, BuildableKind.Laser, BuildableKind.Fan, BuildableKind.Mortar,
-            BuildableKind.Weld, BuildableKind.Flame, BuildableKind.Tesla, BuildableKind.BlackHole };
+            BuildableKind.Flame, BuildableKind.Tesla, BuildableKind.BlackHole };
         public static readonly WaterTD.Abilities.AbilityKind[] AbilityOrder = {
-            WaterTD.Abilities.AbilityKind.Flashfire, WaterTD.Abilities.AbilityKind.Retire };
+            WaterTD.Abilities.AbilityKind.Fireball, WaterTD.Abilities.AbilityKind.TidalWall,
+            WaterTD.Abilities.AbilityKind.Lightning, WaterTD.Abilities.AbilityKind.Reverse };
 
         /// <summary>The catalogue key a kind's display name lives under <c>roster.{key}</c>.</summary>
         public static string Key(BuildableKind kind) => kind.ToString().ToLowerInvariant();

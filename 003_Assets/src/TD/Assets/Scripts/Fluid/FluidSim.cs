@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using UnityEngine;
 using UnityEngine.Rendering;
-using WaterTD.World;
 using Debug = UnityEngine.Debug;
 
 namespace WaterTD.Fluid
