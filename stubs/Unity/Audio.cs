@@ -109,6 +109,7 @@ namespace UnityEngine
         }
         public void Stop() { playing = false; paused = false; }
         public void Pause() { if (playing) paused = true; }
+        public void UnPause() { paused = false; }
 
         void OnEnable() { if (playOnAwake && res != null) Play(); }
         void OnDisable() { Stop(); }

@@ -229,6 +229,7 @@ namespace UnityEngine
                 TypeInfoResolver = new DefaultJsonTypeInfoResolver { Modifiers = { FieldsOnly } },
             };
             o.Converters.Add(new AssetReferences());
+            o.Converters.Add(new ByteList());
             return o;
         }
 
@@ -283,6 +284,24 @@ namespace UnityEngine
             public override void Write(Utf8JsonWriter w, T v, JsonSerializerOptions o)
             {
                 if (v) w.WriteStringValue(v.name); else w.WriteNullValue();
+            }
+        }
+
+        // Unity writes a byte[] as a list of numbers, not base64.
+        sealed class ByteList : JsonConverter<byte[]>
+        {
+            public override byte[] Read(ref Utf8JsonReader r, Type t, JsonSerializerOptions o)
+            {
+                if (r.TokenType == JsonTokenType.String) return r.GetBytesFromBase64();
+                var list = new List<byte>();
+                while (r.Read() && r.TokenType != JsonTokenType.EndArray) list.Add(r.GetByte());
+                return list.ToArray();
+            }
+            public override void Write(Utf8JsonWriter w, byte[] v, JsonSerializerOptions o)
+            {
+                w.WriteStartArray();
+                foreach (var b in v) w.WriteNumberValue(b);
+                w.WriteEndArray();
             }
         }
 

@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 
 namespace UnityEngine.EventSystems
 {
@@ -386,7 +385,7 @@ namespace UnityEngine.EventSystems
         protected virtual void Update()
         {
             if (current != this) return;
-            UnityEngine.UI.CanvasUpdateRegistry.StandInEnsureFresh();
+            UI.CanvasUpdateRegistry.StandInEnsureFresh();
             UpdateModules();
             foreach (var m in modules) m.UpdateModule();
             BaseInputModule next = null;
@@ -431,7 +430,7 @@ namespace UnityEngine.EventSystems
             Vector2 pos = mouse.position.ReadValue();
             left.delta = pos - left.position;
             left.position = pos;
-            left.scrollDelta = mouse.scroll.ReadValue();
+            left.scrollDelta = mouse.scroll.ReadValue() / 120f;   // one wheel notch scrolls by 1, as uGUI expects
             left.Reset();
             system.RaycastAll(left, hits);
             var first = hits.Count > 0 ? hits[0] : default;

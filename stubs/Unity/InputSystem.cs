@@ -123,7 +123,7 @@ namespace UnityEngine.InputSystem
 
     public class Mouse : Pointer
     {
-        public static new Mouse current { get; private set; } = new Mouse();
+        public static Mouse current { get; private set; } = new Mouse();
         static Mouse() => InputState.Hook();
 
         readonly ButtonControl[] buttons;

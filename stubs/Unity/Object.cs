@@ -142,15 +142,23 @@ namespace UnityEngine
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var need in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
                     if (need != null && GetComponent(need) == null) AddComponent(need);
-            var c = (Component)Activator.CreateInstance(type);
+            var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             components.Add(c);
             if (c is Behaviour b) b.Attached();
             return c;
         }
 
-        public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type t) => components.FirstOrDefault(c => !c.destroyed && t.IsInstanceOfType(c));
+        public T GetComponent<T>()
+        {
+            foreach (var c in components) if (c is T t && !c.destroyed) return t;
+            return default;
+        }
+        public Component GetComponent(Type t)
+        {
+            foreach (var c in components) if (!c.destroyed && t.IsInstanceOfType(c)) return c;
+            return null;
+        }
         public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
@@ -276,7 +284,7 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
         public static ScriptableObject CreateInstance(Type type)
         {
-            var so = (ScriptableObject)Activator.CreateInstance(type);
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
             so.name = "";
             Engine.Message(so, "Awake");
             Engine.Message(so, "OnEnable");

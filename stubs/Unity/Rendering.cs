@@ -960,6 +960,7 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static bool supportsComputeShaders => true;
+        public static bool supportsAsyncGPUReadback => true;
         public static bool graphicsUVStartsAtTop => false;
         public static string graphicsDeviceName => "Stand-in GPU";
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;

@@ -365,6 +365,7 @@ namespace UnityEngine
         public static void GetDisplayLayout(List<DisplayInfo> displays) { displays.Clear(); displays.Add(mainWindowDisplayInfo); }
         public static AsyncOperation MoveMainWindowTo(in DisplayInfo display, Vector2Int position) { var op = new AsyncOperation(); op.Finish(); return op; }
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { w = width; h = height; mode = fullscreenMode; }
+        public static void SetResolution(int width, int height, FullScreenMode fullscreenMode, RefreshRate preferredRefreshRate) => SetResolution(width, height, fullscreenMode);
         public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
     }
 }

@@ -93,10 +93,10 @@ namespace WaterTD.Game {
             Keyboard keyboard = InputGate.Typing || (KeysToUi != null && KeysToUi()) ? null : Keyboard.current;
             Vector2 key = Vector2.zero;
             if (keyboard != null) {
-                if (Keybinds.Held(keyboard, KeyAction.PanLeft)) key.x -= 1;
-                if (Keybinds.Held(keyboard, KeyAction.PanRight)) key.x += 1;
-                if (Keybinds.Held(keyboard, KeyAction.PanDown)) key.y -= 1;
-                if (Keybinds.Held(keyboard, KeyAction.PanUp)) key.y += 1;
+                if (Keybinds.Held(keyboard, KeyAction.CameraLeft)) key.x -= 1;
+                if (Keybinds.Held(keyboard, KeyAction.CameraRight)) key.x += 1;
+                if (Keybinds.Held(keyboard, KeyAction.CameraDown)) key.y -= 1;
+                if (Keybinds.Held(keyboard, KeyAction.CameraUp)) key.y += 1;
             }
 
             // Edge scroll: the mouse at a screen edge pans toward it.

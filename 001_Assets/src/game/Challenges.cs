@@ -29,8 +29,8 @@ namespace WaterTD.Game
             switch (c.waterKind)
             {
                 case WaterKind.Lava:  return new Vector2(1, 0);
-                case WaterKind.Shot:  return new Vector2(0, 1);
-                case WaterKind.Black: return Vector2.zero;
+                case WaterKind.Heavy: return new Vector2(0, 1);
+                case WaterKind.Split: return Vector2.zero;
                 default:              return levelMix;
             }
         }
@@ -40,7 +40,7 @@ namespace WaterTD.Game
         }
         public static bool Balls(ChallengeDef c)
         {
-            return c != null && c.waterKind == WaterKind.Black;
+            return c != null && c.waterKind == WaterKind.Split;
         }
         public static bool NoWhirlpools(ChallengeDef c)
         {

@@ -53,7 +53,7 @@ namespace WaterTD.Meta
                     if (!string.IsNullOrEmpty(from) && from != n.id && t.Find(from) != null)
                         outp.Add((from, n.id));
                 if (outp.Count == before)
-                    outp.Add(((n.role == SkillRole.Base ? "home" : SkillTreeIslands.IslandOf(t.nodes, n.id)), n.id));
+                    outp.Add(((n.role == NodeRole.Hub ? "home" : SkillTreeIslands.IslandOf(t.nodes, n.id)), n.id));
             }
             return outp;
         }
@@ -67,7 +67,7 @@ namespace WaterTD.Meta
                 case NodeState.Maxed:
                     // Earned: the arm's full colour, drawn heavier.
                     return (arm, MaxedWidth);
-                case NodeState.Free:
+                case NodeState.Purchasable:
                     // Open: the arm, part way to the sea.
                     return (Color.Lerp(arm, SkillTreeLayout.Sea, OpenToSea), Width);
                 case NodeState.Locked:

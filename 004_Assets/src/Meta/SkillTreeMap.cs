@@ -47,7 +47,7 @@ namespace WaterTD.Meta
             var ids = new List<string> { "home" };
             if (t != null && t.nodes != null)
                 foreach (var n in t.nodes)
-                    if (n.role == SkillRole.Base) ids.Add(n.id);
+                    if (n.role == NodeRole.Hub) ids.Add(n.id);
             return ids;
         }
 

@@ -1681,7 +1681,7 @@ namespace WaterTD.Meta
 
                 bool holdingChart = mouse.leftButton.isPressed && pressOnEmpty;
                 if (DragLive || holdingChart || mouse.middleButton.isPressed)
-                    PixelCursor.Want(PixelCursor.Kind.Grabbing);
+                    PixelCursor.Want(PixelCursor.Kind.Hold);
                 else if (!mouse.leftButton.isPressed && OverEmptyChart(pos))
                     PixelCursor.Want(PixelCursor.Kind.Grab);
 

@@ -30,7 +30,7 @@ namespace WaterTD.Buildables
 
         public static bool CountsKind(BuildableKind k)
         {
-            return k != BuildableKind.Boiler;
+            return k != BuildableKind.Fan;
         }
 
         public void Clear()

@@ -140,7 +140,7 @@ namespace WaterTD.Game
                     continue;
                 }
                 bool locked = c.KindLocked(e.def.kind);
-                bool armed = c.Tool == BuildTool.Build && c.PlaceDefinition == e.def && c.Moving == null;
+                bool armed = c.Tool == BuildTool.Place && c.PlaceDefinition == e.def && c.Moving == null;
                 int placed = c.PlacedOf(e.def.kind), cap = c.KindCap(e.def.kind);
                 bool can = placed < cap && !c.SpecialistBlocks(e.def.kind);
                 bool held = e.drag != null && e.drag.Pressed;

@@ -420,6 +420,6 @@ namespace WaterTD.Game
             return kept >= 0f;
         }
 
-        static bool IsIce(Terrain.ThemeLook look) => look == Terrain.ThemeLook.Ice;
+        static bool IsIce(Terrain.ThemeLook look) => look == Terrain.ThemeLook.Snow;
     }
 }

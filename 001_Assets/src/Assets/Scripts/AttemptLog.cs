@@ -156,12 +156,12 @@ namespace WaterTD.Game
                     if (i > 0) sb.Append(',');
                     sb.Append("{\"kind\":\"").Append(t.kind).Append("\",\"x\":").Append(Num(t.position.x))
                         .Append(",\"y\":").Append(Num(t.position.y));
-                    if (t.spec != WeaponSpecialization.Vanilla) sb.Append(",\"spec\":\"").Append(t.spec).Append('"');
+                    if (t.spec != SpecKind.None) sb.Append(",\"spec\":\"").Append(t.spec).Append('"');
                     if (BuildRules.Aims(t.kind) && t.aim.sqrMagnitude > 1e-12f)
                         sb.Append(",\"aim\":").Append(Num(Mathf.Atan2(t.aim.y, t.aim.x) * Mathf.Rad2Deg));
                     if (BuildRules.Sweeps(t.kind)) sb.Append(",\"cone\":").Append(Num(t.cone));
                     if (BuildRules.PicksSpot(t.kind)) sb.Append(",\"range\":").Append(Num(t.range));
-                    if (t.kind == BuildableKind.ChainLightning) sb.Append(",\"target\":\"").Append(t.teslaTarget).Append('"');
+                    if (t.kind == BuildableKind.Tesla) sb.Append(",\"target\":\"").Append(t.teslaTarget).Append('"');
                     sb.Append('}');
                 }
             }

@@ -24,9 +24,9 @@ namespace WaterTD.Game
         {
             switch (kind)
             {
-                case FluidSim.DeathKind.Splash: return SplashBucket;
-                case FluidSim.DeathKind.GunSplat: return ImpactBucket;
-                case FluidSim.DeathKind.SearPop:
+                case FluidSim.DeathKind.BaseHit: return SplashBucket;
+                case FluidSim.DeathKind.Impact: return ImpactBucket;
+                case FluidSim.DeathKind.Sear:
                 case FluidSim.DeathKind.Zap: return StrikeBucket;
                 case FluidSim.DeathKind.Trail: return TrailBucket;
                 default: return GeneralBucket;
@@ -305,7 +305,7 @@ namespace WaterTD.Game
             int landed = 0;
             for (int i = 0; i < pending.Count; i++)
             {
-                if ((int)pending[i].z == (int)FluidSim.DeathKind.Dirt)
+                if ((int)pending[i].z == (int)FluidSim.DeathKind.Land)
                 {
                     if (landed++ < MaxLandPerFrame) DirtAt(pending[i]);
                     continue;
@@ -337,11 +337,11 @@ namespace WaterTD.Game
                 var f = pending[index];
                 switch ((FluidSim.DeathKind)(int)f.z)
                 {
-                    case FluidSim.DeathKind.Splash: SplashAt(f, words[index]); break;
-                    case FluidSim.DeathKind.GunSplat: GunAt(f, words[index]); break;
+                    case FluidSim.DeathKind.BaseHit: SplashAt(f, words[index]); break;
+                    case FluidSim.DeathKind.Impact: GunAt(f, words[index]); break;
                     case FluidSim.DeathKind.Zap: ZapAt(f); break;
-                    case FluidSim.DeathKind.SearPop: SearAt(f); break;
-                    case FluidSim.DeathKind.Spark: SparkAt(f); break;
+                    case FluidSim.DeathKind.Sear: SearAt(f); break;
+                    case FluidSim.DeathKind.Burn: SparkAt(f); break;
                     case FluidSim.DeathKind.Trail: TrailAt(f); break;
                     default: SteamAt(f); break;
                 }

@@ -224,7 +224,7 @@ namespace WaterTD.Game
             sheet = g.FloodSheet;
             library = SpriteLibrary.Load();
             ground = new VillageGround(field, bakedDepth, bakedMax);
-            int seed = VillageLayout.SeedFor(g.Level != null ? g.Level.name : "");
+            int seed = LevelAsset.SeedFor(g.Level != null ? g.Level.name : "");
             rng = new System.Random(seed);
 
             art = VillageArt.For(g.Level != null ? (int)g.Level.Theme.look : 0);
@@ -247,8 +247,8 @@ namespace WaterTD.Game
 
             foreach (PlacedBuilding b in buildings)
             {
-                var view = NewRenderer("House " + b.Kind.Name, Order);
-                view.sprite = library.Resolve(SpriteKeys.Village(b.Kind.Name + "_dry"));
+                var view = NewRenderer("House " + b.Kind.Key, Order);
+                view.sprite = library.Resolve(SpriteKeys.Village(b.Kind.Key + "_dry"));
                 // Sorted at its feet, decided once rather than every frame.
                 Place(view.transform, Snap(b.Centre, view.sprite), b.Footprint.yMin);
                 buildingViews.Add(view);
@@ -411,7 +411,7 @@ namespace WaterTD.Game
                 FloodStage stage = BuildingFlood.Advance(b.Stage, BuildingFlood.StageFor(b.Near, b.Mid, b.Far, front));
                 if (stage == b.Stage) continue;
                 b.Stage = stage;
-                string what = b.Kind.Name + "_" + SpriteKeys.FloodStageNames[(int)stage];
+                string what = b.Kind.Key + "_" + SpriteKeys.FloodStageNames[(int)stage];
                 buildingViews[i].sprite = library.Resolve(SpriteKeys.VillageRun(what, stage == FloodStage.Dry ? "" : sheet));
 
                 // Whoever was inside a flooded house is driven out.
@@ -502,11 +502,11 @@ namespace WaterTD.Game
             for (int i = 0; i < brains.Count; i++)
             {
                 var a = brains[i];
-                if (a.State != VillagerState.Idle || a.Hidden) continue;
+                if (a.State != VillagerState.Wander || a.Hidden) continue;
                 for (int j = i + 1; j < brains.Count; j++)
                 {
                     var b = brains[j];
-                    if (b.State != VillagerState.Idle || b.Hidden) continue;
+                    if (b.State != VillagerState.Wander || b.Hidden) continue;
                     if ((a.Pos - b.Pos).sqrMagnitude > 9f) continue;
 
                     var mid = (a.Pos + b.Pos) * 0.5f;
@@ -516,8 +516,8 @@ namespace WaterTD.Game
 
                     // Each faces the other; the first of the pair starts talking.
                     bool aLeft = a.Pos.x <= b.Pos.x;
-                    a.StartChat(aLeft ? left : right, face: aLeft ? 1 : -1, now: now, talkFor: 2.5f, delay: 0f);
-                    b.StartChat(aLeft ? right : left, face: aLeft ? -1 : 1, now: now, talkFor: 2.5f, delay: .7f);
+                    a.StartChat(aLeft ? left : right, face: aLeft ? 1 : -1, now: now, seconds: 2.5f, replyDelay: 0f);
+                    b.StartChat(aLeft ? right : left, face: aLeft ? -1 : 1, now: now, seconds: 2.5f, replyDelay: .7f);
                     a.Say = Mood.Chat;
                     return;
                 }
@@ -528,8 +528,8 @@ namespace WaterTD.Game
         {
             VillagerPose.Walk => "walk",
             VillagerPose.Run => "run",
-            VillagerPose.Talk => "talk",
-            VillagerPose.Sad => "sad",
+            VillagerPose.Chat => "talk",
+            VillagerPose.Lost => "sad",
             VillagerPose.Float => "float",
             VillagerPose.FloatPanic => "floatpanic",
             _ => "idle",
@@ -539,7 +539,7 @@ namespace WaterTD.Game
         {
             VillagerPose.Walk => 6f,
             VillagerPose.Run => 10f,
-            VillagerPose.Talk => 4f,
+            VillagerPose.Chat => 4f,
             VillagerPose.Float => 3f,
             VillagerPose.FloatPanic => 6f,
             _ => 1f, // idle: a slow breath, not a march

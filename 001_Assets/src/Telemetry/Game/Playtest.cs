@@ -13,7 +13,7 @@ namespace WaterTD.Game
         /// outside Sender so the contract is testable without a fixture.</summary>
         public static bool ShouldQueue(PlaytestConsent c, bool always)
         {
-            return always || c == PlaytestConsent.Yes;
+            return always || c == PlaytestConsent.On;
         }
 
         public static PlaytestConsent Consent => PlaytestSender.Instance.State.Consent;

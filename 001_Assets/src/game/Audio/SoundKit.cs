@@ -122,9 +122,9 @@ namespace WaterTD.Game
         {
             switch (kind)
             {
-                case BuildableKind.FlameTurret:
+                case BuildableKind.Flame:
                     return "turret/flame";
-                case BuildableKind.BlackHoleTurret:
+                case BuildableKind.BlackHole:
                     return "turret/blackhole";
                 default:
                     return null;
@@ -133,7 +133,7 @@ namespace WaterTD.Game
 
         public static float TurretGainFor(BuildableKind kind)
         {
-            return kind == BuildableKind.BlackHoleTurret ? BlackHoleGain : 1f;
+            return kind == BuildableKind.BlackHole ? BlackHoleGain : 1f;
         }
 
         public static float Pan(Vector2 world)
@@ -352,17 +352,17 @@ namespace WaterTD.Game
                 // Shots are only counted while the field runs and firing is on.
                 if (FieldLive && BuildableSystem.FiringEnabled)
                 {
-                    if (kind == BuildableKind.AutoTurret && b.RoundShotTime > since)
+                    if (kind == BuildableKind.Auto && b.RoundShotTime > since)
                     {
                         autoGuns++;
                         auto += at;
                     }
-                    if (kind == BuildableKind.TeslaTurret && b.TeslaShotTime > since)
+                    if (kind == BuildableKind.Tesla && b.TeslaShotTime > since)
                     {
                         teslaShots++;
                         tesla += at;
                     }
-                    if (kind == BuildableKind.LaserTurret && b.LaserShotTime > since)
+                    if (kind == BuildableKind.Laser && b.LaserShotTime > since)
                     {
                         laserShots++;
                         laser += at;

@@ -130,7 +130,7 @@ namespace WaterTD.Meta
             // Creatures drifting across the backdrop.
             Camera seaCam = Camera.main;
             WaterTD.Game.SeaCreatures.Attach(transform, new Rect(-14f, -6f, 28f, 12f),
-                new Vector2(seaCam.orthographicSize * seaCam.aspect, seaCam.orthographicSize));
+                new Vector2(seaCam.orthographicSize * seaCam.aspect, seaCam.orthographicSize), null, true);
 
             Canvas canvas = WaterTD.Game.HudSkin.Canvas(transform);
             WaterTD.Game.FocusBrackets.Ensure(canvas); // marked targets gain the shared frame
@@ -647,7 +647,7 @@ namespace WaterTD.Meta
                     CanvasGroup cg = planks[i].gameObject.GetComponent<CanvasGroup>();
                     if (cg == null) continue;
                     WaterTD.Game.Tween.Run(0.18f, k => { if (cg != null) WaterTD.Game.HudSkin.FadeTo(cg, k); },
-                        null, WaterTD.Game.Tween.Stagger(i), () => WaterTD.Game.HudSkin.FadeTo(cg, 1f));
+                        null, WaterTD.Game.Tween.Stagger(i, 0.06f, 0.4f), () => WaterTD.Game.HudSkin.FadeTo(cg, 1f));
                 }
             });
         }

@@ -701,7 +701,7 @@ namespace WaterTD.Buildables
                 float frac = 0f, fixedFrac = 0f;
                 bool got;
                 using (PerfGroundMirror.Auto())
-                    got = erosion.TryGroundNow(b.transform.position, b.Definition.footprintRadius, ref frac, ref fixedFrac);
+                    got = erosion.TryGroundNow(b.transform.position, b.Definition.footprintRadius, out frac, out fixedFrac);
                 if (got)
                     ApplyGround(b, frac, fixedFrac);
                 else using (PerfGroundRequest.Auto())

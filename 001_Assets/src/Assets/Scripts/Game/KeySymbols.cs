@@ -157,10 +157,10 @@ namespace WaterTD.Game
 
         private static bool IsLetter(Key key) => key >= Key.A && key <= Key.Z;
 
-        public static string Z => Of(KeyAction.Undo);
+        public static string Z => Of(KeyAction.RemoveReinforce);
         public static string M => Of(KeyAction.Move);
         public static string S => Of(KeyAction.Sell);
-        public static string T => Of(KeyAction.Tesla);
+        public static string T => Of(KeyAction.Target);
         public static string SpecHand => Of(KeyAction.SpecHand);
 
         /// <summary>The camera keys, e.g. "WASD", "W/A/S/D" for longer names, or the arrows' name.</summary>

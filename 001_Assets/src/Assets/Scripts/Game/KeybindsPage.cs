@@ -46,11 +46,11 @@ namespace WaterTD.Game
                 Fixed(KeyNames.Ctrl + "+1/2", Loc.T("keys.spec")),
                 Fixed(KeyNames.Shift + "+1/2", Loc.T("keys.spec_all_type")),
                 Bound(KeyAction.SpecHand, Loc.T("keys.spec_hand")),
-                Bound(KeyAction.Undo, Loc.T("keys.undo_wall")),
-                Bound(KeyAction.Tesla, Loc.T("keys.tesla")),
+                Bound(KeyAction.RemoveReinforce, Loc.T("keys.undo_wall")),
+                Bound(KeyAction.Target, Loc.T("keys.tesla")),
             };
             for (var i = 0; i < 4; i++)
-                rows.Add(Bound(KeyAction.CastLeft + i, Loc.F("keys.ability_n", ("n", (object)(i + 1)))));
+                rows.Add(Bound(KeyAction.Ability1 + i, Loc.F("keys.ability_n", ("n", (object)(i + 1)))));
             return rows.ToArray();
         }
 

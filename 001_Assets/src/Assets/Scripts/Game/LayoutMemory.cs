@@ -95,7 +95,7 @@ namespace WaterTD.Game
                 {
                     if (t == null || !TryName(t.kind, out BuildableKind kind)) continue;
                     SpecKind spec = string.IsNullOrEmpty(t.spec) || !Specs.TryParse(t.spec, out SpecKind parsedSpec)
-                        ? SpecKind.Regular : parsedSpec;
+                        ? SpecKind.None : parsedSpec;
                     TryName(t.teslaTarget, out TeslaTarget target);
                     AimOf(t, kind, out Vector2 aim, out float cone);
                     layout.turrets.Add(new BuildController.Placement

@@ -402,7 +402,7 @@ namespace WaterTD.Game
             var bounds = new Rect(terrain.originWS, half * 2f);
             var openingsRect = default(Rect);
             foreach (var zone in level.spawnZones)
-                if (InletMath.TryRunway(zone.center, zone.Size, LevelAsset.SpawnFace(zone, half, baseCentre), bounds, RunwayLength, ref openingsRect)) return true;
+                if (InletMath.TryRunway(zone.center, zone.Size, LevelAsset.SpawnFace(zone, half, baseCentre), bounds, RunwayLength, out openingsRect)) return true;
             return false;
         }
 

@@ -219,7 +219,7 @@ namespace WaterTD.Game
             Camera cam = Camera.main;
 
             // Once a wave runs, move on to the fireball.
-            if (Current < Step.Start && flow != null && flow.Phase != LevelFlow.RunPhase.Setup)
+            if (Current < Step.Start && flow != null && flow.Phase != LevelPhase.Build)
             {
                 Release(c);
                 Advance(Step.Fireball);
@@ -356,7 +356,7 @@ namespace WaterTD.Game
                     break;
 
                 case Step.Start:
-                    if (flow != null && flow.Phase != LevelFlow.RunPhase.Setup) { Release(c); Advance(Step.Fireball); break; }
+                    if (flow != null && flow.Phase != LevelPhase.Build) { Release(c); Advance(Step.Fireball); break; }
                     if (startPlank == null) { Advance(Step.Fireball); break; }
                     if (!shown)
                     {

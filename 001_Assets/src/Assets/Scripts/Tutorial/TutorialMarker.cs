@@ -710,7 +710,7 @@ namespace WaterTD.Game
             var cross = new Vector2(-dir.y, dir.x);
             float headLen = Mathf.Min(ArrowHeadLength, len);
             var baseC = b - dir * headLen;
-            var left = baseC + cross * ArrowHeadHalf, right = baseC - cross * ArrowHeadHalf;
+            Vector2 left = baseC + cross * ArrowHeadHalf, right = baseC - cross * ArrowHeadHalf;
             float stroke = ArrowInk + ArrowEdge;
 
             // The shaft: walk the segment and test the pixels around each step.

@@ -207,7 +207,7 @@ namespace WaterTD.Game
 					r.durationSeconds = fx.reverseSeconds;
 					r.gravityScale += fx.reverseStrengthPlus;
 					break;
-				case AbilityKind.FrostWall:
+				case AbilityKind.TidalWall:
 					r.length += fx.frostWallLengthPlus;
 					// Glacier doubles the lifetime, ranks included.
 					r.lifetime = (r.lifetime + fx.frostWallLifetimePlus) * (fx.glacier ? 2f : 1f);

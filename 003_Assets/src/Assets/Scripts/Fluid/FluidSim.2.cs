@@ -169,9 +169,9 @@ namespace WaterTD.Fluid
                     int id = src.strips[ki];
                     if (id < 0 || id >= inletStrips.Count || id >= stripTarget.Length) continue;
                     PourSequence seq = src.patterns != null && ki < src.patterns.Length ? src.patterns[ki] : null;
-                    PourKind kind = seq != null ? seq.KindAt(inletStrips[id].clock) : PourKind.Flow;
+                    PourKind kind = seq != null ? seq.KindAt(inletStrips[id].clock) : PourKind.Steady;
                     stripTarget[id] = kind == PourKind.Blobs ? -InletMath.RestPerCell
-                        : PourSequence.FillOf(kind, Mathf.Clamp(src.fill, InletMath.MinFill, InletMath.MaxFill))
+                        : PourSequence.FillOf(kind, Mathf.Clamp(src.fill, InletMath.FillMin, InletMath.FillMax))
                           * InletMath.RestPerCell;
                     inletStrips[id].orbs.Step(dt, Mathf.Max(src.speed, 1f), kind == PourKind.Blobs);
                 }
@@ -392,7 +392,7 @@ namespace WaterTD.Fluid
                 int allowance = InletMath.Allowance(src.maxRate / credit, dt, ref p.carry);
 
                 pourParams[base_] = new Vector4(
-                    Mathf.Clamp(src.fill, InletMath.MinFill, InletMath.MaxFill) * InletMath.RestPerCell,
+                    Mathf.Clamp(src.fill, InletMath.FillMin, InletMath.FillMax) * InletMath.RestPerCell,
                     src.speed,
                     Mathf.Max(MinRateMultiplier, src.hpMultiplier),
                     allowance);
@@ -427,7 +427,7 @@ namespace WaterTD.Fluid
             compute.SetBuffer(kInletWant, FluidSim.Ids.InletOrbs, inletOrbs);
             compute.SetInt(FluidSim.Ids.InletOrbCount, inletOrbCount);
             compute.SetBuffer(kInletWant, FluidSim.Ids.CellCountsRO,     cellCounts);
-            compute.SetTexture(kInletWant, FluidSim.Ids.TerrainSdf, terrainSdf ?? Texture2D.blackTexture);
+            compute.SetTexture(kInletWant, FluidSim.Ids.TerrainSdf, (Texture)terrainSdf ?? Texture2D.blackTexture);
             compute.SetBuffer(kInletWant, FluidSim.Ids.InletProbes,      inletProbes);
             compute.SetBuffer(kInletWant, FluidSim.Ids.Runways,          runways ?? RunwayDummy());
             compute.SetBuffer(kInletWant, FluidSim.Ids.InletStripAxis, inletStripAxis);
@@ -690,6 +690,89 @@ namespace WaterTD.Fluid
             whirlBuffer?.SetData(whirlTable);
             whirlCounters?.SetData(new uint[112]);
             whirlTableDirty = false;
+        }
+
+        // Lays each newly spawned vortex's eye in the pool, one dispatch a slot.
+        private void StepWhirlpoolSpawns()
+        {
+            if (whirlSpawnPending == 0 || whirlBuffer == null) return;
+            UploadWhirlTable();
+            for (int s = 0; s < MaxWhirlpools; s++)
+            {
+                if ((whirlSpawnPending & (1u << s)) == 0) continue;
+                ReservePool(EyeMembers);
+                compute.SetInt(FluidSim.Ids.WhirlSpawnSlot, s);
+                BindParticles(kWhirlSpawn);
+                compute.SetBuffer(kWhirlSpawn, FluidSim.Ids.Whirlpools, whirlBuffer);
+                compute.SetBuffer(kWhirlSpawn, FluidSim.Ids.WhirlCounters, whirlCounters);
+                compute.SetBuffer(kWhirlSpawn, FluidSim.Ids.BallSizes, ballSizes);
+                compute.Dispatch(kWhirlSpawn, 1, 1, 1);
+                AliveCount = Mathf.Min(maxParticles, AliveCount + EyeMembers);
+                spawnedTotal += EyeMembers;
+                whirlSpawnedAt[s] = ++whirlSpawns; // reads requested from here on are this occupant's
+            }
+            whirlSpawnPending = 0;
+        }
+
+        // The vortices' tick over the live pool, and the fold of a released vortex's water. True when
+        // it could have killed particles.
+        private bool StepWhirlpoolTick(int groups)
+        {
+            if (whirlBuffer == null || (whirlLive == 0 && !whirlSweep)) return false;
+            UploadWhirlTable();
+            compute.SetInt(FluidSim.Ids.WhirlpoolLive, (int)whirlLive);
+            BindParticles(kWhirlTick);
+            compute.SetBuffer(kWhirlTick, FluidSim.Ids.Whirlpools, whirlBuffer);
+            compute.SetBuffer(kWhirlTick, FluidSim.Ids.WhirlCounters, whirlCounters);
+            compute.SetBuffer(kWhirlTick, FluidSim.Ids.BallSizesRO, ballSizes);
+            compute.Dispatch(kWhirlTick, groups, 1, 1);
+            if (whirlSweep)
+            {
+                BindParticles(kWhirlFold);
+                compute.SetBuffer(kWhirlFold, FluidSim.Ids.Whirlpools, whirlBuffer);
+                compute.SetBuffer(kWhirlFold, FluidSim.Ids.WhirlCounters, whirlCounters);
+                compute.Dispatch(kWhirlFold, groups, 1, 1);
+                whirlSweep = false;
+            }
+            return true;
+        }
+
+        private void UploadWhirlTable()
+        {
+            if (!whirlTableDirty) return;
+            whirlBuffer.SetData(whirlTable);
+            whirlTableDirty = false;
+        }
+
+        // Every WhirlReadEvery frames while a vortex lives, the per-slot counters come back.
+        private void PollWhirlpoolReadback()
+        {
+            if (whirlPending || whirlCounters == null || whirlLive == 0 || Time.frameCount % WhirlReadEvery != 0) return;
+            whirlPending = true;
+            whirlReads ??= new ReadbackPool<WhirlRead>(OnWhirlRead);
+            AsyncGPUReadback.Request(whirlCounters, whirlReads.For(new WhirlRead { gen = resetGeneration, spawns = whirlSpawns }));
+        }
+
+        // WhirlWords a slot: damage taken (DamageUnitsPerHp a point), then the bowl's summed water
+        // velocity x and y (WhirlVelFp a unit, signed) and the drops summed. A slot spawned after the
+        // request is left alone: the read is its old occupant's.
+        private void OnWhirlRead(AsyncGPUReadbackRequest request, WhirlRead read)
+        {
+            whirlPending = false;
+            if (request.hasError || read.gen != resetGeneration) return;
+            NativeArray<uint> data = request.GetData<uint>(0);
+            if (data.Length < whirlLast.Length) return;
+            data.CopyTo(whirlLast);
+            for (int s = 0; s < MaxWhirlpools; s++)
+            {
+                if (!IsWhirlpoolLive(s) || whirlSpawnedAt[s] > read.spawns) continue;
+                int w = s * WhirlWords;
+                whirlDamage[s] = (float)(whirlLast[w] / DamageUnitsPerHp);
+                uint drops = whirlLast[w + 3];
+                if (drops < MinFlowDrops) continue;
+                whirlFlow[s] = new Vector2((int)whirlLast[w + 1], (int)whirlLast[w + 2]) / (WhirlVelFp * drops);
+                whirlFlowOk[s] = true;
+            }
         }
 
         private void ReleaseWhirlpoolBuffers()

@@ -106,6 +106,29 @@ namespace WaterTD.Fluid
         private float simTime;
         private int tickIndex;
 
+        public float SimTime => simTime;
+        public int TickIndex => tickIndex;
+        public float SimDeltaThisFrame { get; private set; }   // sim seconds stepped this frame
+        // Raised at the start of every tick with the sim time, before any buffer work, so callers'
+        // deferred commands land in this tick's queues.
+        public event Action<float> TickStarting;
+
+        public Vector2 GravityPoint { get; set; }   // the Basin mode's pull target
+        public Vector2 ShockCentre { get; set; }
+        public Vector2 ShockBand { get; set; }      // inner and outer radius of the shock ring
+        public float ShockKick { get; set; }
+        public float FlameLifeJitter { get; set; }
+        public float FlameEmberLifeFull { get; private set; }   // the life a fresh ember starts with; 0 until one is emitted
+
+        // The share of the water that evaporates each second (a won level drying up).
+        public float Evaporate { get; set; }
+
+        // A per-second share as the chance that one drop goes in a tick of dt.
+        public static float EvaporatePerTick(float perSecond, float dt)
+        {
+            return 1f - Mathf.Pow(1f - Mathf.Clamp01(perSecond), Mathf.Max(0f, dt));
+        }
+
         public const float BareBurnTickEvery = 0.5f;  // twice a second
         public const float ZapTickEvery = 0.5f;
         private bool effectEverEmitted;
@@ -132,6 +155,71 @@ namespace WaterTD.Fluid
         private int volumeCount;
         public const int MaxRenderedHoles = 8;
 
+        public uint[] VolumeContacts { get; private set; }   // per staged volume: water touching it, last read
+        public int VolumeKeyCount { get; private set; }
+
+        // This frame's buildable volumes, applied from the next tick; keys name each volume's
+        // owner so a contact readback can be matched to it.
+        public void SetBuildables(BuildableVolume[] source, int count, int[] keys)
+        {
+            volumeCount = Mathf.Clamp(count, 0, MaxVolumes);
+            for (int i = 0; i < volumeCount; i++)
+            {
+                volumesStaging[i] = source[i];
+                volumeKeyStaging[i] = keys != null && i < keys.Length ? keys[i] : 0;
+            }
+            if (volumesBuffer != null && volumeCount > 0)
+                volumesBuffer.SetData(volumesStaging, 0, 0, volumeCount);
+        }
+
+        // A black hole's volume carries its pull reach in radius, its core radius in halfSize.x and
+        // its look in halfSize.y: what its body and ring render as.
+        public const int HoleLookPlain = 0, HoleLookSupernova = 1, HoleLookHorizon = 2;
+
+        // The staged black holes in volume order, MaxRenderedHoles at most: (x, y, core, reach).
+        public int CollectBlackHoles(Vector4[] into)
+        {
+            int n = 0;
+            for (int i = 0; i < volumeCount && n < MaxRenderedHoles && n < into.Length; i++)
+            {
+                BuildableVolume v = volumesStaging[i];
+                if (v.kind == BuildableVolume.KindBlackHole)
+                    into[n++] = new Vector4(v.center.x, v.center.y, v.halfSize.x, v.radius);
+            }
+            return n;
+        }
+
+        // Per hole, as CollectBlackHoles orders them: whether it rings as a supernova.
+        public void CollectSupernovae(bool[] into)
+        {
+            int n = 0;
+            for (int i = 0; i < volumeCount && n < MaxRenderedHoles && n < into.Length; i++)
+                if (volumesStaging[i].kind == BuildableVolume.KindBlackHole)
+                    into[n++] = HoleLook(volumesStaging[i]) == HoleLookSupernova;
+            for (; n < into.Length; n++)
+                into[n] = false;
+        }
+
+        // Per hole, its look one-hot: plain, supernova, event horizon.
+        public void CollectHoleLooks(Vector4[] into)
+        {
+            int n = 0;
+            for (int i = 0; i < volumeCount && n < MaxRenderedHoles && n < into.Length; i++)
+                if (volumesStaging[i].kind == BuildableVolume.KindBlackHole)
+                {
+                    Vector4 look = Vector4.zero;
+                    look[Mathf.Clamp(HoleLook(volumesStaging[i]), HoleLookPlain, HoleLookHorizon)] = 1f;
+                    into[n++] = look;
+                }
+            for (; n < into.Length; n++)
+                into[n] = Vector4.zero;
+        }
+
+        private static int HoleLook(BuildableVolume v)
+        {
+            return Mathf.RoundToInt(v.halfSize.y);
+        }
+
         public const int MaxSurgeCells = 4096;
         private const int SurgeStride = 16;
         private GraphicsBuffer surgesBuffer;
@@ -139,12 +227,69 @@ namespace WaterTD.Fluid
         private int surgeMapCells;
         private uint surgeSerial;
 
+        // Queues a blast for the next tick; past MaxBlasts in a tick the rest are dropped. A stamped
+        // blast keeps its stamp live, and an electric one leaves a charge mark for the renderer.
+        public void Blast(BlastCmd cmd)
+        {
+            if (pendingBlasts.Count >= MaxBlasts)
+                return;
+            pendingBlasts.Add(cmd);
+            if (cmd.stamp != 0u && cmd.stamp <= MaxBlastStamp)
+                stampSeenAt[cmd.stamp] = simTime;
+            if (cmd.source == HurtElectric)
+            {
+                chargeHits[chargeNext] = new Vector4(cmd.center.x, cmd.center.y, cmd.radius, simTime);
+                chargeNext = (chargeNext + 1) % MaxChargeHits;
+                chargeCount = Mathf.Min(chargeCount + 1, MaxChargeHits);
+            }
+        }
+
+        // Queues effect particles for the next tick. A round in flight widens the effect search for
+        // its flight time (its budget of reach over its speed), a shot with a blast radius by that radius.
+        public void Emit(EmitCmd cmd)
+        {
+            if (cmd.count <= 0)
+                return;
+            pendingEmits.Add(cmd);
+            float flight = cmd.speed > 0f ? cmd.budget / cmd.speed : EffectTailSeconds;
+            if ((cmd.flags & FlagCannon) != 0u)
+                cannonInFlightUntil = Mathf.Max(cannonInFlightUntil, simTime + flight);
+            if (cmd.radius > 0f)
+            {
+                bigShotRadius = simTime <= bigShotUntil ? Mathf.Max(bigShotRadius, cmd.radius) : cmd.radius;
+                bigShotUntil = Mathf.Max(bigShotUntil, simTime + flight);
+            }
+        }
+
+        // Queues damage on one grid cell for the next tick's surge scatter.
+        public void Surge(int cell, float damage, uint lane, uint credit)
+        {
+            if (cell < 0 || pendingSurges.Count >= MaxSurgeCells)
+                return;
+            pendingSurges.Add(new SurgeCmd { cell = (uint)cell, damage = damage, lane = lane, credit = credit });
+        }
+
         public const int MaxChargeHits = 24;
         public const float ChargeSeconds = 1f;
         private int chargeNext;
         private int chargeCount;
         private GraphicsBuffer nearBaseCount;
         private uint[] syncKills = new uint[128];
+
+        // The electric hits younger than ChargeSeconds, newest first: (x, y, radius, age).
+        public int CollectChargeHits(Vector4[] into)
+        {
+            int n = 0;
+            for (int i = 0; i < chargeCount && n < into.Length; i++)
+            {
+                Vector4 hit = chargeHits[(chargeNext - 1 - i + MaxChargeHits) % MaxChargeHits];
+                float age = simTime - hit.w;
+                if (age >= ChargeSeconds)
+                    break;
+                into[n++] = new Vector4(hit.x, hit.y, hit.z, age);
+            }
+            return n;
+        }
 
         private RenderTexture terrainSdf;
         private Vector2 terrainMin, terrainSize;// world bounds at capture
@@ -212,6 +357,45 @@ namespace WaterTD.Fluid
         private GraphicsBuffer dummyBasePull;
         private float pendingUndertow;
 
+        public int AliveCount { get; private set; }       // live slots, the pool prefix that is stepped
+        public int GpuAliveCount { get; private set; }    // the counters as last read back
+        public int GpuWaterCount { get; private set; }
+        public int GpuWaterParticles { get; private set; }
+        public int FlameKills { get; private set; }
+        public int DrainSwallows { get; private set; }
+        public int BaseHits { get; private set; }
+        public int AbilityKills { get; private set; }
+        public uint DeathsLogged { get; private set; }
+        public uint RoundHits { get; private set; }
+
+        public int SlotKills(int slot)
+        {
+            return slotKills != null && slot >= 0 && slot < slotKills.Length ? (int)slotKills[slot] : 0;
+        }
+
+        // Pulls each drop toward the nearest base texel of the map's cell, until SetBasePullTargets
+        // swaps the targets. Null, or a map without base, turns the pull off.
+        public void SetBasePull(BasePull pull)
+        {
+            basePull = pull != null && pull.HasBase ? pull : null;
+            Release(ref basePullBuffer);
+            if (basePull != null)
+                SetBasePullTargets(basePull.Nearest);
+        }
+
+        // One target per cell of the pull's map.
+        public void SetBasePullTargets(Vector2[] targets)
+        {
+            if (basePull == null || targets == null)
+                return;
+            if (basePullBuffer == null || basePullBuffer.count != Mathf.Max(1, targets.Length))
+            {
+                Release(ref basePullBuffer);
+                basePullBuffer = NewBuffer(Mathf.Max(1, targets.Length), 2 * sizeof(float));
+            }
+            basePullBuffer.SetData(targets);
+        }
+
         public const int MaxBeams = 16;
         public const int BeamChainSegs = 8;
         public const int BeamChains = 8;
@@ -223,16 +407,58 @@ namespace WaterTD.Fluid
         private int beamTracedCount;
         private int beamAskedCount;
 
+        public Vector4[] BeamSegments { get; private set; }   // BeamSegsPerRequest per request, last read
+        public int BeamKeyCount { get; private set; }
+
+        // This frame's beams, traced on the next tick; keys name each request's owner.
+        public void SetBeamRequests(BeamRequest[] requests, int count, int[] keys)
+        {
+            beamCount = Mathf.Clamp(count, 0, MaxBeams);
+            for (int i = 0; i < beamCount; i++)
+            {
+                beamStaging[i] = requests[i];
+                beamKeyStaging[i] = keys != null && i < keys.Length ? keys[i] : 0;
+            }
+        }
+
         private bool gridPending;
         public const int GridReadbackFrames = 1;
         public const int GridLapseFrames = 12;
         private int gridRow0;
+
+        public float CellSize => Mathf.Max(0.05f, settings.interactionRadius);
+        public Vector2 GridOrigin => settings.BoundsMin;
+        public Vector2Int GridDims => gridDims;
+        public uint[] GridCounts { get; private set; }   // water per grid cell, rows outside the last read zeroed
+        public int GridVersion { get; private set; }
+
+        // Asks for the grid rows over world y lo..hi on the next readback; asks in a frame add up.
+        public void WantGrid(float lo, float hi)
+        {
+            gridWantFrame = Time.frameCount;
+            gridWantLo = Mathf.Min(gridWantLo, lo);
+            gridWantHi = Mathf.Max(gridWantHi, hi);
+        }
+
+        // The first and last grid row over world y lo..hi, clamped to the grid.
+        private static Vector2Int GridRows(float lo, float hi, float originY, float cell, int rows)
+        {
+            int r0 = Mathf.Clamp(Mathf.FloorToInt((lo - originY) / cell), 0, rows - 1);
+            int r1 = Mathf.Clamp(Mathf.FloorToInt((hi - originY) / cell), r0, rows - 1);
+            return new Vector2Int(r0, r1);
+        }
 
         public const float SlipstreamVelocityPerSecond = 0.35f;
         public const float WindPushScale = 0.75f;
         public const float WindDragPerSecond = 0.4f;
         private float slipstreamSeconds;
         public float WildfireBurnSeconds;
+
+        public void SetSkillEffects(float slipstream)
+        {
+            slipstreamSeconds = Mathf.Max(0f, slipstream);
+        }
+
         public const uint TypeWater = 0u;
         public const uint TypeFlame = 1u;
         public const uint TypeWind = 2u;
@@ -300,6 +526,17 @@ namespace WaterTD.Fluid
         {
             get { return ballSizes; }
         }
+
+        public FluidSettings Settings => settings;
+        public GraphicsBuffer PositionsBuffer => positions;
+        public GraphicsBuffer VelocitiesBuffer => velocities;
+        public GraphicsBuffer FlagsBuffer => flags;
+        public GraphicsBuffer EffectDataBuffer => effectData;
+        public GraphicsBuffer HpBuffer => hp;
+        public GraphicsBuffer HoleHeldBuffer => holeHeld;
+        public GraphicsBuffer AliveCounterBuffer => aliveCounter;
+        public GraphicsBuffer PressuresBuffer => pressures;
+        public GraphicsBuffer CellCountsBuffer => cellCounts;
 
         public int BallSearchCells
         {
@@ -434,6 +671,8 @@ namespace WaterTD.Fluid
         public const int MaxInletPours = 64;
         public const float InletBlockedSeconds = 3f;
         private const int PourStateInts = 8;
+        private const int MaxSequences = MaxInletPours;     // one pour sequence per slot
+        private const int PourStateStride = PourStateInts;
         private const int StateSpent = 4;
         private const int StateOpenSeen = 6;
         private const int StateBudget = 1;
@@ -442,6 +681,8 @@ namespace WaterTD.Fluid
         public const uint FlagArriving = 4u;
         public const float RunwayDrive = 6f;
         private const int RunwaySlotIndex = 512;
+        private const int SharedTailInts = RunwaySlotIndex;  // shared counters after every slot's state
+        public const float MinRateMultiplier = 0.01f;        // the least hp multiplier a pour spawns at
         private GraphicsBuffer runways;
         private GraphicsBuffer inletProbes;
         private GraphicsBuffer runwayDummy;

@@ -110,13 +110,13 @@ namespace WaterTD.Meta {
             }
             SpecRanks sr = SkillStats.SpecRanksOf(fx);
             switch (key) {
-                case "auto.dmg": hue = Hue.Damage; return T(d, BuildableKind.MiniFire, fx, x => x.roundDamage);
-                case "auto.rate": hue = Hue.Speed; return T(d, BuildableKind.MiniFire, fx, x => x.emitRate);
-                case "cannon.dmg": hue = Hue.Damage; return T(d, BuildableKind.MiniFire, fx, x => x.cannonDamage);
-                case "cannon.rate": hue = Hue.Speed; return T(d, BuildableKind.MiniFire, fx, x => x.cannonRate);
+                case "auto.dmg": hue = Hue.Damage; return T(d, BuildableKind.Auto, fx, x => x.roundDamage);
+                case "auto.rate": hue = Hue.Speed; return T(d, BuildableKind.Auto, fx, x => x.emitRate);
+                case "cannon.dmg": hue = Hue.Damage; return T(d, BuildableKind.Auto, fx, x => x.cannonDamage);
+                case "cannon.rate": hue = Hue.Speed; return T(d, BuildableKind.Auto, fx, x => x.cannonRate);
                 case "shotgun.pellets": return sr.shotgunPellets;
-                case "shotgun.dmg": hue = Hue.Damage; return T(d, BuildableKind.MiniFire, fx, x => x.roundDamage * 0.5f);
-                case "shotgun.range": hue = Hue.Size; return T(d, BuildableKind.MiniFire, fx, x => x.reach * 0.6f);
+                case "shotgun.dmg": hue = Hue.Damage; return T(d, BuildableKind.Auto, fx, x => x.roundDamage * 0.5f);
+                case "shotgun.range": hue = Hue.Size; return T(d, BuildableKind.Auto, fx, x => x.reach * 0.6f);
                 case "flame.burn": hue = Hue.Damage; return T(d, BuildableKind.Flame, fx, BurnTotal);
                 case "flame.time": hue = Hue.Time; return T(d, BuildableKind.Flame, fx, x => x.burnSeconds);
                 case "wildfire.jumps": return sr.wildfireJumps;
@@ -155,12 +155,12 @@ namespace WaterTD.Meta {
                 case "horizon.size": hue = Hue.Size; return sr.horizonScale;
                 case "supernova.kills": return sr.supernovaFuel;
                 case "supernova.dmg": hue = Hue.Damage; return T(d, BuildableKind.BlackHole, fx, x => x.tickDamage * 30f);
-                case "fireball.dmg": hue = Hue.Damage; return A(d, AbilityKind.Meteor, fx, (AbilityDefinition a) => a.damage);
-                case "fireball.area": hue = Hue.Size; return A(d, AbilityKind.Meteor, fx, (AbilityDefinition a) => a.radius);
-                case "fireball.cd": hue = Hue.Time; return A(d, AbilityKind.Meteor, fx, (AbilityDefinition a) => a.cooldownSeconds);
-                case "frostwall.length": hue = Hue.Size; return A(d, AbilityKind.FrostWall, fx, (AbilityDefinition a) => a.length);
-                case "frostwall.time": hue = Hue.Time; return A(d, AbilityKind.FrostWall, fx, (AbilityDefinition a) => a.lifetime);
-                case "frostwall.cd": hue = Hue.Time; return A(d, AbilityKind.FrostWall, fx, (AbilityDefinition a) => a.cooldownSeconds);
+                case "fireball.dmg": hue = Hue.Damage; return A(d, AbilityKind.Fireball, fx, (AbilityDefinition a) => a.damage);
+                case "fireball.area": hue = Hue.Size; return A(d, AbilityKind.Fireball, fx, (AbilityDefinition a) => a.radius);
+                case "fireball.cd": hue = Hue.Time; return A(d, AbilityKind.Fireball, fx, (AbilityDefinition a) => a.cooldownSeconds);
+                case "frostwall.length": hue = Hue.Size; return A(d, AbilityKind.TidalWall, fx, (AbilityDefinition a) => a.length);
+                case "frostwall.time": hue = Hue.Time; return A(d, AbilityKind.TidalWall, fx, (AbilityDefinition a) => a.lifetime);
+                case "frostwall.cd": hue = Hue.Time; return A(d, AbilityKind.TidalWall, fx, (AbilityDefinition a) => a.cooldownSeconds);
                 case "lightning.dmg": hue = Hue.Damage; return A(d, AbilityKind.Lightning, fx, (AbilityDefinition a) => a.damage);
                 case "lightning.bounces": return fx.lightningHops;
                 case "lightning.cd": hue = Hue.Time; return A(d, AbilityKind.Lightning, fx, (AbilityDefinition a) => a.cooldownSeconds);

@@ -25,6 +25,7 @@ namespace WaterTD.Meta
         Verb,
         Capstone,
         Perk,
+        Hub,
     }
 
     public enum SkillEffectKind

@@ -122,52 +122,52 @@ namespace WaterTD.Meta
                 case SkillEffectKind.TurretRatePercent:   return (fx.turretRateMult, Times);
                 case SkillEffectKind.TurretCapPlus:       return ((float)fx.turretCapPlus, "");
 
-                case SkillEffectKind.AutoDamagePlus:  return (T(d, BuildableKind.AutoTurret, fx, x => x.roundDamage), Hp);
-                case SkillEffectKind.AutoReachPlus:   return (T(d, BuildableKind.AutoTurret, fx, x => x.reach), "");
-                case SkillEffectKind.AutoRatePlus:    return (T(d, BuildableKind.AutoTurret, fx, x => x.emitRate), "/s");
-                case SkillEffectKind.AutoPiercePlus:  return (T(d, BuildableKind.AutoTurret, fx, x => x.penetration), "");
+                case SkillEffectKind.AutoDamagePlus:  return (T(d, BuildableKind.Auto, fx, x => x.roundDamage), Hp);
+                case SkillEffectKind.AutoReachPlus:   return (T(d, BuildableKind.Auto, fx, x => x.reach), "");
+                case SkillEffectKind.AutoRatePlus:    return (T(d, BuildableKind.Auto, fx, x => x.emitRate), "/s");
+                case SkillEffectKind.AutoPiercePlus:  return (T(d, BuildableKind.Auto, fx, x => x.penetration), "");
 
-                case SkillEffectKind.FlameBurnSecondsPlus:    return (T(d, BuildableKind.FlameTurret, fx, x => x.burnSeconds), "s");
-                case SkillEffectKind.FlameTickDamagePlus:     return (T(d, BuildableKind.FlameTurret, fx, x => x.tickDamage), Hp);
-                case SkillEffectKind.FlameReachPlus:          return (T(d, BuildableKind.FlameTurret, fx, x => x.reach), "");
-                case SkillEffectKind.FlameTicksPerSecondPlus: return (T(d, BuildableKind.FlameTurret, fx, x => x.tickSeconds > 0f ? 1f / x.tickSeconds : 0f), "/s");
+                case SkillEffectKind.FlameBurnSecondsPlus:    return (T(d, BuildableKind.Flame, fx, x => x.burnSeconds), "s");
+                case SkillEffectKind.FlameTickDamagePlus:     return (T(d, BuildableKind.Flame, fx, x => x.tickDamage), Hp);
+                case SkillEffectKind.FlameReachPlus:          return (T(d, BuildableKind.Flame, fx, x => x.reach), "");
+                case SkillEffectKind.FlameTicksPerSecondPlus: return (T(d, BuildableKind.Flame, fx, x => x.tickSeconds > 0f ? 1f / x.tickSeconds : 0f), "/s");
 
-                case SkillEffectKind.FanForcePlus: return (T(d, BuildableKind.GustTurret, fx, x => x.force), "");
-                case SkillEffectKind.FanReachPlus: return (T(d, BuildableKind.GustTurret, fx, x => x.reach), "");
+                case SkillEffectKind.FanForcePlus: return (T(d, BuildableKind.Fan, fx, x => x.force), "");
+                case SkillEffectKind.FanReachPlus: return (T(d, BuildableKind.Fan, fx, x => x.reach), "");
 
-                case SkillEffectKind.LaserDamagePlus: return (T(d, BuildableKind.LightningTurret, fx,
+                case SkillEffectKind.LaserDamagePlus: return (T(d, BuildableKind.Laser, fx,
                     x => Buildable.BoltDamage(x.dps, x.emitRate)), Hp);
-                case SkillEffectKind.LaserRatePlus:   return (T(d, BuildableKind.LightningTurret, fx, x => x.emitRate), "/s");
-                case SkillEffectKind.LaserReachPlus:  return (T(d, BuildableKind.LightningTurret, fx, x => x.reach), "");
-                case SkillEffectKind.LaserLengthPlus: return (T(d, BuildableKind.LightningTurret, fx, x => x.boltLength), "");
+                case SkillEffectKind.LaserRatePlus:   return (T(d, BuildableKind.Laser, fx, x => x.emitRate), "/s");
+                case SkillEffectKind.LaserReachPlus:  return (T(d, BuildableKind.Laser, fx, x => x.reach), "");
+                case SkillEffectKind.LaserLengthPlus: return (T(d, BuildableKind.Laser, fx, x => x.boltLength), "");
 
-                case SkillEffectKind.TeslaDamagePlus: return (T(d, BuildableKind.TeslaTurret, fx, x => x.dps), Hp);
-                case SkillEffectKind.TeslaRatePlus:   return (T(d, BuildableKind.TeslaTurret, fx, x => x.emitRate), "/s");
-                case SkillEffectKind.TeslaRangePlus:  return (T(d, BuildableKind.TeslaTurret, fx, x => x.radius), "");
-                case SkillEffectKind.TeslaAreaPlus:   return (T(d, BuildableKind.TeslaTurret, fx, x => x.hitRadius), "");
+                case SkillEffectKind.TeslaDamagePlus: return (T(d, BuildableKind.Tesla, fx, x => x.dps), Hp);
+                case SkillEffectKind.TeslaRatePlus:   return (T(d, BuildableKind.Tesla, fx, x => x.emitRate), "/s");
+                case SkillEffectKind.TeslaRangePlus:  return (T(d, BuildableKind.Tesla, fx, x => x.radius), "");
+                case SkillEffectKind.TeslaAreaPlus:   return (T(d, BuildableKind.Tesla, fx, x => x.hitRadius), "");
                 // Bounces plus the bundle's extra bounces.
-                case SkillEffectKind.TeslaBouncePlus: return (T(d, BuildableKind.TeslaTurret, fx,
+                case SkillEffectKind.TeslaBouncePlus: return (T(d, BuildableKind.Tesla, fx,
                     x => x.bounces + fx.teslaExtraBounces), "");
                 // The cannon radius as read off the auto turret's stats.
-                case SkillEffectKind.CannonSizePlus: return (T(d, BuildableKind.AutoTurret, fx,
+                case SkillEffectKind.CannonSizePlus: return (T(d, BuildableKind.Auto, fx,
                     x => x.cannonRadius), "");
 
-                case SkillEffectKind.MortarDamagePlus:  return (T(d, BuildableKind.MortarTurret, fx, x => x.blastDamage), Hp);
-                case SkillEffectKind.MortarReachPlus:   return (T(d, BuildableKind.MortarTurret, fx, x => x.reach), "");
-                case SkillEffectKind.MortarRatePlus:    return (T(d, BuildableKind.MortarTurret, fx, x => x.emitRate), "/s");
-                case SkillEffectKind.MortarRadiusPlus:  return (T(d, BuildableKind.MortarTurret, fx, x => x.blastRadius), "");
+                case SkillEffectKind.MortarDamagePlus:  return (T(d, BuildableKind.Mortar, fx, x => x.blastDamage), Hp);
+                case SkillEffectKind.MortarReachPlus:   return (T(d, BuildableKind.Mortar, fx, x => x.reach), "");
+                case SkillEffectKind.MortarRatePlus:    return (T(d, BuildableKind.Mortar, fx, x => x.emitRate), "/s");
+                case SkillEffectKind.MortarRadiusPlus:  return (T(d, BuildableKind.Mortar, fx, x => x.blastRadius), "");
 
-                case SkillEffectKind.BlackHoleDamagePlus: return (T(d, BuildableKind.BlackHoleTurret, fx, x => x.tickDamage), Hp);
-                case SkillEffectKind.BlackHoleTicksPlus:  return (T(d, BuildableKind.BlackHoleTurret, fx, x => x.tickSeconds > 0f ? 1f / x.tickSeconds : 0f), "/s");
-                case SkillEffectKind.BlackHoleRangePlus:  return (T(d, BuildableKind.BlackHoleTurret, fx, x => x.radius), "");
+                case SkillEffectKind.BlackHoleDamagePlus: return (T(d, BuildableKind.BlackHole, fx, x => x.tickDamage), Hp);
+                case SkillEffectKind.BlackHoleTicksPlus:  return (T(d, BuildableKind.BlackHole, fx, x => x.tickSeconds > 0f ? 1f / x.tickSeconds : 0f), "/s");
+                case SkillEffectKind.BlackHoleRangePlus:  return (T(d, BuildableKind.BlackHole, fx, x => x.radius), "");
 
                 // Abilities on the same path: the known ability cloned with the bundle and its
                 // radius and strength readers applied to the clone.
                 case SkillEffectKind.FireballRadiusPlus:    return (A(d, AbilityKind.Fireball, fx, a => a.radius), "");
                 case SkillEffectKind.FireballDamagePlus:    return (A(d, AbilityKind.Fireball, fx, a => a.damage), Hp);
-                case SkillEffectKind.FrostWallLengthPlus:   return (A(d, AbilityKind.Frost, fx, a => a.length), "");
-                case SkillEffectKind.FrostWallLifetimePlus: return (A(d, AbilityKind.Frost, fx, a => a.lifetime), "s");
-                case SkillEffectKind.FrostWallThicknessPlus: return (A(d, AbilityKind.Frost, fx, a => 2f * a.halfWidth), "");
+                case SkillEffectKind.FrostWallLengthPlus:   return (A(d, AbilityKind.TidalWall, fx, a => a.length), "");
+                case SkillEffectKind.FrostWallLifetimePlus: return (A(d, AbilityKind.TidalWall, fx, a => a.lifetime), "s");
+                case SkillEffectKind.FrostWallThicknessPlus: return (A(d, AbilityKind.TidalWall, fx, a => 2f * a.halfWidth), "");
                 case SkillEffectKind.LightningDamagePlus:   return (A(d, AbilityKind.Lightning, fx, a => a.damage), Hp);
                 case SkillEffectKind.LightningRadiusPlus:   return (A(d, AbilityKind.Lightning, fx, a => a.radius), "");
                 case SkillEffectKind.LightningHopsPlus:     return (fx.lightningHops, "");

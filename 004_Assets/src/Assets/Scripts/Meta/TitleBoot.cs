@@ -165,7 +165,7 @@ namespace WaterTD.Meta
                                // each flowing inward toward a point pull in the middle
             {
                 sim.Settings.riverPull = false;
-                sim.Settings.gravityMode = GravityMode.Point;
+                sim.Settings.gravityMode = GravityMode.Basin;
                 sim.Settings.gravitySoftening = 0.5f;
                 sim.GravityPoint = new Vector2(0f, TitleWater.LogoCentreY);
                 float half = TitleWater.Ortho - 0.6f;
@@ -283,7 +283,7 @@ namespace WaterTD.Meta
         private void StepClose()
         {
             if (t <= HoldOpen) return;
-            sim.Settings.gravityMode = GravityMode.Off;
+            sim.Settings.gravity = Vector2.zero;
             float fade = Mathf.Clamp01((t - HoldOpen) / RainFadeSeconds);
             veilMat.color = new Color(veilMat.color.r, veilMat.color.g, veilMat.color.b, 1f - fade);
             terrain.Fade = fade;             // the stone arrives as the veil leaves

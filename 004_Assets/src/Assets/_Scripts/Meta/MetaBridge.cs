@@ -264,7 +264,7 @@ namespace WaterTD.Meta
         void BankAbandon()
         {
             if (game == null || game.Flow == null) return;
-            if (game.Flow.Phase == LevelPhase.Setup) return;
+            if (game.Flow.Phase == LevelPhase.Build) return;
             if (!recorder.TryClaim()) return;
             bool paysLikeALoss = Points.AbandonPaysLikeALoss(game.Flow.Phase, game.Flow.SpawnsDone);
             for (int tries = 1; ; tries++)

@@ -105,9 +105,9 @@ namespace WaterTD.Meta
             m.dOnce = HudSkin.Label(m.dReward.transform.parent, "", 16);
             m.dOnce.color = HudSkin.Gold;
             var status = Line(detail.transform, "Status", 4);
-            m.dClearIcon = LevelSelectPage.PointIcon(status);
+            m.dClearIcon = LevelSelectPage.PointIcon(status, LevelSelectPage.HeaderPointSize);
             m.dClear = HudSkin.Label(status, "", 16);
-            m.dPerfectIcon = LevelSelectPage.PointIcon(status);
+            m.dPerfectIcon = LevelSelectPage.PointIcon(status, LevelSelectPage.HeaderPointSize);
             m.dPerfect = HudSkin.Label(status, "", 16);
             m.confirm = HudSkin.MenuButton(detail.transform, Loc.T("levels.play"),
                                            () => { if (!m.state.CanPlay) return; m.Close(); m.picked?.Invoke(m.state.HighlightedDef); });
@@ -216,9 +216,9 @@ namespace WaterTD.Meta
             row.lockIcon = HudSkin.IconCell(go.transform, SpriteKeys.Ui("icon.lock_s"));
             var mult = HudSkin.Label(go.transform, Challenges.Multiplier(def), 16);
             mult.color = HudSkin.Gold;
-            row.clear = LevelSelectPage.PointIcon(go.transform);
-            row.perfect = LevelSelectPage.PointIcon(go.transform);
-            row.ring = LevelSelectPage.Ring(go.transform);
+            row.clear = LevelSelectPage.PointIcon(go.transform, LevelSelectPage.HeaderPointSize);
+            row.perfect = LevelSelectPage.PointIcon(go.transform, LevelSelectPage.HeaderPointSize);
+            row.ring = LevelSelectPage.Ring(go.transform, Vector2.zero);
             var ringRt = (RectTransform)row.ring.transform;
             ringRt.anchorMin = Vector2.zero; ringRt.anchorMax = Vector2.one;
             ringRt.sizeDelta = Vector2.zero;
@@ -241,14 +241,14 @@ namespace WaterTD.Meta
             header.text = Loc.F("challenge.header", ("n", levelNumber));
             Root.transform.SetAsLastSibling();
             ShowWash();
-            HudSkin.Settle(panel, portrait: true);
+            HudSkin.Settle(panel, fade: true);
             Refresh();
         }
 
         /// <summary>Fades the overlay in over WashSeconds.</summary>
         public void ShowWash()
         {
-            if (Root != null) HudSkin.FadeIn(Root, WashSeconds, raycast: true);
+            if (Root != null) HudSkin.FadeIn(Root, WashSeconds, liveAtOnce: true);
         }
 
         /// <summary>Leave without changing the pick.</summary>

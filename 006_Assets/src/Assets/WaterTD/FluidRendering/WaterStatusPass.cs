@@ -99,8 +99,8 @@ namespace WaterTD.FluidRendering
         {
             if (on == balls) return;
             balls = on;
-            under.SetKeyword(ref ballsKeyword, on);
-            over.SetKeyword(ref ballsKeyword, on);
+            under.SetKeyword(in ballsKeyword, on);
+            over.SetKeyword(in ballsKeyword, on);
         }
 
         public static WaterStatusPass TryCreate()

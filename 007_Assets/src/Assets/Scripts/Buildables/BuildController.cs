@@ -579,15 +579,15 @@ namespace WaterTD.Buildables
         /// <summary>Ask for the cursor this world point deserves.</summary>
         private void WantCursor(Vector2 world, bool overUi)
         {
-            if (draggingHandle) { PixelCursor.Want(PixelCursor.Kind.Grabbed); return; }
-            if (barDrag && overUi) { PixelCursor.Want(PixelCursor.Kind.Grabbed); return; }   // dragging from the bar
+            if (draggingHandle) { PixelCursor.Want(PixelCursor.Kind.Hold); return; }
+            if (barDrag && overUi) { PixelCursor.Want(PixelCursor.Kind.Hold); return; }   // dragging from the bar
             if (overUi) return;                                                              // the widget decides
             var aim = reaimSession ?? flow.Aiming;
-            if (aim != null) { PixelCursor.Want(aim.Refusal(world) != null ? PixelCursor.Kind.Refused : PixelCursor.Kind.Targeting); return; }
-            if (Tool != BuildTool.Select) { PixelCursor.Want(moving != null ? PixelCursor.Kind.Grabbed : PixelCursor.Kind.Targeting); if (ghostRefused) PixelCursor.Want(PixelCursor.Kind.Refused); return; }
+            if (aim != null) { PixelCursor.Want(aim.Refusal(world) != null ? PixelCursor.Kind.No : PixelCursor.Kind.Place); return; }
+            if (Tool != BuildTool.Select) { PixelCursor.Want(moving != null ? PixelCursor.Kind.Hold : PixelCursor.Kind.Place); if (ghostRefused) PixelCursor.Want(PixelCursor.Kind.No); return; }
             var b = HandleTarget();
             if (b != null && HandleFree && Vector2.Distance(world, b.HandlePoint(0)) <= 0.45f)
-                PixelCursor.Want(PixelCursor.Kind.Aim);
+                PixelCursor.Want(PixelCursor.Kind.Grab);
         }
 
         private void HideHandle()
@@ -917,8 +917,12 @@ namespace WaterTD.Buildables
         /// <summary>Release held patches and forget them.</summary>
         private void ForgetStampUndo()
         {
-            foreach (var e in stampUndo) e.patch?.Release();
-            stampUndo.Clear();
+            // Kept one for one with stampsPlaced, only no longer undoable.
+            for (int i = 0; i < stampUndo.Count; i++)
+            {
+                stampUndo[i].patch?.Release();
+                stampUndo[i] = new StampUndo { stroke = stampUndo[i].stroke };
+            }
         }
 
         // ─────────────────────── Save / load ───────────────────────
@@ -1250,7 +1254,7 @@ namespace WaterTD.Buildables
         {
             if (Selected == null || policy == null || !policy.EditingAllowed) return false;
             if (Selected.Definition == null || Selected.Definition.kind != BuildableKind.Tesla) return false;
-            Selected.Targeting = Selected.Targeting != TeslaTarget.Nearest ? TeslaTarget.Nearest : TeslaTarget.Strongest;
+            Selected.Targeting = Selected.Targeting != TeslaTarget.NearestBase ? TeslaTarget.NearestBase : TeslaTarget.Densest;
             return true;
         }
 
@@ -1446,7 +1450,7 @@ namespace WaterTD.Buildables
                 }
             }
             if (Selected == null || Selected.Definition == null) return;
-            if (Keybinds.Pressed(kb, KeyAction.TeslaTarget)) ToggleTeslaTarget();
+            if (Keybinds.Pressed(kb, KeyAction.Target)) ToggleTeslaTarget();
         }
 
         public int SellFamily()

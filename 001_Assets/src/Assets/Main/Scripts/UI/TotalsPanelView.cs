@@ -47,9 +47,9 @@ namespace WaterTD.Game
         {
             switch (kind)
             {
-                case WaterTD.Abilities.AbilityKind.StrongHold: return 61u;
-                case WaterTD.Abilities.AbilityKind.VigilanceTower: return 62u;
-                case WaterTD.Abilities.AbilityKind.Trap: return 63u;
+                case WaterTD.Abilities.AbilityKind.Fireball: return 61u;
+                case WaterTD.Abilities.AbilityKind.Lightning: return 62u;
+                case WaterTD.Abilities.AbilityKind.Reverse: return 63u;
                 default: return 0;
             }
         }

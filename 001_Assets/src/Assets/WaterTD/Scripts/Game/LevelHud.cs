@@ -337,7 +337,7 @@ namespace WaterTD.Game
             Keyboard k = InputGate.Typing ? null : Keyboard.current;
             bool endOpen = game.Flow.Phase == LevelPhase.Won || game.Flow.Phase == LevelPhase.Lost;
             if (k != null && k.escapeKey.wasPressedThisFrame) OnEscape(endOpen);
-            if (k != null && Keybinds.Pressed(k, KeyAction.Advance) && !game.Paused && !SceneWipe.Active && !game.Exiting) {
+            if (k != null && Keybinds.Pressed(k, KeyAction.Start) && !game.Paused && !SceneWipe.Active && !game.Exiting) {
                 bool mid = tutorial != null && !tutorial.AllowsStart;
                 if (endOpen) {
                     PressEndCardKey();
@@ -540,7 +540,7 @@ namespace WaterTD.Game
         /// <summary>The key plate's toggle, shown only while building.</summary>
         void RefreshKeys(bool building) {
             FollowKeybinds();
-            bool shown = building && (tutorial == null || tutorial.Current >= Tutorial.KeysStep);
+            bool shown = building && (tutorial == null || tutorial.Current >= Tutorial.Step.Playing);
             bool on = GameSettings.ShowKeys;
             if (keysBtn.gameObject.activeSelf != shown) keysBtn.gameObject.SetActive(shown);
             if (buildKeys.activeSelf != (shown && on)) buildKeys.SetActive(shown && on);
@@ -557,7 +557,7 @@ namespace WaterTD.Game
             Transform parent = buildKeys.transform.parent;
             buildKeys.SetActive(false);
             Destroy(buildKeys);
-            buildKeys = HudSkin.KeyPlate(parent, "BuildKeys", BuildKeyRows());
+            buildKeys = HudSkin.KeyPlate(parent, "BuildKeys", BuildKeyRows(), KeyColumn);
             buildKeys.transform.SetSiblingIndex(slot);
             buildKeys.SetActive(shown);
             Text startText = startWaveBtn.GetComponentInChildren<Text>();
@@ -570,7 +570,7 @@ namespace WaterTD.Game
             BuildController controller = game.Controller;
             bool show = building && controller != null && controller.enabled
                 && (BuildableSystem.Active.Count > 0 || controller.CanUndoStamp)
-                && (tutorial == null || tutorial.Current >= Tutorial.KeysStep);
+                && (tutorial == null || tutorial.Current >= Tutorial.Step.Playing);
             if (!show) {
                 sellAllArmedUntil = -1f;
             }
@@ -708,7 +708,7 @@ namespace WaterTD.Game
             using (PerfLate.Auto()) {
             BuildController c = game != null ? game.Controller : null;
             AbilityController ab = game != null ? game.Abilities : null;
-            hadCancelable = (c != null && c.enabled && (c.Tool != BuildTool.None || c.Reaiming || c.Selected != null))
+            hadCancelable = (c != null && c.enabled && (c.Tool != BuildTool.Select || c.Reaiming || c.Selected != null))
                 || (ab != null && ab.Armed);
             if (built) FollowSelection();
             }
@@ -820,7 +820,7 @@ namespace WaterTD.Game
                 fastFeel = fastBtn.GetComponent<ButtonFeel>();
             }
 
-            buildKeys = HudSkin.KeyPlate(bottomLeft, "BuildKeys", BuildKeyRows());
+            buildKeys = HudSkin.KeyPlate(bottomLeft, "BuildKeys", BuildKeyRows(), KeyColumn);
             buildKeys.SetActive(false);
             keybindsVersion = Keybinds.Version;
             keysBtn = HudSkin.IconButton(bottomLeft, null, KeysShowLabel,
@@ -898,7 +898,7 @@ namespace WaterTD.Game
                 Loc.T("hud.aim"), () => game.Controller.BeginReaim(),
                 null, HudSkin.BlueInk);
             targetBtn = HudSkin.IconButton(selectedPanel.transform, "ui.icon.select_s",
-                TargetLabel(TeslaTarget.Density), () => game.Controller.ToggleTeslaTarget(),
+                TargetLabel(TeslaTarget.Densest), () => game.Controller.ToggleTeslaTarget(),
                 null, HudSkin.BlueInk);
             targetLabel = targetBtn.GetComponentInChildren<Text>();
             for (int i = 0; i < specBtns.Length; i++) {
@@ -1088,7 +1088,7 @@ namespace WaterTD.Game
 
         /// <summary>Which target rule a tesla follows.</summary>
         public static string TargetLabel(TeslaTarget t) {
-            return Loc.T(t == TeslaTarget.NearestToCore ? "hud.zap.nearest_base" : "hud.zap.densest");
+            return Loc.T(t == TeslaTarget.NearestBase ? "hud.zap.nearest_base" : "hud.zap.densest");
         }
 
         /// <summary>The ground reading under a tower: stone when it cannot be undermined, shaking
@@ -1318,7 +1318,7 @@ namespace WaterTD.Game
 
         /// <summary>The armed hint, rebuilt only when something it reads has changed.</summary>
         (string caption, (string, string)[] mouse) ArmedHintCached(BuildController c) {
-            BuildableDefinition p = c.Tool == BuildTool.PlaceTurret ? c.PlaceDefinition : null;
+            BuildableDefinition p = c.Tool == BuildTool.Place ? c.PlaceDefinition : null;
             int kind = p != null ? (int)p.kind : -1;
             (bool, BuildTool, int, int, bool, int, SpecKind, bool, int, int, bool, Language) key =
                 (c.Reaiming, c.Tool, c.ReinforceStampsLeft, c.LevelStamps, c.CanUndoStamp, kind, c.PlaceSpec,
@@ -1375,13 +1375,13 @@ namespace WaterTD.Game
         }
         static (string caption, (string key, string hint)[] mouse) ArmedHint(BuildController c) {
             if (c.Reaiming) {
-                return (string.Empty, MouseParts(BuildTool.PlaceTurret, aiming: true, canUndo: false));
+                return (string.Empty, MouseParts(BuildTool.Place, aiming: true, canUndo: false));
             }
             if (c.Tool == BuildTool.Reinforce) {
                 return (BuildBarView.StampLine(c.ReinforceStampsLeft, c.LevelStamps),
                     MouseParts(BuildTool.Reinforce, aiming: false, c.CanUndoStamp));
             }
-            BuildableDefinition p = c.Tool == BuildTool.PlaceTurret ? c.PlaceDefinition : null;
+            BuildableDefinition p = c.Tool == BuildTool.Place ? c.PlaceDefinition : null;
             if (p == null) {
                 return (string.Empty, null);
             }
@@ -1390,7 +1390,7 @@ namespace WaterTD.Game
                 return (MoveLine(spec), MoveParts());
             }
             return (BuildBarView.ArmedLine(spec, c.PlacedOf(p.kind), c.KindCap(p.kind)),
-                MouseParts(BuildTool.PlaceTurret, aiming: c.Aiming, canUndo: false));
+                MouseParts(BuildTool.Place, aiming: c.Aiming, canUndo: false));
         }
 
         public static string MoveLine(string title) {
@@ -1409,7 +1409,7 @@ namespace WaterTD.Game
                 return new[] { ("LMB", Loc.T("hud.mouse.aim")), ("RMB", cancel) };
             }
             switch (tool) {
-                case BuildTool.PlaceTurret:
+                case BuildTool.Place:
                     return new[] { ("LMB", Loc.T("hud.mouse.place")), ("RMB", cancel) };
                 case BuildTool.Reinforce:
                     return canUndo
@@ -1943,7 +1943,7 @@ namespace WaterTD.Game
         /// radius plus a pad.</summary>
         int BracketHalf(Camera cam, Buildable b) {
             float radius = b.Definition != null ? b.Definition.footprintRadius : 1f;
-            if (b.Definition != null && b.Definition.kind == BuildableKind.Keep) {
+            if (b.Definition != null && b.Definition.kind == BuildableKind.BlackHole) {
                 radius = Mathf.Max(radius, b.CoreRadius);
             }
             Vector3 origin = b.transform.position;

@@ -84,7 +84,7 @@ namespace WaterTD.Game
             if (Assemble(b)) return;
             SoundKit.Placed(b.transform.position);
             Squash(b.transform, SquashKeysFor(b));
-            if (b.Definition.kind != BuildableKind.Pipe
+            if (b.Definition.kind != BuildableKind.BlackHole
                 && FxSprites.Play(SpriteKeys.Fx("place"), b.transform.position,
                     SmokeSeconds, 8, 0f, 1f, false, z: SheetZ))
                 return;
@@ -198,7 +198,7 @@ namespace WaterTD.Game
                 {
                     if (t == null) return;
                     t.localScale = Vector3.Scale(start, new Vector3(1f - DustSeconds * k, 1f - k, 1f));
-                }, k => k * k, 0f, () => { if (copy != null) Destroy(copy); }, unscaled: true);
+                }, k => k * k, 0f, () => { if (copy != null) Destroy(copy); }, scaled: false);
             }
         }
 
@@ -240,7 +240,7 @@ namespace WaterTD.Game
                 var p = Vector3.Lerp(from, to, k);
                 sr.transform.position = new Vector3(p.x, p.y, -0.6f);
                 sr.color = new Color(color.r, color.g, color.b, color.a * FadeTail(k));
-            }, Ease.OutCubic, delay, () => { if (sr != null) sr.gameObject.SetActive(false); }, unscaled: true);
+            }, Ease.OutCubic, delay, () => { if (sr != null) sr.gameObject.SetActive(false); }, scaled: false);
         }
 
         // --- the building made of its own pixels -----------------------------------------
@@ -508,7 +508,7 @@ namespace WaterTD.Game
                 int i = Mathf.FloorToInt(k * keys.Length + 0.001f);
                 t.localScale = i < keys.Length ? new Vector3(keys[i].x, keys[i].y, 1f) : Vector3.one;
             }, k => k, 0f, () => { if (t != null) t.localScale = Vector3.one; },
-                unscaled: true);
+                scaled: false);
         }
 
         /// <summary>Squash keys sized to the building's first sprite; 48×48 when it has none.</summary>

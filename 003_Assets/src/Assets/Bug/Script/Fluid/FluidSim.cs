@@ -353,6 +353,7 @@ namespace WaterTD.Fluid
                 compute.SetFloat(Ids.EmitLateral, cmd.lateralHalfWidth);
                 compute.SetFloat(Ids.EmitSpeed, cmd.speed);
                 compute.SetFloat(Ids.EmitHp, cmd.hp);
+                if (cmd.type == TypeFlame) FlameEmberLifeFull = cmd.hp;
                 compute.SetFloat(Ids.EmitLifeJitter, Mathf.Clamp(FlameLifeJitter, 0f, 0.9f));
                 compute.SetFloat(Ids.EmitBudget, cmd.budget);
                 compute.SetFloat(Ids.EmitParam, cmd.param);

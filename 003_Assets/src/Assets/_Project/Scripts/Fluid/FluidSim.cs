@@ -8,6 +8,11 @@ namespace WaterTD.Fluid
 {
     public partial class FluidSim : MonoBehaviour, ICreditCounters
     {
+        public static bool GpuSupported => SystemInfo.supportsComputeShaders && SystemInfo.supportsAsyncGPUReadback;
+
+        /// <summary>Set when this device cannot run the sim; it stays disabled.</summary>
+        public bool Unsupported { get; private set; }
+
         private void OnEnable()
         {
             // No compute shaders, or no AsyncGPUReadback support, means the sim cannot run and every readback

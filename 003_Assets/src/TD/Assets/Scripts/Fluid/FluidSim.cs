@@ -10,7 +10,7 @@ namespace WaterTD.Fluid
     /// Grid-hash SPH water simulated on the GPU: each tick sorts the alive particles
     /// into cells, runs the SPH passes, then the effect, blast, surge and volume passes.
     /// </summary>
-    public partial class FluidSim : MonoBehaviour, DevKill.ICreditCounters
+    public partial class FluidSim : MonoBehaviour, ICreditCounters
     {
         void GrowPool(int need)
         {
@@ -465,6 +465,63 @@ namespace WaterTD.Fluid
             using (SimStage.CountWater.Auto()) CountWater(groups);
             using (SimStage.Runways.Auto()) StepRunways(groups);
             }
+        }
+
+        /// <summary>Size the surge map to the grid, one SurgeCmd-sized entry a cell.</summary>
+        void EnsureSurgeMap()
+        {
+            if (surgeMap != null && surgeMapCells == numCells) return;
+            Release(ref surgeMap);
+            surgeMapCells = numCells;
+            surgeMap = NewBuffer(Mathf.Max(1, numCells), SurgeStride);
+            ZeroBuffer(surgeMap, Mathf.Max(1, numCells) * SurgeStride / sizeof(uint));
+        }
+
+        /// <summary>Cells an effect's touch must search: the touch (a cannon arm's while one flies)
+        /// plus the ball edge, at least one cell and at most MaxEffectReachCells.</summary>
+        static int EffectReachCells(float cell, bool projective, float reach)
+        {
+            float touch = projective ? CannonReachWorld : EffectTouchRadius;
+            return Mathf.Clamp(Mathf.CeilToInt((touch + reach) / cell), 1, MaxEffectReachCells);
+        }
+
+        /// <summary>The world reach of an effect's touch: the larger of the touch and a live big shot.</summary>
+        static float EffectReachWorld(float shotRadius, bool projective)
+        {
+            return Mathf.Max(projective ? CannonReachWorld : EffectTouchRadius, Mathf.Min(shotRadius, MaxShotRadius));
+        }
+
+        /// <summary>Cells a big shot's blast must search, at most MaxShotReachCells.</summary>
+        static int ShotReachCells(float cell, float shotRadius, float reach)
+        {
+            return Mathf.Clamp(Mathf.CeilToInt((Mathf.Min(shotRadius, MaxShotRadius) + reach) / cell), 1, MaxShotReachCells);
+        }
+
+        /// <summary>The black-hole volumes the held pass reads, by volume index: the first four in
+        /// holeListA, the next four in holeListB, -1 past the last. Returns how many.</summary>
+        int StageHoleList()
+        {
+            int n = 0;
+            for (int i = 0; i < volumeCount && n < MaxRenderedHoles; i++)
+            {
+                if (volumesStaging[i].kind != BuildableVolume.KindBlackHole) continue;
+                if (n < 4) holeListA[n] = i; else holeListB[n - 4] = i;
+                n++;
+            }
+            for (int k = n; k < MaxRenderedHoles; k++)
+            {
+                if (k < 4) holeListA[k] = -1; else holeListB[k - 4] = -1;
+            }
+            return n;
+        }
+
+        /// <summary>A bit per blast stamp seen within BlastStampHoldSeconds of `now`.</summary>
+        uint LiveStamps(float now)
+        {
+            uint live = 0u;
+            for (uint s = 1u; s <= MaxBlastStamp; s++)
+                if (stampSeenAt[s] > 0f && now - stampSeenAt[s] <= BlastStampHoldSeconds) live |= 1u << (int)s;
+            return live;
         }
 
         /// <summary>Read back the cull-check miss counters (a synchronous GPU readback).</summary>

@@ -50,7 +50,7 @@ namespace WaterTD.Meta
         public static string TileShape(SkillNode n)
         {
             if (SkillTreeRift.Is(n)) return "node_hex";                        // The Rift
-            if (n.role == SkillRole.Base) return "node_hub";                  // The Base
+            if (n.role == NodeRole.Hub) return "node_hub";                  // The Base
             if (SkillTreeIslands.IsSpec(n) || SkillTreeScreen.CurrencyOf(n) != CostKind.Clear) return "node_diamond"; // specs & premium
             return "node_circle";
         }

@@ -92,6 +92,7 @@ namespace WaterTD.Meta
         private Vector2 fanDir = Vector2.right;
         private float fanForce;
         private readonly FluidSim.BuildableVolume[] volumes = new FluidSim.BuildableVolume[4];
+        private readonly int[] volumeKeys = new int[4];
 
         // --- aspect & fading --------------------------------------------------------
         private float builtAspect;
@@ -166,7 +167,7 @@ namespace WaterTD.Meta
             sim.Configure(fluidCompute, fluidSettings);
             sim.ApplyLevelBounds(fieldSize);
             sim.Settings.gravity = new Vector2(0f, -fluidSettings.gravity.magnitude * SimScale);
-            sim.Settings.gravityMode = GravityMode.Down;
+            sim.Settings.gravityMode = GravityMode.Uniform;
             sim.Settings.maxParticles = MaxPopulation;
             // The interaction and particle radii shrink with the scale.
             sim.Settings.interactionRadius *= SimScale;
@@ -530,7 +531,7 @@ namespace WaterTD.Meta
                 Vector2 at = emitters[nextEmitter];
                 nextEmitter = (nextEmitter + 1) % emitters.Length;
                 float jitter = (float)(rng.NextDouble() * 2d - 1d);
-                sim.SpawnJet(count, at + new Vector2(jitter * 2f, 0f), new Vector2(jitter * 2f, -6f) * SimScale, 1f, WaterKind.Normal);
+                sim.SpawnJet(count, at + new Vector2(jitter * 2f, 0f), new Vector2(jitter * 2f, -6f) * SimScale, 1f, WaterKind.Water);
             }
 
             var mouse = Mouse.current;
@@ -558,7 +559,7 @@ namespace WaterTD.Meta
                     volumeCount = 2;
                 }
             }
-            sim.SetBuildables(volumes, volumeCount);
+            sim.SetBuildables(volumes, volumeCount, volumeKeys);
         }
 
         /// <summary>Where the rain comes from and how much of it falls each tick.</summary>
