@@ -151,6 +151,7 @@ namespace UnityEngine
                 so.name = Path.GetFileName(path);
                 cache[(path, type)] = so;
                 JsonUtility.Overwrite(json, so);
+                JsonUtility.FillNulls(so, 0);
                 found = so;
             }
             if (found != null) cache[(path, type)] = found;
@@ -326,6 +327,35 @@ namespace UnityEngine
             if (string.IsNullOrEmpty(json)) return null;
             return JsonSerializer.Deserialize(json, type, options);
         }
+        // An asset's serialized fields are never null in Unity: strings load as "", arrays and
+        // lists as empty, [Serializable] classes as fresh instances.
+        internal static void FillNulls(object target, int depth)
+        {
+            if (target == null || depth > 8) return;
+            foreach (var f in SerializedFields(target.GetType()))
+            {
+                var t = f.FieldType;
+                var v = f.GetValue(target);
+                if (v == null)
+                {
+                    if (t == typeof(string)) v = "";
+                    else if (t.IsArray) v = Array.CreateInstance(t.GetElementType(), 0);
+                    else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) v = Activator.CreateInstance(t);
+                    else if (t.IsClass && !typeof(Object).IsAssignableFrom(t) && t.GetConstructor(Type.EmptyTypes) != null) v = Activator.CreateInstance(t);
+                    else continue;
+                    f.SetValue(target, v);
+                }
+                if (typeof(Object).IsAssignableFrom(t) || t.IsPrimitive || t.IsEnum || t == typeof(string)) continue;
+                if (v is System.Collections.IList list)
+                {
+                    var et = t.IsArray ? t.GetElementType() : t.GetGenericArguments()[0];
+                    if (typeof(Object).IsAssignableFrom(et) || et.IsPrimitive || et.IsEnum || et == typeof(string) || et.Namespace == "UnityEngine") continue;
+                    for (int i = 0; i < list.Count; i++) { var e = list[i]; FillNulls(e, depth + 1); if (et.IsValueType) list[i] = e; }
+                }
+                else if (t.Namespace != "UnityEngine") { FillNulls(v, depth + 1); if (t.IsValueType) f.SetValue(target, v); }
+            }
+        }
+
         public static void FromJsonOverwrite(string json, object target) => Overwrite(JsonNode.Parse(json), target);
         internal static void Overwrite(JsonNode json, object target)
         {

@@ -90,8 +90,9 @@ namespace WaterTD.Tests
         {
             var field = Island(9f, 6f);
             var ground = new VillageGround(field, null, 0f);
-            VillagePlan plan = VillageLayout.Plan(ground, 7, VillageArt.For(1));
-            WaterlinePlan line = Waterline.Plan(ground, field, plan.Buildings, 7);
+            var house = new PlacedBuilding { Footprint = new Rect(-1.5f, -1.2f, 3f, 2.4f), Door = new Vector2(0f, -1.5f) };
+            var houses = new List<PlacedBuilding> { house };
+            WaterlinePlan line = Waterline.Plan(ground, field, houses, 7);
 
             Assert.NotEmpty(line.bags);
             int upper = 0;
@@ -99,27 +100,26 @@ namespace WaterTD.Tests
             {
                 Rect r = Waterline.BagRect(bag);
                 Assert.True(ground.OnBase(r.center) && field.SampleDistance(r.center) < 0f);
-                foreach (PlacedBuilding b in plan.Buildings) Assert.False(r.Overlaps(b.Footprint));
+                Assert.False(r.Overlaps(house.Footprint));
                 if (bag.course == 1)
                 {
                     upper++;
+                    Assert.False(bag.ns);                       // the top or bottom run lies nearest the rim
                     Assert.Contains(line.bags, below => below.course == 0 && Waterline.BagRect(below) == r);
                 }
             }
-            Assert.True(upper > 0 && upper < line.bags.Count / 2 + 1);
+            Assert.True(upper > 0 && upper < line.bags.Count / 3);
+            // Near the rim the ring breaks off where the base ends.
+            var rimHouse = new PlacedBuilding { Footprint = new Rect(4f, -1.2f, 3f, 2.4f) };
+            foreach (Bag bag in Waterline.Plan(ground, field, new List<PlacedBuilding> { rimHouse }, 7).bags)
+                Assert.True(ground.OnBase(bag.at) && field.SampleDistance(bag.at) < 0f);
 
-            // The gates let a villager from outside the ring in to every door.
-            var taken = new List<Rect>(line.Blockers());
-            var map = new VillageMap(ground, plan.Buildings, taken, plan.Roads);
+            // The ring is whole but for its gates: a villager outside gets in to the door.
+            var map = new VillageMap(ground, houses, new List<Rect>(line.Blockers()), null);
             var route = new List<Vector2>();
-            Vector2 outside = new Vector2(-7.5f, 0f);
-            Assert.True(map.Walkable(outside));
-            foreach (PlacedBuilding b in plan.Buildings)
-            {
-                Assert.True(map.Route(outside, b.Door, route));
-                Assert.Equal(b.Door, route[route.Count - 1]);
-                Assert.True(ClearPath(map, outside, route));
-            }
+            Assert.True(map.Route(new Vector2(-6f, 0f), house.Door, route));
+            Assert.Equal(house.Door, route[route.Count - 1]);
+            Assert.True(ClearPath(map, new Vector2(-6f, 0f), route));
         }
 
         [Fact]

@@ -92,7 +92,7 @@ namespace WaterTD.Meta
             page.SetActive(true);
             fading = HudSkin.FadeGroup(page);
             HudSkin.CancelLeave(page);              // a page shown again must not keep a pending leave
-            HudSkin.FadeTo(fading, 0f);
+            HudSkin.Hide(page);                     // alpha 0, its live policy recorded first
             fadeT = 0f;
             Shown?.Invoke(name);
         }

@@ -850,7 +850,7 @@ namespace WaterTD.Meta
             retryBtn.onClick.RemoveAllListeners();
             if (retry != null)
                 retryBtn.onClick.AddListener(() => retry());
-            retryBtn.GetComponentInChildren<Text>().text = label ?? Loc.T("tree.door.retry");
+            retryBtn.GetComponentInChildren<Text>(true).text = label ?? Loc.T("tree.door.retry");
             retryBtn.gameObject.SetActive(retry != null);
             HudSkin.SetChrome(playBtn, retry != null ? "button" : "button_primary");
             Plank(playBtn, PlayWidth, DoorHeight);

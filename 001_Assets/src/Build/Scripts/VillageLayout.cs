@@ -145,8 +145,8 @@ namespace WaterTD.Game
     {
         public const float Px = 1f / 16f;
         public const float HouseGap = 0.75f;      // the lane between two houses
-        public const float InlandMin = 0.75f;     // no wall nearer the rim than this
-        public const float SquareClear = 1.5f;    // the open square
+        public const float InlandMin = 0.5f;      // no wall nearer the rim than this
+        public const float SquareClear = 1f;      // the open square
         public const float DoorStep = 0.3f;       // where a visitor stands, below the door
         public const float AreaPerHouse = 12f;
         public const float AreaPerTree = 20f, AreaPerShrub = 10f;
