@@ -69,6 +69,8 @@ namespace UnityEngine.Networking
                 message.Content = new ByteArrayContent(uploadHandler.data ?? new byte[0]);
                 message.Content.Headers.TryAddWithoutValidation("Content-Type", uploadHandler.contentType ?? pendingType ?? "application/octet-stream");
             }
+            // The player's frames run faster than real time, so the request is answered before the
+            // frame goes on: a local server answers at once, a dead one refuses at once.
             Task.Run(async () =>
             {
                 try
@@ -82,7 +84,7 @@ namespace UnityEngine.Networking
                 }
                 catch (Exception e) { error = e.Message; result = Result.ConnectionError; }
                 op.Finish();
-            });
+            }).Wait();
             return op;
         }
 
