@@ -99,7 +99,7 @@ namespace WaterTD.Player
             Frames(1);
         }
 
-        // The active texts of the UI in hierarchy order, buttons as [label].
+        // The active, visible texts of the UI in hierarchy order, buttons as [label].
         public static List<string> ScreenLines()
         {
             var lines = new List<string>();
@@ -109,6 +109,8 @@ namespace WaterTD.Player
         static void Walk(Transform t, List<string> lines)
         {
             if (!t.gameObject.activeInHierarchy) return;
+            var group = t.GetComponent<CanvasGroup>();
+            if (group != null && group.alpha <= 0f) return;             // faded out: nothing shows
             var button = t.GetComponent<Button>();
             if (button != null && button.isActiveAndEnabled)
             {

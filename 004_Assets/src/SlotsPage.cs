@@ -95,7 +95,7 @@ public sealed class SlotsPage
             var s = summaries[i];
             string line = SaveSlots.Line(s, levels);
             if (m == Mode.Load && s.slot == active && s.state == SaveSlots.State.Filled) line = "> " + line;
-            var text = rows[i].GetComponentInChildren<Text>();
+            var text = rows[i].GetComponentInChildren<Text>(true);
             text.text = line;
             bool live = RowLive(m, s.state);
             rows[i].interactable = live;

@@ -28,6 +28,12 @@ namespace Steamworks
             return true;
         }
 
+        public static bool ClearAchievement(string pchName)
+        {
+            lock (achieved) achieved.Remove(pchName ?? "");
+            return pchName != null;
+        }
+
         public static bool StoreStats() => true;
     }
 

@@ -421,7 +421,7 @@ namespace WaterTD.Game
                 Current = this;
                 foreach ((Language lang, Button button) in rows)
                 {
-                    ((Graphic)button.GetComponentInChildren<Text>()).color =
+                    ((Graphic)button.GetComponentInChildren<Text>(true)).color =
                         lang == GameSettings.Language ? HudSkin.BlueInk : HudSkin.Ink;
                 }
 
