@@ -356,7 +356,7 @@ namespace WaterTD.Buildables
             if (tool == BuildTool.Reinforce && !ReinforceEnabled)
                 Tool = BuildTool.Select;
             if (!ReferenceEquals(moving, null) && moving == null) Tool = BuildTool.Select;   // the carried turret was destroyed
-            if (kb != null && kb[Key.X].wasPressedThisFrame && !overUi) RemoveStampAt(world);   // erase reinforcement under the cursor
+            if (kb != null && Keybinds.Pressed(kb, KeyAction.RemoveReinforce) && !overUi) RemoveStampAt(world);   // erase reinforcement under the cursor
             if (kb != null) TurretKeys(kb, overUi ? null : SelectAt(world));   // keys act on the hovered turret, else the selected one
             if (kb != null && kb.tabKey.wasPressedThisFrame && !kb.altKey.isPressed)
                 CycleHandSpec(world);                      // Tab: cycle the specialisation at hand

@@ -1585,7 +1585,7 @@ namespace WaterTD.Game
                 }
                 RefreshCardBody(selected, def.kind, editing);
                 aimBtn.gameObject.SetActive(editing && BuildRules.NeedsSecondClick(def.kind));
-                if (aimLabel == null) aimLabel = aimBtn.GetComponentInChildren<Text>();
+                if (aimLabel == null) aimLabel = aimBtn.GetComponentInChildren<Text>(true);
                 aimLabel.text = Loc.T("hud.aim");
                 bool lightning = def.kind == BuildableKind.Tesla;
                 targetBtn.gameObject.SetActive(editing && lightning);
