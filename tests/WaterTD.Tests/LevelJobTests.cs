@@ -47,19 +47,9 @@ namespace WaterTD.Tests
         }
 
         static List<string> Screen() => Host.ScreenLines();
-        string Shown() => string.Join(" | ", Screen());
-        void Click(string label)
-        {
-            host.Run("frames 20");
-            for (int i = 0; i < 900 && Host.FindButton(label) == null; i++) host.Run("frames 1");
-            Assert.True(Host.FindButton(label) != null, $"no button '{label}' in: {Shown()}");
-            host.Run("click " + label);
-        }
-        void WaitFor(string line, int frames = 900)
-        {
-            for (int i = 0; i < frames && !Screen().Contains(line); i++) host.Run("frames 1");
-            Assert.True(Screen().Contains(line), $"no '{line}' in: {Shown()}");
-        }
+        static string Shown() => Play.Shown();
+        void Click(string label) => Play.Click(host, label);
+        void WaitFor(string line, int frames = 900) => Play.WaitFor(host, line, frames);
         void Tap(Vector2 screen)
         {
             host.Run($"mouse {Mathf.RoundToInt(screen.x)} {Mathf.RoundToInt(screen.y)}");

@@ -42,20 +42,8 @@ namespace WaterTD.Tests
         }
         string Prefs() => File.ReadAllText(Path.Combine(dir, "PlayerPrefs.json"));
 
-        // Scene loads and page fades take frames: let the page settle, wait for the button to be
-        // live, then click it.
-        void Click(string label)
-        {
-            host.Run("frames 20");
-            for (int i = 0; i < 900 && Host.FindButton(label) == null; i++) host.Run("frames 1");
-            Assert.True(Host.FindButton(label) != null, $"no button '{label}' in: {string.Join(" | ", Screen())}");
-            host.Run("click " + label);
-        }
-        void WaitFor(string line)
-        {
-            for (int i = 0; i < 900 && !Screen().Contains(line); i++) host.Run("frames 1");
-            Assert.Contains(line, Screen());
-        }
+        void Click(string label) => Play.Click(host, label);
+        void WaitFor(string line) => Play.WaitFor(host, line);
 
         // New game's level: skip the tutorial, start the wave, then leave to the level map and the menu;
         // leaving mid-wave banks the attempt to the active slot.
