@@ -16,7 +16,7 @@ namespace UnityEngine
         internal static readonly List<Behaviour> Live = new List<Behaviour>();
         static readonly List<(float at, Action act)> timers = new List<(float, Action)>();
         static readonly List<Object> doomed = new List<Object>();
-        static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
+        static readonly System.Collections.Concurrent.ConcurrentDictionary<(Type, string), MethodInfo> methods = new System.Collections.Concurrent.ConcurrentDictionary<(Type, string), MethodInfo>();
         static readonly Dictionary<Type, int> orders = new Dictionary<Type, int>();
         internal static List<Behaviour> deferred;
 

@@ -15,7 +15,7 @@ namespace UnityEngine
     public class Object
     {
         static int nextId;
-        readonly int id = ++nextId;
+        readonly int id = System.Threading.Interlocked.Increment(ref nextId);
         internal bool destroyed;
         string objectName;
 
@@ -63,7 +63,7 @@ namespace UnityEngine
             if (original is GameObject || original is Component)
                 throw new NotSupportedException("stand-in: Instantiate clones assets only");
             var copy = (Object)original.MemberwiseClone();
-            typeof(Object).GetField("id", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(copy, ++nextId);
+            typeof(Object).GetField("id", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(copy, System.Threading.Interlocked.Increment(ref nextId));
             copy.objectName = original.objectName + "(Clone)";
             return copy;
         }
