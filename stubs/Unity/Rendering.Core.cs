@@ -124,10 +124,6 @@ namespace UnityEngine.Rendering
             => Done(src != null && src.IsValid() ? (byte[])src.data.Clone() : null, src?.count * src?.stride ?? 0, 1, callback);
         public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback = null)
             => Done(src != null && src.IsValid() ? Slice(src.data, offset, size) : null, size, 1, callback);
-        public static AsyncGPUReadbackRequest Request(ComputeBuffer src, Action<AsyncGPUReadbackRequest> callback = null)
-            => Done(src != null && src.IsValid() ? (byte[])src.data.Clone() : null, src?.count * src?.stride ?? 0, 1, callback);
-        public static AsyncGPUReadbackRequest Request(ComputeBuffer src, int size, int offset, Action<AsyncGPUReadbackRequest> callback = null)
-            => Done(src != null && src.IsValid() ? Slice(src.data, offset, size) : null, size, 1, callback);
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null)
             => Done(src != null && mipIndex == 0 ? (byte[])src.data.Clone() : null, src?.w ?? 0, src?.h ?? 0, callback);
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth,

@@ -263,8 +263,6 @@ namespace UnityEngine
         public Texture GetTexture(int id) => props.Get<Texture>(id, null);
         public void SetBuffer(int id, GraphicsBuffer value) => props.Set(id, value);
         public void SetBuffer(string name, GraphicsBuffer value) => props.Set(Shader.PropertyToID(name), value);
-        public void SetBuffer(int id, ComputeBuffer value) => props.Set(id, value);
-        public void SetBuffer(string name, ComputeBuffer value) => props.Set(Shader.PropertyToID(name), value);
         public void SetVectorArray(int id, Vector4[] values) => props.Set(id, values?.Clone());
         public void SetVectorArray(string name, Vector4[] values) => SetVectorArray(Shader.PropertyToID(name), values);
         public void SetVectorArray(int id, List<Vector4> values) => props.Set(id, values?.ToArray());
@@ -772,7 +770,6 @@ namespace UnityEngine
         public void SetBuffer(int kernelIndex, int id, GraphicsBuffer buffer) => props.Set(id, buffer);
         public void SetBuffer(int kernelIndex, string name, GraphicsBuffer buffer) => SetBuffer(kernelIndex, Shader.PropertyToID(name), buffer);
         public void SetBuffer(int kernelIndex, int id, ComputeBuffer buffer) => props.Set(id, buffer);
-        public void SetBuffer(int kernelIndex, string name, ComputeBuffer buffer) => SetBuffer(kernelIndex, Shader.PropertyToID(name), buffer);
         public void SetTexture(int kernelIndex, int id, Texture texture) => props.Set(id, texture);
         public void SetTexture(int kernelIndex, string name, Texture texture) => SetTexture(kernelIndex, Shader.PropertyToID(name), texture);
         public void SetTexture(int kernelIndex, int id, Texture texture, int mipLevel) => props.Set(id, texture);
@@ -780,7 +777,6 @@ namespace UnityEngine
         // The kernels are GPU code that this repository never held: a dispatch runs nothing.
         public void Dispatch(int kernelIndex, int threadGroupsX, int threadGroupsY, int threadGroupsZ) { }
         public void DispatchIndirect(int kernelIndex, GraphicsBuffer argsBuffer, uint argsOffset = 0) { }
-        public void DispatchIndirect(int kernelIndex, ComputeBuffer argsBuffer, uint argsOffset = 0) { }
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
@@ -846,48 +842,11 @@ namespace UnityEngine
         public void SetCounterValue(uint counterValue) => counter = counterValue;
         public static void CopyCount(GraphicsBuffer src, GraphicsBuffer dst, int dstOffsetBytes)
             => BitConverter.TryWriteBytes(new Span<byte>(dst.data, dstOffsetBytes, 4), src.counter);
-        public static void CopyCount(ComputeBuffer src, GraphicsBuffer dst, int dstOffsetBytes)
-            => BitConverter.TryWriteBytes(new Span<byte>(dst.data, dstOffsetBytes, 4), src.counter);
     }
 
 
-    public sealed class ComputeBuffer : IDisposable
-    {
-        internal byte[] data;
-        internal uint counter;
-        bool valid;
-
-        public ComputeBuffer(int count, int stride)
-        {
-            if (count <= 0) throw new ArgumentException("Attempting to create a zero length compute buffer", nameof(count));
-            this.count = count; this.stride = stride;
-            data = new byte[(long)count * stride];
-            valid = true;
-        }
-        public int count { get; }
-        public int stride { get; }
-        public string name { get; set; }
-        public bool IsValid() => valid;
-        public void Release() { valid = false; }
-        public void Dispose() => Release();
-        public void SetData(Array data) => Bytes.FromArray(data, 0, this.data, 0, data.Length);
-        public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
-        {
-            int size = Bytes.SizeOf(data.GetType().GetElementType());
-            Bytes.FromArray(data, managedBufferStartIndex, this.data, computeBufferStartIndex * size, count);
-        }
-        public void SetData<T>(List<T> data) where T : struct => SetData(data.ToArray());
-        public void SetData<T>(NativeArray<T> data) where T : struct => SetData(data.ToArray());
-        public void GetData(Array data) => Bytes.ToArray(this.data, 0, data, 0, data.Length);
-        public void GetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
-        {
-            int size = Bytes.SizeOf(data.GetType().GetElementType());
-            Bytes.ToArray(this.data, computeBufferStartIndex * size, data, managedBufferStartIndex, count);
-        }
-        public void SetCounterValue(uint counterValue) => counter = counterValue;
-        public static void CopyCount(ComputeBuffer src, ComputeBuffer dst, int dstOffsetBytes)
-            => BitConverter.TryWriteBytes(new Span<byte>(dst.data, dstOffsetBytes, 4), src.counter);
-    }
+    // The game only passes one on to shaders; nothing creates or fills one.
+    public sealed class ComputeBuffer { }
 
     public struct RenderParams
     {
