@@ -60,13 +60,16 @@ namespace UnityEngine
             return o;
         }
 
-        // One frame of Unity's player loop: Start, Update, coroutines, LateUpdate, then the end of the frame.
+        // One frame of Unity's player loop: Start, the fixed steps that fit into the time passed, Update,
+        // coroutines, LateUpdate, then the end of the frame.
         public static void Frame()
         {
             Time.Advance();
             var now = Live.Where(b => b.isActiveAndEnabled).OrderBy(Order).ToList();
             foreach (var b in now)
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; Message(b, "Start"); }
+            while (Time.FixedStep())
+                foreach (var b in now) if (b.isActiveAndEnabled) Message(b, "FixedUpdate");
             foreach (var b in now) if (b.isActiveAndEnabled) Message(b, "Update");
             foreach (var b in now) if (b is MonoBehaviour mb && b.isActiveAndEnabled)
                     foreach (var co in mb.routines.ToArray()) if (!co.AtEndOfFrame) co.Step();
@@ -116,7 +119,7 @@ namespace UnityEngine
     {
         public const float Frame = 1f / 60f;
         public static float timeScale { get; set; } = 1f;
-        public static float deltaTime { get; private set; }
+        public static float deltaTime { get => inFixedStep ? fixedDeltaTime : frameDelta; private set => frameDelta = value; }
         public static float unscaledDeltaTime { get; private set; }
         public static float time { get; private set; }
         public static float unscaledTime { get; private set; }
@@ -126,7 +129,7 @@ namespace UnityEngine
         public static float timeSinceLevelLoad => time - levelLoadedAt;
         public static int frameCount { get; private set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
+        public static float fixedTime { get; private set; }
         public static float smoothDeltaTime => deltaTime;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float captureDeltaTime { get; set; }
@@ -135,7 +138,8 @@ namespace UnityEngine
             get => captureDeltaTime > 0f ? Mathf.RoundToInt(1f / captureDeltaTime) : 0;
             set => captureDeltaTime = value > 0 ? 1f / value : 0f;
         }
-        static float levelLoadedAt;
+        static float levelLoadedAt, frameDelta;
+        static bool inFixedStep;
 
         internal static void Advance()
         {
@@ -146,6 +150,14 @@ namespace UnityEngine
             time += deltaTime;
         }
         internal static void LevelLoaded() => levelLoadedAt = time;
+
+        // The next fixed step, while one fits into the time passed; deltaTime reads the step inside it.
+        internal static bool FixedStep()
+        {
+            inFixedStep = fixedDeltaTime > 0f && fixedTime + fixedDeltaTime <= time + 1e-5f;
+            if (inFixedStep) fixedTime += fixedDeltaTime;
+            return inFixedStep;
+        }
     }
 
     public enum RuntimePlatform { LinuxPlayer = 13, WindowsPlayer = 2, OSXPlayer = 1 }
@@ -182,6 +194,7 @@ namespace UnityEngine
             if (wantsToQuit != null)
                 foreach (Func<bool> ask in wantsToQuit.GetInvocationList())
                     if (!ask()) return;
+            foreach (var b in Engine.Live.ToList()) if (b.isActiveAndEnabled) Engine.Message(b, "OnApplicationQuit");
             quitting?.Invoke();
             PlayerPrefs.Save();
             Engine.QuitRequested = true;

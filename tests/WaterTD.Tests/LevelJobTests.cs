@@ -26,14 +26,15 @@ namespace WaterTD.Tests
             Time.timeScale = 1f;
         }
 
-        // A returning player's save: level 1 cleared, points in hand, the fan, reinforce, the
-        // cannon and double speed bought.
+        // A returning player's save: level 1 cleared, points in hand, the fan, reinforce (its guide
+        // seen), the cannon and double speed bought.
         void Returning()
         {
             var save = new SaveData { lastTreeVersion = Resources.Load<SkillTreeAsset>("SkillTree").treeVersion,
                 basicPoints = 12, clearPoints = 1, tutorialDone = true };
             save.levels.Add(new LevelRecord { levelName = "Level1", attempts = 2, cleared = true });
             save.unlocksSeen.AddRange(new[] { "Level1", "Level2" });
+            save.hintsSeen.Add(Hints.ReinforceHowTo);
             foreach (var id in new[] { "turret.auto.unlock", "ability.fireball.unlock", "turret.fan.unlock",
                                        "wall.unlock", "auto.cannon", "gen.fast_forward" })
                 save.AddNodeRank(id);
@@ -145,6 +146,11 @@ namespace WaterTD.Tests
 
             host.Run("key Escape");
             WaitFor("Paused");
+            Click("Guides");                                      // the guides seen so far, each opening its card
+            Click("Reinforce");
+            WaitFor("stamp takes it back.");
+            host.Run("key Escape");
+            Click("Back");
             Click("Resume");
             host.Run("frames 30");
             Assert.DoesNotContain("Paused", Screen());
@@ -169,6 +175,31 @@ namespace WaterTD.Tests
             Assert.True(Saved().IsPerfect("Level1"));
             Click("Skill tree (Space)");
             WaitFor("[Perfect points 1]");
+        }
+
+        [Fact]
+        public void TheTutorialMarksItsSpotAndTakesTheFirstTurretOnlyThere()
+        {
+            Menu();
+            Click("New game");
+            foreach (var step in new[] { "Water is coming. Keep it away from your base.", "The water pours in from the rift",
+                                         "This is your base. Each drop that reaches it floods it a little." })
+            {
+                WaitFor(step);
+                Click("Next");
+            }
+            WaitFor("Move the camera with");
+            foreach (var c in new[] { "hold RightArrow", "frames 60", "release RightArrow", "hold LeftArrow", "frames 60", "release LeftArrow" }) host.Run(c);
+            WaitFor("on dry ground to place it.");
+            host.Run("frames 60");
+            Rect? spot = Object.FindAnyObjectByType<BuildController>().Guide.Square;
+            Assert.True(spot.HasValue, "the tutorial marked no spot");
+            host.Run("key Digit1");
+            TapWorld(-10f, 6f);                                   // dry ground, off the mark
+            WaitFor("Place it on the marked spot.");
+            Assert.Empty(BuildableSystem.Active);
+            TapWorld(spot.Value.center.x, spot.Value.center.y);
+            Assert.Single(BuildableSystem.Active);
         }
 
         [Fact]

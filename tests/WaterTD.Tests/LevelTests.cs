@@ -262,6 +262,28 @@ namespace WaterTD.Tests
         }
 
         [Fact]
+        public void AWhirlpoolAimedAcrossABankGoesOnAroundItToTheBase()
+        {
+            var t = Terrain(Vector2.zero, 1f,
+                "LLLLLLLL",
+                "......LL",
+                "LLLLL.LL",
+                "LLLLL..B",
+                "LLLLLLLL");
+            var rules = Rules(straight: 1f);                // the aim is the base, straight across the land
+            rules.sources = new[] { new Rect(0.2f, 3.2f, 0.6f, 0.6f) };
+            var river = Build(t, rules);
+            var sim = new FakeSim { clock = 1f };
+            var d = new WhirlpoolDirector(sim, new List<WhirlpoolDirector.Entry> { Trap(0f, new Vector2(1.5f, 3.5f), ring: 1f) })
+            {
+                Land = q => t.distance[river.CellOf(q)] < 0f,
+            };
+            for (int i = 0; i < 600 && d.Holding; i++) d.Tick(0.1f, river, Pace, null);
+            Assert.Equal(1, d.BaseHits);
+            Assert.False(d.Holding);
+        }
+
+        [Fact]
         public void TheBaseTakesEachNewHitOnceAndNeverHeals()
         {
             var hp = new BaseHealth(100f, 0.5f) { DamageMult = 2f };

@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
+using WaterTD.Game;
 using WaterTD.Player;
 using Xunit;
 
@@ -23,10 +25,15 @@ namespace WaterTD.Tests
             Restart();
         }
 
-        // A fresh start on the same folder: the prefs are read again from disk and the menu loads.
+        // A fresh start on the same folder: the prefs are read again from disk, the settings' and the
+        // FPS counter's boot hooks run (the counter's first: nothing orders them) and the menu loads.
         void Restart()
         {
             Engine.SetPaths(dir);
+            GameSettings.ResetToDefaults();
+            FpsOverlay.Follow();
+            foreach (var (type, hook) in new[] { (typeof(FpsOverlay), "Boot"), (typeof(GameSettings), "ApplyOnBoot") })
+                type.GetMethod(hook, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
             SceneManager.LoadScene("Menu");
             host.Run("frames 60");
         }
@@ -81,6 +88,7 @@ namespace WaterTD.Tests
         {
             WaitFor("[New game]");
             Assert.Contains("[Load game] (off)", Screen()); // nothing saved yet: Load is refused
+            Assert.True(UnityEngine.Object.FindAnyObjectByType<WaterTD.Fluid.FluidSim>().VolumeKeyCount > 0);   // the title water's fixed step feeds its sim
 
             Click("Settings");
             Drag("Master volume", 0.25f);
@@ -106,10 +114,14 @@ namespace WaterTD.Tests
             Click("Credits");
             Assert.Contains("The WaterTD team", Screen());
             Click("Back");
-            Click("Report a bug");
-            Click("Write report");
-            Assert.Single(Directory.GetFiles(dir, "bug-report-*.txt"));
-            Click("Back");
+            foreach (int reports in new[] { 1, 2 })             // each report its own file, naming the build
+            {
+                Click("Report a bug");
+                Click("Write report");
+                Assert.Equal(reports, Directory.GetFiles(dir, "bug-report-*.txt").Length);
+                Click("Back");
+            }
+            Assert.Contains("version: " + BuildInfo.Display, File.ReadAllText(Directory.GetFiles(dir, "bug-report-*.txt")[0]));
             Click("Quit");
             Assert.Contains("Quit the game?", Screen());
             Click("Back");
@@ -151,9 +163,11 @@ namespace WaterTD.Tests
             Click("Settings");
             Drag("Effects", 0.5f);
             Click("Display: Borderless");
+            Click("Show FPS: Off");
             Assert.Contains("\"watertd.slot\":2", Prefs());
 
             Restart();
+            Assert.Contains(Screen(), l => l.EndsWith(" FPS"));
             WaitFor("[Continue]");
             Click("Load game");
             Label("> Slot 2: 0/3 levels, 5 points");

@@ -342,6 +342,7 @@ namespace WaterTD.Game
         private static void ApplyOnBoot()
         {
             Load();
+            FpsOverlay.Follow();   // the overlay's own boot hook may have run first, before the settings were in
             if (!UnityEngine.Application.isEditor)
             {
                 Apply();

@@ -477,7 +477,7 @@ namespace WaterTD.Game
             var h = b.GetComponent<HorizontalLayoutGroup>();
             h.childControlWidth = true; h.childForceExpandWidth = true;
             h.childAlignment = TextAnchor.MiddleCenter;
-            b.GetComponentInChildren<Text>().alignment = TextAnchor.MiddleCenter;
+            b.GetComponentInChildren<Text>(true).alignment = TextAnchor.MiddleCenter;
             SetChrome(b, chrome ?? "button");
             return b;
         }

@@ -68,7 +68,8 @@ namespace WaterTD.Game
 
         static void Write()
         {
-            string path = Path.Combine(AttemptLog.LogDir, "bug-report-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt");
+            string name = "bug-report-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"), path = Path.Combine(AttemptLog.LogDir, name + ".txt");
+            for (int n = 2; File.Exists(path); n++) path = Path.Combine(AttemptLog.LogDir, name + "-" + n + ".txt");   // one file a report
             try
             {
                 File.WriteAllText(path, Compose(), new UTF8Encoding(false));
@@ -88,7 +89,7 @@ namespace WaterTD.Game
         {
             var sb = new StringBuilder();
             sb.AppendLine(Application.productName + " bug report");
-            sb.AppendLine("version: " + Application.version);
+            sb.AppendLine("version: " + BuildInfo.Display);
             sb.AppendLine("when: " + DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") + " UTC");
             sb.AppendLine("scene: " + SceneManager.GetActiveScene().name);
             sb.AppendLine("os: " + SystemInfo.operatingSystem);

@@ -563,8 +563,8 @@ namespace WaterTD.Game
                 Vector2 at = scanFrom + scanDir * scanAt + scanPerp * SpotOffsets[scanOff];
                 bool strict = scanPass == 0;
                 if (!(strict
-                    ? SpotHolds(q => c.CanPlaceAt(onlyDef, q), at)
-                    : c.CanPlaceAt(onlyDef, at)))
+                    ? SpotHolds(q => c.CanPlaceAt(onlyDef, q, guided: false), at)
+                    : c.CanPlaceAt(onlyDef, at, guided: false)))
                 { if (++scanOff >= SpotOffsets.Length) { scanOff = 0; scanAt++; } continue; }
                 spot = at;
                 spotStrict = strict;
@@ -577,8 +577,8 @@ namespace WaterTD.Game
         bool SpotStillGood(BuildController c)
         {
             if (c == null || onlyDef == null) return false;
-            if (!spotStrict) return c.CanPlaceAt(onlyDef, spot);
-            return SpotHolds(q => c.CanPlaceAt(onlyDef, q), spot);
+            if (!spotStrict) return c.CanPlaceAt(onlyDef, spot, guided: false);
+            return SpotHolds(q => c.CanPlaceAt(onlyDef, q, guided: false), spot);
         }
         public Vector2 Spot => spot;
 
