@@ -107,8 +107,12 @@ namespace WaterTD.Tests
             Assert.Equal("Up", Screen()[Screen().IndexOf("Camera up") - 1]);
             Click("Back");
             Click("Language: English");
-            Click("French");                                 // the menu reloads on the settings page
-            WaitFor("[Language: French]");
+            Click("French");                                 // the menu reloads on the settings page, in French
+            WaitFor("[Langue: Français]");
+            Assert.Contains("[Retour]", Screen());
+            Click("Langue: Français");
+            Click("Anglais");
+            WaitFor("[Language: English]");
             Click("Back");
 
             Click("Credits");

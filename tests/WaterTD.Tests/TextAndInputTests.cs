@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using WaterTD.Abilities;
@@ -50,6 +52,29 @@ namespace WaterTD.Tests
                 Assert.Equal("5 турелей", Loc.Plural("turrets", 5));   // "many" has no row: other
             }
             finally { Loc.Set(Language.English); }
+        }
+
+        // The shipped table: each listed language has its column and the plural rows its rule picks,
+        // and each filled cell keeps the placeholders of its English row (a .few/.many row, its .other's).
+        [Fact]
+        public void EveryListedLanguageHasItsColumnAndKeepsTheEnglishPlaceholders()
+        {
+            var token = new Regex(@"\{(#?[\w.]+)(?:\|[^{}]*)?\}");
+            string Shape(string s) => string.Join(" ", token.Matches(s).Select(m => m.Groups[1].Value).OrderBy(t => t))
+                                      + " [" + s.Count(c => c == '[') + " \\n" + s.Count(c => c == '\n');
+            Loc.LoadFrom(null);
+            var byKey = Loc.Rows.ToDictionary(r => r.Key);
+            foreach (var l in Loc.Languages)
+            {
+                Assert.True(Loc.Rows.Any(r => Loc.Cell(r, l) != ""), $"no {Loc.Code(l)} column");
+                foreach (var form in Loc.Forms(l))
+                    Assert.NotEqual("", Loc.Cell(byKey["tree.tag.basic." + form], l));
+                foreach (var r in Loc.Rows.Where(r => Loc.Cell(r, l) != ""))
+                {
+                    string en = r.En != "" ? r.En : byKey[r.Key.Substring(0, r.Key.LastIndexOf('.')) + ".other"].En;
+                    Assert.True(Shape(en) == Shape(Loc.Cell(r, l)), $"{r.Key} in {Loc.Code(l)}: {Loc.Cell(r, l)}");
+                }
+            }
         }
     }
 
