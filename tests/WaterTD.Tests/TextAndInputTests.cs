@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using WaterTD.Abilities;
 using WaterTD.ArtPipeline;
 using WaterTD.Localization;
+using WaterTD.Meta;
 using Xunit;
 
 namespace WaterTD.Tests
@@ -59,8 +59,7 @@ namespace WaterTD.Tests
         [Fact]
         public void EveryListedLanguageHasItsColumnAndKeepsTheEnglishPlaceholders()
         {
-            var token = new Regex(@"\{(#?[\w.]+)(?:\|[^{}]*)?\}");
-            string Shape(string s) => string.Join(" ", token.Matches(s).Select(m => m.Groups[1].Value).OrderBy(t => t))
+            string Shape(string s) => string.Join(" ", SkillText.Tokens(s).OrderBy(t => t))
                                       + " [" + s.Count(c => c == '[') + " \\n" + s.Count(c => c == '\n');
             Loc.LoadFrom(null);
             var byKey = Loc.Rows.ToDictionary(r => r.Key);

@@ -117,12 +117,18 @@ namespace WaterTD.Game
                     if (top > 0f && down > top) vel -= dir * (down - top) * (1f - Mathf.Exp(-pace.topEase * dt));
                 }
                 Vector2 next = t.At + vel * dt;
-                // A bank in the way: it goes on down the river's own heading, sliding along what it can't cross.
-                if (Land != null && Land(next)) vel = river.Direction[cell] * vel.magnitude;
-                if (Land == null || !Land(next = t.At + vel * dt)) t.At = next;
-                else if (!Land(next = t.At + new Vector2(vel.x, 0f) * dt)) { t.At = next; vel.y = 0f; }
-                else if (!Land(next = t.At + new Vector2(0f, vel.y) * dt)) { t.At = next; vel.x = 0f; }
-                else vel = Vector2.zero;
+                if (Land != null && Land(next))
+                {
+                    // A bank in the way: it goes on down the river's own heading, sliding along what it can't cross.
+                    vel = river.Direction[cell] * vel.magnitude;
+                    if (Land(next = t.At + vel * dt))
+                    {
+                        if (!Land(next = t.At + new Vector2(vel.x, 0f) * dt)) vel.y = 0f;
+                        else if (!Land(next = t.At + new Vector2(0f, vel.y) * dt)) vel.x = 0f;
+                        else { vel = Vector2.zero; next = t.At; }
+                    }
+                }
+                t.At = next;
                 t.Velocity = vel;
             }
             sim.Set(t.Slot, t.At, t.Velocity, t.Entry.ring);
