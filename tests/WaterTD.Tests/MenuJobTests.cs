@@ -102,6 +102,11 @@ namespace WaterTD.Tests
             host.Run("key U");
             Assert.Equal("U", Screen()[Screen().IndexOf("Camera up") - 1]);
             Assert.Contains("\"watertd.key.cameraup\":\"U\"", Prefs());
+            Click("Change");
+            host.Run("key Comma");
+            Click("Change");
+            Click("Cancel");                                 // a cancelled listen names the key as the keyboard does
+            Assert.Equal(",", Screen()[Screen().IndexOf("Camera up") - 1]);
             Click("Reset all");
             host.Run("frames 2");
             Assert.Equal("Up", Screen()[Screen().IndexOf("Camera up") - 1]);

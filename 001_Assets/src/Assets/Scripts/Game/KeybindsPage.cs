@@ -281,7 +281,10 @@ namespace WaterTD.Game
                 if (listening == null) return;
                 if (label != null)
                 {
+                    var typing = InputGate.Typing;
+                    InputGate.Typing = false;
                     label.text = KeyNames.Of(listening.Value);
+                    InputGate.Typing = typing;
                     label.color = HudSkin.Ink;
                 }
                 if (plank != null) plank.text = Loc.T("keys.change");
