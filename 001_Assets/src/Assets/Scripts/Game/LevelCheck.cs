@@ -203,7 +203,7 @@ namespace WaterTD.Game
 
             // 4. Minimum walkable distance from water to the base.
             float minPath = s.MinPathLength(f, baseCentroid);
-            if (result.shortestPathLength > 0f && result.shortestPathLength < minPath)
+            if (shortest != float.MaxValue && result.shortestPathLength < minPath)
                 result.failures.Add($"path too short: {result.shortestPathLength:0.0} < {minPath:0.0}");
 
             return result;
