@@ -46,7 +46,9 @@ namespace WaterTD.Game
         {
             if (go == null)
                 return null;
-            HoverName hover = go.GetComponent<HoverName>() ?? go.AddComponent<HoverName>();
+            HoverName hover = go.GetComponent<HoverName>();
+            if (hover == null)
+                hover = go.AddComponent<HoverName>();
             hover.Text = text;
             hover.Beside = beside;
             return hover;

@@ -141,7 +141,8 @@ namespace WaterTD.Game
             var capLabel = capCell != null ? capCell.GetComponentInChildren<Text>() : null;
             var wordsT = row.Find("Words");
             if (capLabel == null || wordsT == null) return;
-            var words = wordsT.GetComponent<LayoutElement>() ?? wordsT.gameObject.AddComponent<LayoutElement>();
+            var words = wordsT.GetComponent<LayoutElement>();
+            if (words == null) words = wordsT.gameObject.AddComponent<LayoutElement>();
             words.minWidth = 0f;
             words.flexibleWidth = 1f;
             // Let the words wrap so the button keeps its room on the row.

@@ -1239,7 +1239,8 @@ namespace WaterTD.Game
                 return;
             }
             GameObject target = r.Row.gameObject;
-            Image catchImg = target.GetComponent<Image>() ?? target.AddComponent<Image>();
+            Image catchImg = target.GetComponent<Image>();
+            if (catchImg == null) catchImg = target.AddComponent<Image>();
             catchImg.color = Color.clear;
             catchImg.raycastTarget = true;
             HoverName.Add(target, () => name);
@@ -2051,7 +2052,8 @@ namespace WaterTD.Game
 
         /// <summary>A clear raycast catch so the object can take a hover.</summary>
         public static void HoverTarget(GameObject go) {
-            Image catchImg = go.GetComponent<Image>() ?? go.AddComponent<Image>();
+            Image catchImg = go.GetComponent<Image>();
+            if (catchImg == null) catchImg = go.AddComponent<Image>();
             catchImg.color = Color.clear;
             catchImg.raycastTarget = true;
         }
