@@ -68,6 +68,8 @@ namespace WaterTD.Terrain
         int sdfMirrorNAtRequest;
         int matMirrorGenAtRequest;
         int matMirrorNAtRequest;
+        int sdfMirrorGenLoaded = -1;
+        int matMirrorGenLoaded = -1;
 
         GraphicsBuffer carveLog;
         uint carvesSeen;
@@ -488,7 +490,8 @@ namespace WaterTD.Terrain
                 if (sdfMirror == null || sdfMirror.Length != n)
                     sdfMirror = new float[n];
                 data.CopyTo(sdfMirror);
-                if (!matMirrorPending)
+                sdfMirrorGenLoaded = gen;
+                if (!matMirrorPending && matMirrorGenLoaded == gen)
                 {
                     mirrorDirty = false;
                     MirrorRefreshes++;
@@ -511,7 +514,8 @@ namespace WaterTD.Terrain
                 if (matMirror == null || matMirror.Length != n)
                     matMirror = new byte[n];
                 data.CopyTo(matMirror);
-                if (!sdfMirrorPending)
+                matMirrorGenLoaded = gen;
+                if (!sdfMirrorPending && sdfMirrorGenLoaded == gen)
                 {
                     mirrorDirty = false;
                     MirrorRefreshes++;
