@@ -103,8 +103,13 @@ namespace WaterTD.Meta
         public static string IslandOf(IList<SkillNode> nodes, string nodeId)
         {
             var n = Find(nodes, nodeId);
+            var seen = new HashSet<string>();
             while (n != null && n.role != NodeRole.Hub && !string.IsNullOrEmpty(n.prereqId))
+            {
+                if (!seen.Add(n.id))
+                    throw new InvalidOperationException($"SkillTreeIslands: {nodeId} climbs a loop of prerequisites through {n.id}");
                 n = Find(nodes, n.prereqId);
+            }
             if (n == null || n.role != NodeRole.Hub) return Home;
             return n.id;
         }
