@@ -126,8 +126,7 @@ namespace WaterTD.Game
                 string keyLabel = index < KeyCount ? CornerFor(index) : "";
                 HudSkin.Slot slot = HudSkin.MakeSlot(root.transform, definition.iconKey, keyLabel,
                     () => abilities.Arm(abilities.ArmedIndex == index ? -1 : index), 1f);
-                AbilityDefinition hovered = definition;
-                HoverName.Add(slot.Button.gameObject, () => hint != null ? hint(index) : Roster.Title(hovered.kind), false);
+                HoverName.Add(slot.Button.gameObject, () => hint != null ? hint(index) : Roster.Title(definition.kind), false);
                 slots.Add(slot);
                 iconKeys.Add(definition.iconKey);
                 rings.Add(HudSkin.CooldownRing(slot.Button.transform));

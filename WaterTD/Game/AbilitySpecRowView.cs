@@ -124,9 +124,7 @@ namespace WaterTD.Game
             HudSkin.NoTint(button);
             button.targetGraphic = plate;
             button.transition = Selectable.Transition.None;
-            // Captured by value by the lambda below.
-            int slot = index;
-            button.onClick.AddListener(() => Open(slot));
+            button.onClick.AddListener(() => Open(index));
             go.AddComponent<ButtonFeel>().SpriteStates = false;
             plates.Add(plate);
 
@@ -140,10 +138,10 @@ namespace WaterTD.Game
                 // The slot's hotkey, in its top-left corner.
                 key = HudSkin.Label(go.transform, AbilityBarView.CornerFor(index), 16);
                 key.raycastTarget = false;
-                var ectl = key.rectTransform;
-                ectl.anchorMin = ectl.anchorMax = ectl.pivot = new Vector2(0f, 1f);
-                ectl.anchoredPosition = new Vector2(3f, -1f);
-                ectl.sizeDelta = new Vector2(8f, 10f);
+                var rt = key.rectTransform;
+                rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0f, 1f);
+                rt.anchoredPosition = new Vector2(3f, -1f);
+                rt.sizeDelta = new Vector2(8f, 10f);
                 PixelOutline.On(key, HudSkin.Recess);
             }
             keys.Add(key);
@@ -153,8 +151,7 @@ namespace WaterTD.Game
             mark.gameObject.SetActive(false);
             marks.Add(mark.gameObject);
 
-            int at = index;
-            HoverName.Add(go, () => HintFor(at), false);
+            HoverName.Add(go, () => HintFor(index), false);
         }
 
         static Image Child(Transform parent, string name, int w, int h, Vector2 anchor, Vector2 at)

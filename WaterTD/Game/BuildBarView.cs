@@ -64,10 +64,7 @@ namespace WaterTD.Game
                 }, IconScale);
                 drag = slot.Button.gameObject.AddComponent<BuildBarDrag>();
                 drag.Controller = c; drag.Definition = def;
-                {
-                    var frozen = def;
-                    HoverName.Add(slot.Button.gameObject, () => SlotLine(c, frozen), false);
-                }
+                HoverName.Add(slot.Button.gameObject, () => SlotLine(c, def), false);
                 HudSkin.SlotCount(slot);
                 entries.Add(new Entry { def = def, spec = SpecKind.None, slot = slot, drag = drag });
             }

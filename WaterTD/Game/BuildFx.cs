@@ -53,7 +53,7 @@ namespace WaterTD.Game
         public static readonly float[] LoseKeys = { 0.3f, 0.6f, 0.85f, 1f };
         public const int LoseFramesPerKey = 2;
 
-        public static int LoseFrames => LoseKeys.Length * 2;
+        public static int LoseFrames => LoseKeys.Length * LoseFramesPerKey;
 
         private static readonly Color ShimmerColor = new(0.92f, 0.94f, 1f, 0.8f);
         private static readonly Color32 Dark = new(28, 33, 38, 255);               // ground scatter darkens toward this
@@ -260,7 +260,7 @@ namespace WaterTD.Game
         private PixelMesh TurretCells()
         {
             if (turretCells == null)
-                turretCells = PixelMesh.Create(transform, "TurretPixels", 10, 0.0625f, null, -0.5f);
+                turretCells = PixelMesh.Create(transform, "TurretPixels", 10, PixelMesh.ArtPixel, null, -0.5f);
             return turretCells;
         }
 
@@ -351,7 +351,7 @@ namespace WaterTD.Game
         }
 
         /// <summary>Fraction gone at each frame of the lost-ghost dissolve, two frames per key.</summary>
-        public static float LoseGone(int frame) => frame < 0 ? 0f : PixelMotion.Key(LoseKeys, frame / 2);
+        public static float LoseGone(int frame) => frame < 0 ? 0f : PixelMotion.Key(LoseKeys, frame / LoseFramesPerKey);
 
         /// <summary>
         /// A placement's ghost tore itself down (<see cref="BuildController.GhostLost"/>): snapshot its
@@ -458,7 +458,7 @@ namespace WaterTD.Game
                     float k = job.t - p.delay;
                     if (k < 0f) continue;
                     float u = k / FallSeconds;
-                    Color c = u >= 1f && k < FallSeconds + 0.05f
+                    Color c = u >= 1f && k < FallSeconds + LandFlashSeconds
                         ? Color.Lerp(p.c, Color.white, 0.6f) : p.c;   // the cell's landing flash, then settles
                     cells.Quad(FallAt(p.from, p.to, u), c, 1);
                 }

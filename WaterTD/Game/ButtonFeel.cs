@@ -107,8 +107,8 @@ namespace WaterTD.Game {
 
         public void Step(float dt) {
             if (!inited) Init();
-            bool iama = selectable == null || selectable.interactable;
-            lift = iama && (down || Latched) ? PressDrop : 0;
+            bool interactable = selectable == null || selectable.interactable;
+            lift = interactable && (down || Latched) ? PressDrop : 0;
 
             // Sprite states: pressed while down or latched, hover while selected, else normal.
             if (bg != null && SpriteStates) {
@@ -119,8 +119,8 @@ namespace WaterTD.Game {
                 }
                 // Selected means mouse hover or keyboard/gamepad focus while interactable and
                 // not pressed.
-                bool selected = iama && (hover || focused) && !down;
-                bg.sprite = (down && iama || Latched) && pressed != null ? pressed
+                bool selected = interactable && (hover || focused) && !down;
+                bg.sprite = (down && interactable || Latched) && pressed != null ? pressed
                     : selected && hoverSprite != null ? hoverSprite : normal;
                 float targetGrow = selected ? 1f : 0f;
                 grow = Mathf.Lerp(grow, targetGrow, 1f - Mathf.Exp(-ScaleRate * dt));

@@ -233,9 +233,9 @@ namespace WaterTD.Game {
             var levelMargin = (levelMax - levelMin) * marginFactor;
             var padMin = levelMin - levelMargin;
             var padMax = levelMax + levelMargin;
-            float hx = ortho, hy = ortho * aspect;
-            pos.x = ClampAxis(pos.x, padMin.x + hy, padMax.x - hy, (padMin.x + padMax.x) * 0.5f);
-            pos.y = ClampAxis(pos.y, padMin.y + hx, padMax.y - hx, (padMin.y + padMax.y) * 0.5f);
+            float hy = ortho, hx = ortho * aspect;
+            pos.x = ClampAxis(pos.x, padMin.x + hx, padMax.x - hx, (padMin.x + padMax.x) * 0.5f);
+            pos.y = ClampAxis(pos.y, padMin.y + hy, padMax.y - hy, (padMin.y + padMax.y) * 0.5f);
             return pos;
         }
 

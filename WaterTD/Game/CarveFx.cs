@@ -33,7 +33,7 @@ namespace WaterTD.Game
         private PixelMesh Chips()
         {
             if (chips != null) return chips;
-            chips = PixelMesh.Create(transform, "CarveFxChips", 11, 0.0625f, null, -0.6f);
+            chips = PixelMesh.Create(transform, "CarveFxChips", 11, PixelMesh.ArtPixel, null, -0.6f);
             return chips;
         }
 

@@ -31,7 +31,7 @@ namespace WaterTD.Game
         readonly System.Random rng;
         readonly Rect level;
         readonly Vector2 seen;
-        readonly IReadOnlyList<(Vector2 center, Vector2 half, float angleRad)> rifts;
+        readonly IReadOnlyList<(Vector2 center, Vector2 axis, float halfWidth)> rifts;
         readonly Vector4 sea;
         readonly bool hasSea;
         float untilNext;
@@ -49,7 +49,7 @@ namespace WaterTD.Game
             System.Random rng,
             Rect level,
             Vector2 seen,
-            IReadOnlyList<(Vector2 center, Vector2 half, float angleRad)> rifts,
+            IReadOnlyList<(Vector2 center, Vector2 axis, float halfWidth)> rifts,
             bool menu,
             Vector4? openingSea = null)
         {

@@ -37,12 +37,12 @@ namespace WaterTD.Game
                                   Vector2 mapHalf, Vector2 baseCentre,
                                   out Vector2 position, out Vector2 outward)
         {
-            var depth = zoneCentre - baseCentre;
+            var fromBase = zoneCentre - baseCentre;
             float dx = Mathf.Abs(zoneCentre.x) / Mathf.Max(mapHalf.x, 0.001f);
             float dy = Mathf.Abs(zoneCentre.y) / Mathf.Max(mapHalf.y, 0.001f);
             outward = dx >= dy
-                ? new Vector2(Side(zoneCentre.x, depth.x), 0f)
-                : new Vector2(0f, Side(zoneCentre.y, depth.y));
+                ? new Vector2(Side(zoneCentre.x, fromBase.x), 0f)
+                : new Vector2(0f, Side(zoneCentre.y, fromBase.y));
             float wallH = outward.x != 0f ? mapHalf.x : mapHalf.y;
             var wall = outward.x != 0f ? new Vector2(zoneCentre.x, 0f)
                                        : new Vector2(0f, zoneCentre.y);

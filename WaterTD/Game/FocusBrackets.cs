@@ -17,7 +17,7 @@ namespace WaterTD.Game
         public static RectInt TravelAt(RectInt from, RectInt to, int frame)
         {
             float k = PixelMotion.Key(TravelKeys, frame);
-            int Lerp(int a, int f) => Mathf.FloorToInt(a + (f - a) * k + 0.5f);
+            int Lerp(int a, int b) => Mathf.FloorToInt(a + (b - a) * k + 0.5f);
             int x = Lerp(from.xMin, to.xMin); int y = Lerp(from.yMin, to.yMin);
             int xe = Lerp(from.xMax, to.xMax); int ye = Lerp(from.yMax, to.yMax);
             return new RectInt(x, y, xe - x, ye - y);
@@ -171,9 +171,9 @@ namespace WaterTD.Game
                 return;
             }
 
-            var fb = live.GetComponent<ButtonFeel>();
+            var feel = live.GetComponent<ButtonFeel>();
             var plank = RectIn((RectTransform)live.transform, root);
-            var rect = BracketRect(plank, fb != null && fb.SpriteStates ? ButtonFeel.GrowPixels(((RectTransform)live.transform).rect.size) : Vector2Int.zero);
+            var rect = BracketRect(plank, feel != null && feel.SpriteStates ? ButtonFeel.GrowPixels(((RectTransform)live.transform).rect.size) : Vector2Int.zero);
 
             if (live.gameObject != target)
             {

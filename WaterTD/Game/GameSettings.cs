@@ -9,8 +9,7 @@ namespace WaterTD.Game
 {
     /// <summary>The player's options, saved between sessions.
     /// Sound first: the three volume sliders,
-    /// then the graphics choices;
-    /// see docs/plans/done/2026-06-07-settings-menu.md.</summary>
+    /// then the graphics choices.</summary>
     public static class GameSettings
     {
         public static string KeyPrefix = "watertd.";
@@ -36,7 +35,7 @@ namespace WaterTD.Game
         /// <summary>The frame-rate cap in Hz; 0 is Unlimited.</summary>
         public const int DefaultFrameCap = 0;
 
-        public static int FrameCap = 0;
+        public static int FrameCap = DefaultFrameCap;
 
         /// <summary>Mute the game while it sits in the background.</summary>
         public const bool DefaultMuteInBackground = true;
@@ -58,21 +57,20 @@ namespace WaterTD.Game
 
         /// <summary>The camera and water-wash shake;
         ///  off makes the level settle still.
-        ///  On by default; see settings.md finding 20.</summary>
+        ///  On by default.</summary>
         public const bool DefaultScreenShake = true;
 
         public static bool ScreenShake = DefaultScreenShake;
 
         /// <summary>The HUD size step, 0 to 8.
-        ///  0 (the default) picks the size from the screen, see settings.md.</summary>
+        ///  0 (the default) picks the size from the screen.</summary>
         public const int DefaultUiScale = 0;
 
         public static int UiScale = DefaultUiScale;
 
         /// <summary>
         /// Whether a map opens at the speed the player last chose;
-        /// on, <see cref="Speed"/> carries across maps,
-        /// see docs/plans/done/2026-07-08-speed-default-setting.md.
+        /// on, <see cref="Speed"/> carries across maps.
         /// </summary>
         public const bool DefaultRememberSpeed = false;
 
@@ -85,7 +83,7 @@ namespace WaterTD.Game
         /// <summary>
         /// The start speed a fresh level uses, a pure decision for the test,
         /// 1 unless remember is on and the stored speed is a live multiplier:
-        /// 0.5 holds, 2 only while FF is on, settings.md.
+        /// 0.5 holds, 2 only while FF is on.
         /// </summary>
         public static float StartSpeed(bool remember, float stored, bool fastForward)
         {
@@ -152,7 +150,7 @@ namespace WaterTD.Game
         }
 
         /// <summary>
-        /// The starting language: a stored choice, else Steam's, see docs/plans/docs-plan.md.
+        /// The starting language: a stored choice, else Steam's.
         /// One body, pure: the stored code, then the Steam name.
         /// </summary>
         public static Language ResolveLanguage(string stored, string steam)
@@ -171,7 +169,7 @@ namespace WaterTD.Game
             DisplayMode = DefaultDisplayMode;
             VSync = true;
             ResolutionHz = ResolutionHeight = ResolutionWidth = 0;
-            FrameCap = 0;
+            FrameCap = DefaultFrameCap;
             MuteInBackground = DefaultMuteInBackground;
             ShowFps = DefaultShowFps;
             EdgeScroll = DefaultEdgeScroll;
@@ -195,8 +193,7 @@ namespace WaterTD.Game
 
         /// <summary>
         /// The real sizes from a display device's raw list,
-        /// pulled out of <see cref="SizeList"/> so the collapse is testable without a display,
-        /// see settings.md finding 25.
+        /// pulled out of <see cref="SizeList"/> so the collapse is testable without a display.
         /// Any size at the menu's floor or bigger is offered;
         /// where nothing qualifies the collapsed sizes are the fallback.
         /// </summary>
@@ -225,8 +222,7 @@ namespace WaterTD.Game
         /// The largest size in the list, by pixel count, the display's native resolution,
         /// or -1 without a list;
         /// where the player's own size matches no row,
-        /// a game first run included, the fallback prefers this widest row,
-        /// see docs/plans/done/2026-06-12-fold-resolved-answers-cleanup.md.
+        /// a game first run included, the fallback prefers this widest row.
         /// </summary>
         public static int NativeIndex(Resolution[] res)
         {
@@ -246,8 +242,7 @@ namespace WaterTD.Game
         /// <summary>
         /// Which row the size dropdown shows: the one the player's size matches,
         /// else (all but windowed)
-        /// the widest row, which the fullscreen modes cover,
-        /// see settings.md findings 27 and 28.
+        /// the widest row, which the fullscreen modes cover.
         /// </summary>
         public static int ShownIndex(Resolution[] res)
         {
@@ -260,8 +255,7 @@ namespace WaterTD.Game
         /// <summary>
         /// The row before the shown one, wrapping,
         /// starting from the row nearest the window when nothing is shown:
-        /// the left arrow of the size stepper,
-        /// see settings.md.
+        /// the left arrow of the size stepper.
         /// </summary>
         public static int NextIndex(Resolution[] res, int shown,
             int windowW, int windowH)
@@ -275,7 +269,7 @@ namespace WaterTD.Game
 
         /// <summary>
         /// The stored size as an index into <see cref="SizeList"/>, the nearest size on misses,
-        /// see settings.md finding 25, or -1 when nothing is chosen.
+        /// or -1 when nothing is chosen.
         /// </summary>
         public static int ResolutionIndex
         {
@@ -315,8 +309,8 @@ namespace WaterTD.Game
         }
 
         /// <summary>
-        /// The row nearest a size and Hz: the size distance weighs 10000 times the Hz distance
-        /// (finding 27), so the size decides and the Hz breaks ties.
+        /// The row nearest a size and Hz: the size distance weighs 10000 times the Hz distance,
+        /// so the size decides and the Hz breaks ties.
         /// </summary>
         public static int ClosestIndex(Resolution[] res, int width, int height, int hz)
         {
@@ -349,7 +343,7 @@ namespace WaterTD.Game
             }
         }
 
-        /// <summary>Read the saved options (v0.1 polish).</summary>
+        /// <summary>Read the saved options.</summary>
         public static void Load()
         {
             ResetToDefaults();
@@ -381,7 +375,7 @@ namespace WaterTD.Game
             TotalsDamage = PlayerPrefs.GetInt(
                 KeyPrefix + "totalsdamage", TotalsDamage ? 1 : 0) == 1;
             // The language: the stored choice, else Steam's;
-            // a stored code is kept as it is, see docs/plans/docs-plan.md.
+            // a stored code is kept as it is.
             string code = PlayerPrefs.GetString(KeyPrefix + "language", "");
             languagePicked = code.Length > 0;
             Language = ResolveLanguage(code,
@@ -469,8 +463,7 @@ namespace WaterTD.Game
         }
 
         /// <summary>
-        /// Push the frame-rate cap to the pacer that owns it, see <see cref="FramePacing"/>,
-        /// see docs/plans/fps-cap-audit-2026-09-24.md.
+        /// Push the frame-rate cap to the pacer that owns it, see <see cref="FramePacing"/>.
         /// </summary>
         public static void ApplyVSync()
         {

@@ -18,13 +18,11 @@ namespace WaterTD.Game
         public const string SlowPc = "slow_pc";
 
         /// <summary>
-        /// The specialiser how-to,
-        /// see settings.md finding 21.
+        /// The specialiser how-to.
         /// </summary>
         public const string SpecHowTo = "spec_howto";
 
-        /// <summary>The Reinforce node's how-to,
-        /// see settings.md finding 23.</summary>
+        /// <summary>The Reinforce node's how-to.</summary>
         public const string ReinforceHowTo = "reinforce_howto";
 
         /// <summary>The hints whose seen state <see cref="SeenReplays"/> reports.</summary>

@@ -433,7 +433,7 @@ namespace WaterTD.Game
             var cap = new GameObject("Key_" + key, typeof(RectTransform));
             cap.transform.SetParent(parent, false);
             var img = cap.AddComponent<Image>();
-            img.sprite = NineSlice(SpriteKeys.Ui("keycap"), (int)KeycapBorder);
+            img.sprite = NineSlice(SpriteKeys.Ui("keycap"), KeycapBorder);
             img.type = Image.Type.Sliced;
             img.pixelsPerUnitMultiplier = 1f;
             var row = cap.AddComponent<HorizontalLayoutGroup>();
@@ -499,7 +499,7 @@ namespace WaterTD.Game
             img.raycastTarget = false;
             var gr = (RectTransform)glyph.transform;
             gr.anchorMin = gr.anchorMax = gr.pivot = new Vector2(0.5f, 0.5f);
-            gr.sizeDelta = new Vector2(6f, 6f);
+            gr.sizeDelta = new Vector2(CloseGlyphSize, CloseGlyphSize);
             gr.anchoredPosition = Vector2.zero;
             var rt = (RectTransform)x.transform;
             rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(1f, 1f);
@@ -555,7 +555,7 @@ namespace WaterTD.Game
             h.spacing = 8; h.childControlWidth = true; h.childControlHeight = true;
             h.childForceExpandWidth = false; h.childForceExpandHeight = false;
             h.childAlignment = TextAnchor.MiddleLeft;
-            go.AddComponent<LayoutElement>().preferredHeight = 20;
+            go.AddComponent<LayoutElement>().preferredHeight = SliderRowHeight;
 
             var lbl = Label(go.transform, label);
             lbl.GetComponent<LayoutElement>().preferredWidth = 90;
@@ -563,7 +563,7 @@ namespace WaterTD.Game
             var track = new GameObject("Slider", typeof(RectTransform));
             track.transform.SetParent(go.transform, false);
             var trackLE = track.AddComponent<LayoutElement>();
-            trackLE.flexibleWidth = 1; trackLE.preferredHeight = 10;
+            trackLE.flexibleWidth = 1; trackLE.preferredHeight = TrackHeight;
             var trackImg = track.AddComponent<Image>();
             trackImg.sprite = NineSlice(SpriteKeys.Ui("meter"), 3);
             trackImg.type = Image.Type.Sliced;

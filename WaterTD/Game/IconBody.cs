@@ -136,9 +136,9 @@ namespace WaterTD.Game
                 widths[p.Text] = w;
             }
 
-            float Ww(CardIcons.Piece p) => p.Icon ? widths[p.Text] : Measure(p.Text);
+            float WidthOf(CardIcons.Piece p) => p.Icon ? widths[p.Text] : Measure(p.Text);
             float space = Measure("a a") - Measure("aa");
-            var rows = CardIcons.Rows(pieces, Ww, space, width);
+            var rows = CardIcons.Rows(pieces, WidthOf, space, width);
 
             float lineH = HudSkin.GlyphBand(ruler.fontSize);
             float cursor = 0;
