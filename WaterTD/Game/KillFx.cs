@@ -373,13 +373,13 @@ namespace WaterTD.Game
                 ramp = BallSplashRamp(size, worn);
                 pixels = BallSplashPixels[size];
             }
-            Pixel(at, at, ramp, 0.45f * 0.4f, Linear);
+            Pixel(at, at, ramp, SplashSeconds * 0.4f, Linear);
             for (int copy = 0; copy < pixels - 1; copy++)
             {
                 float across = Random.Range(0.18f, 0.55f) * (copy % 2 == 0 ? 1f : -1f);
                 float reach = Random.Range(0.25f, 0.6f);
                 Pixel(at, at + new Vector3(across, Random.Range(-0.05f, 0.1f), 0f), ramp,
-                    Random.Range(0.45f * 0.7f, 0.45f), Linear, reach);
+                    Random.Range(SplashSeconds * 0.7f, SplashSeconds), Linear, reach);
             }
             bool small = Balls && size <= 2;
             if (small || (!Balls && Random.value < RingShare)) Ring(at, ramp, Balls ? RingBallRadius - size * 0.12f : RingRadius);

@@ -53,7 +53,6 @@ namespace WaterTD.Game
         public static Vector2[][] Strips(LevelAsset level)
         {
             if (level == null || level.spawnZones == null) return new Vector2[0][];
-            const float sample = 0.25f;
             Vector2 half = level.terrain != null
                 ? new Vector2(level.terrain.width, level.terrain.height) * level.terrain.texelSize * 0.5f
                 : new Vector2(24f, 12f);
@@ -63,7 +62,7 @@ namespace WaterTD.Game
             {
                 LevelAsset.SpawnZone zone = level.spawnZones[z];
                 strips[z] = InletMath.StripSlots(zone.center, zone.Size,
-                    LevelAsset.SpawnFace(zone, half, baseCentre), sample);
+                    LevelAsset.SpawnFace(zone, half, baseCentre), SpawnSample);
             }
             return strips;
         }
@@ -137,8 +136,8 @@ namespace WaterTD.Game
                     for (int o = 0; o < a.waves.Length; o++)
                         if (a.waves[o].entryZones != null && System.Array.IndexOf(a.waves[o].entryZones, p.zone) >= 0)
                             seed = Mathf.Max(seed, Whirlpool.SeedHp(Whirlpool.OpeningDropHp(a, o, dropHp)));
-                if (seed > 65504f)
-                    failures.Add(string.Format("whirlpool {0}: {1:N0} HP, over the eye's {2:N0}", i + 1, seed, 65504f));
+                if (seed > FluidSim.MaxWhirlpoolHp)
+                    failures.Add(string.Format("whirlpool {0}: {1:N0} HP, over the eye's {2:N0}", i + 1, seed, FluidSim.MaxWhirlpoolHp));
             }
             return failures;
         }

@@ -315,7 +315,7 @@ namespace WaterTD.Game
             if (sim.Settings != null)
             {
                 sim.Settings.maxParticles = ParticleCapFor(level, sim.Settings.maxParticles);
-                sim.Settings.gravity *= 0.64f;
+                sim.Settings.gravity *= LevelFlow.LevelSlope;
                 sim.Settings.topSpeed = LevelFlow.TopSpeedOf(level, 1f);
             }
         }
@@ -367,10 +367,10 @@ namespace WaterTD.Game
             float width = level.terrain != null ? Mathf.Max(level.terrain.width, level.terrain.height) * level.terrain.texelSize : 0f;
             if (speed <= 0f || width <= 0f) return totalWater;
 
-            float needH = PeakCap(level);
-            if (needH <= 0f) return totalWater;
+            float peakRate = PeakCap(level);
+            if (peakRate <= 0f) return totalWater;
 
-            return Mathf.Min(totalWater, needH * (width / speed));
+            return Mathf.Min(totalWater, peakRate * (width / speed));
         }
 
         /// <summary>The worst simultaneous pour rate: per first lane, the highest maximum rate of
@@ -400,9 +400,9 @@ namespace WaterTD.Game
             Vector2 half = levelSize * 0.5f;
             Vector2 baseCentre = BasePlacer.BaseCentroid(terrain);
             var bounds = new Rect(terrain.originWS, half * 2f);
-            var openingsRect = default(Rect);
+            var runway = default(Rect);
             foreach (var zone in level.spawnZones)
-                if (InletMath.TryRunway(zone.center, zone.Size, LevelAsset.SpawnFace(zone, half, baseCentre), bounds, RunwayLength, out openingsRect)) return true;
+                if (InletMath.TryRunway(zone.center, zone.Size, LevelAsset.SpawnFace(zone, half, baseCentre), bounds, RunwayLength, out runway)) return true;
             return false;
         }
 
@@ -429,7 +429,7 @@ namespace WaterTD.Game
             pullSettings.potentialSweeps = 400;
             riverAtLoad = LevelRiver.Build(level.terrain, riverGrid, pullSettings, riverBuilder);
             if (waterSurface != null)
-                waterSurface.SpeedRampScale = 0.8f;
+                waterSurface.SpeedRampScale = LevelFlow.LevelSpeedRamp;
             fx = MetaHooks.ResolveEffects();
             specRanks = SkillStats.SpecRanksOf(fx);
             if (MetaHooks.Effects.HasValue)
@@ -551,14 +551,14 @@ namespace WaterTD.Game
             // Place the spawn rifts, one per spawn zone.
             int zones = level.spawnZones != null ? level.spawnZones.Length : 0;
             entryRifts = new EntryRift[zones];
-            Vector2 levelSize = level.terrain != null ? new Vector2(level.terrain.width, level.terrain.height) * level.terrain.texelSize * 0.5f : new Vector2(24f, 12f);
+            Vector2 mapHalf = level.terrain != null ? new Vector2(level.terrain.width, level.terrain.height) * level.terrain.texelSize * 0.5f : new Vector2(24f, 12f);
             baseCentre = level.terrain != null ? BasePlacer.BaseCentroid(level.terrain) : Vector2.zero;
             spawnFaces = new Vector2[zones];
             for (int i = 0; i < zones; i++)
             {
                 entryRifts[i] = EntryRift.Create(transform, level.spawnZones[i].center,
-                    level.spawnZones[i].Size, levelSize, baseCentre);
-                spawnFaces[i] = LevelAsset.SpawnFace(level.spawnZones[i], levelSize, baseCentre);
+                    level.spawnZones[i].Size, mapHalf, baseCentre);
+                spawnFaces[i] = LevelAsset.SpawnFace(level.spawnZones[i], mapHalf, baseCentre);
             }
             if (level.waves != null)
                 for (int o = 0; o < level.waves.Length; o++)
@@ -574,13 +574,13 @@ namespace WaterTD.Game
 
             sim.ClearInlets();
             var simBounds = level.terrain != null ?
-                new Rect(level.terrain.originWS, levelSize * 2f) : new Rect(-levelSize, levelSize * 2f);
+                new Rect(level.terrain.originWS, mapHalf * 2f) : new Rect(-mapHalf, mapHalf * 2f);
             stripOfZone = new int[zones];
             for (int i = 0; i < zones; i++)
                 stripOfZone[i] = sim.AddInletStrip(level.spawnZones[i].center, level.spawnZones[i].Size, spawnFaces[i],
                     LevelAsset.SpawnVelocity(level.spawnZones[i].center, baseCentre, 1f), simBounds,
                     RunwayLength);
-            cautionSigns = CautionSigns.Create(transform, level.spawnZones, spawnFaces, levelSize);
+            cautionSigns = CautionSigns.Create(transform, level.spawnZones, spawnFaces, mapHalf);
 
             if (level.terrain != null) sim.GravityPoint = baseCentre;
 
@@ -603,9 +603,9 @@ namespace WaterTD.Game
             BasePaint.Attach(transform, baseMin, baseMax,
                 LavaRun ? BasePaint.Mark.OrangeBase : SwarmRun ? BasePaint.Mark.Chaos : BasePaint.Mark.Base);
             if (abilityFx != null && level.terrain != null)
-                abilityFx.SetField(baseCentre, levelSize, (baseMax - baseMin) * 0.5f);
+                abilityFx.SetField(baseCentre, mapHalf, (baseMax - baseMin) * 0.5f);
             if (Abilities != null)
-                Abilities.SetReverseField(baseCentre, levelSize);
+                Abilities.SetReverseField(baseCentre, mapHalf);
             if (Abilities != null)
             {
                 Abilities.Upstream = p =>
@@ -952,7 +952,7 @@ namespace WaterTD.Game
         /// <summary>True while a kept layout is still being restored shortly after the level loads.</summary>
         public bool RestoringLayout => pendingLayout != null && Time.timeSinceLevelLoad < RestoreHoldSeconds;
 
-        string LevelName => level != null ? ((UnityEngine.Object)level).name : null;
+        string LevelName => level != null ? level.name : null;
         string LayoutKey => LayoutMemory.KeyFor(LevelName, Challenge);
 
         // ── Layout memory ──

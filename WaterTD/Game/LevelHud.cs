@@ -727,7 +727,7 @@ namespace WaterTD.Game
                 es.transform.SetParent(transform, false);
             }
 
-            Transform topLeft = Cluster(cv.transform, "TopCentre", new Vector2(0.5f, 1f), new Vector2(0f, -6f));
+            Transform topCentre = Cluster(cv.transform, "TopCentre", new Vector2(0.5f, 1f), new Vector2(0f, -6f));
             Transform topRight = Cluster(cv.transform, "TopRight", new Vector2(1f, 1f), new Vector2(-6f, -6f));
             topRightGo = topRight.gameObject;
             Transform bottomCentre = Cluster(cv.transform, "ActionBar", new Vector2(0.5f, 0f), new Vector2(0f, 6f));
@@ -736,7 +736,7 @@ namespace WaterTD.Game
             if (BugHintShown) {
                 BugHint(cv.transform);
             }
-            GameObject topCentreGo = topLeft.gameObject;
+            GameObject topCentreGo = topCentre.gameObject;
             GameObject topRightClusterGo = topRight.gameObject;
             GameObject bottomRightGo = bottomRight.gameObject;
             GameObject bottomCentreGo = bottomCentre.gameObject;
@@ -754,7 +754,7 @@ namespace WaterTD.Game
             });
 
             GameObject hp = new GameObject("BaseHealth", typeof(RectTransform));
-            hp.transform.SetParent(topLeft, false);
+            hp.transform.SetParent(topCentre, false);
             VerticalLayoutGroup hpLayout = hp.AddComponent<VerticalLayoutGroup>();
             hpLayout.spacing = 2f;
             hpLayout.childControlWidth = hpLayout.childControlHeight = true;

@@ -91,9 +91,9 @@ namespace WaterTD.Game
             var width = digits * advance + commaCount * commaAdvance + 2 * MaskPad;
 
             var rt = (RectTransform)transform;
-            var size1 = gameObject.AddComponent<LayoutElement>();
-            size1.minWidth = size1.preferredWidth = width;
-            size1.minHeight = size1.preferredHeight = rowHeight;
+            var layout = gameObject.AddComponent<LayoutElement>();
+            layout.minWidth = layout.preferredWidth = width;
+            layout.minHeight = layout.preferredHeight = rowHeight;
             rt.sizeDelta = new Vector2(width, rowHeight);
 
             slots = new Slot[digits];
@@ -199,7 +199,7 @@ namespace WaterTD.Game
         }
 
         /// <summary>Digit i of the value, least significant first. Padding is
-        /// blank, not zero: SMOKE says no garbage pixels in cells.</summary>
+        /// blank, not zero, so no garbage pixels show in cells.</summary>
         public static int DigitAt(long v, int i)
         {
             v = v < 0 ? -v : v;

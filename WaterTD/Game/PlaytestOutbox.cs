@@ -40,7 +40,7 @@ namespace WaterTD.Game
         {
             // A torn write must never glue two lines together: a file left
             // without its trailing newline gets one before the next line.
-            var sealed_ = false;
+            var needsNewline = false;
             if (File.Exists(path))
             {
                 using var fs = new FileStream(path, FileMode.Open, FileAccess.Read,
@@ -48,11 +48,11 @@ namespace WaterTD.Game
                 if (fs.Length > 0)
                 {
                     fs.Seek(-1, SeekOrigin.End);
-                    sealed_ = fs.ReadByte() != '\n';
+                    needsNewline = fs.ReadByte() != '\n';
                 }
             }
 
-            File.AppendAllText(path, (sealed_ ? "\n" : "") + line + "\n", Utf8);
+            File.AppendAllText(path, (needsNewline ? "\n" : "") + line + "\n", Utf8);
             empty = false;
             if (new FileInfo(path).Length > MaxBytes)
             {

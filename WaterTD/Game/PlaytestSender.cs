@@ -36,7 +36,7 @@ namespace WaterTD.Game
         string url;
         readonly FpsMeter fps = new FpsMeter();
         float nextTry;
-        float backoff = 30f;
+        float backoff = PlaytestRetry.FirstBackoff;
         bool sending;
 
         static string Dir => AttemptLog.LogDir;
@@ -105,7 +105,7 @@ namespace WaterTD.Game
             fps.Tick(Time.unscaledDeltaTime);
             if (flushingForQuit || sending || !Queuing
                 || Time.unscaledTime < nextTry || outbox.IsEmpty) return;
-            StartCoroutine(Send(30));
+            StartCoroutine(Send(PlaytestRetry.TimeoutSeconds));
         }
 
         IEnumerator Send(int timeoutSeconds)
@@ -116,7 +116,7 @@ namespace WaterTD.Game
             {
                 System.Collections.Generic.List<string> batch = null;
                 int generation = 0;
-                if (!Try(() => { batch = outbox.Take(25); generation = outbox.Generation; })) { Fail("outbox unreadable"); yield break; }
+                if (!Try(() => { batch = outbox.Take(PlaytestRetry.BatchSize); generation = outbox.Generation; })) { Fail("outbox unreadable"); yield break; }
                 if (batch.Count == 0) { if (!Try(() => outbox.Drop(0))) Fail("outbox unwritable"); yield break; }
                 UnityWebRequestAsyncOperation op;
                 try
@@ -138,7 +138,7 @@ namespace WaterTD.Game
                 if (req.result == UnityWebRequest.Result.Success && PlaytestRetry.IsAccepted(text))
                 {
                     if (PlaytestRetry.SameGeneration(generation, outbox.Generation)) Try(() => outbox.Drop(batch.Count));
-                    backoff = 30f; nextTry = 0f; lastSendOk = true;
+                    backoff = PlaytestRetry.FirstBackoff; nextTry = 0f; lastSendOk = true;
                 }
                 else Fail("send failed (" + req.result + " " + req.responseCode + ")");
             }
@@ -159,9 +159,9 @@ namespace WaterTD.Game
         }
         IEnumerator QuitFlush()
         {
-            float deadline = Time.unscaledTime + 2f;
+            float deadline = Time.unscaledTime + PlaytestRetry.QuitFlushSeconds;
             while (sending && Time.unscaledTime < deadline) yield return null;
-            for (int attempt = 0; attempt < 2 && Time.unscaledTime < deadline; attempt++)
+            for (int attempt = 0; attempt < PlaytestRetry.QuitBatches && Time.unscaledTime < deadline; attempt++)
             {
                 bool empty = true;
                 Try(() => empty = outbox.IsEmpty);

@@ -4,7 +4,7 @@ using UnityEngine;
 
 namespace WaterTD.Game
 {
-    /// <summary>Currency per spec sections 5, 6 and 9.</summary>
+    /// <summary>Currency: the points an attempt pays.</summary>
     public static class Points
     {
         public const float KillsPerBasicPoint = 1000f;

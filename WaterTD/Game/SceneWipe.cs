@@ -108,7 +108,7 @@ public class SceneWipe : MonoBehaviour {
                     break;
                 case Phase.Hold: {
                     Coverage = 1;
-                    if (IsReady && ((t >= hold && steady >= SteadySeconds) || held >= 5f)) Settled = true;
+                    if (IsReady && ((t >= hold && steady >= SteadySeconds) || held >= GiveUpSeconds)) Settled = true;
                     if (Settled && IsOpen) { Open(); }
                     break;
                 }
@@ -302,8 +302,8 @@ public class SceneWipe : MonoBehaviour {
             Drains = (BootSpice & 8) != 0,
         };
         bootLogo = logo; bootLogoTexels = texels; bootLogoRect = screenRect;
-        var drains = bootFill;
-        clock.Gate = () => drains.Done; // the cover does not open until the logo's fill is done
+        var fill = bootFill;
+        clock.Gate = () => fill.Done; // the cover does not open until the logo's fill is done
         instance.Apply();
     }
 

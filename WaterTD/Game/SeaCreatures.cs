@@ -383,12 +383,12 @@ namespace WaterTD.Game
             if (props.Count > 0)
             {
                 Vector2 home = props[0].at;
-                const float float_ = 1f;
+                const float tile = 1f;
                 for (int tries = 0, placed = 0; placed < 2 && tries < 64; tries++)
                 {
-                    float a2 = (float)rng.NextDouble() * Mathf.PI * 2f;
-                    float dist = float_ * 1.5f + (float)rng.NextDouble() * float_ * 1.5f;
-                    Vector2 c = home + new Vector2(Mathf.Cos(a2), Mathf.Sin(a2)) * dist;
+                    float angle = (float)rng.NextDouble() * Mathf.PI * 2f;
+                    float dist = tile * 1.5f + (float)rng.NextDouble() * tile * 1.5f;
+                    Vector2 c = home + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * dist;
                     if (!Candidate(c) || InRows(c, 0.5f)
                         || !RiftClearance.Clear(c, rifts, size, 0.5f)) continue;
                     props.Add(new SeaProp { key = Gull, at = c });
