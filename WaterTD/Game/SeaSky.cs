@@ -148,7 +148,7 @@ namespace WaterTD.Game
     // the texel size for a zoom: the nearest octave of BaseTexel, kept while the held size stays within 0.54 octaves of the zoom.
     public static float TexelStep(float ortho, float held = 0f)
     {
-      var raw = Mathf.Log(Mathf.Max(ortho, 0.001f / 1f) / RefOrtho, 2f);
+      var raw = Mathf.Log(Mathf.Max(ortho, 0.001f) / RefOrtho, 2f);
       if (held > 0f)
       {
         var wanted = Mathf.Log(held / BaseTexel, 2f); // which band the held size belongs to (held is always a whole-band size): stay while raw remains within 0.54 of it.
@@ -248,8 +248,7 @@ namespace WaterTD.Game
       {
         var r = Ripples[i];
         if (r.strength <= 0f) continue;
-        var world = RippleWorld(r, camPos, cam.orthographicSize, scr);
-        rippleA[rn] = world;
+        rippleA[rn] = RippleWorld(r, camPos, cam.orthographicSize, scr);
         rippleB[rn] = new Vector4(r.strength, 0, 0, 0);
         rn++;
       }

@@ -39,11 +39,11 @@ namespace WaterTD.Game
             HudSkin.Title(page.transform, Loc.T("menu.settings"), 32);
 
             Slider master = HudSkin.SliderRow(page.transform, Loc.T("settings.master"), GameSettings.Master,
-                _ => GameSettings.Master = _, GameSettings.Save);
+                value => GameSettings.Master = value, GameSettings.Save);
             Slider music = HudSkin.SliderRow(page.transform, Loc.T("settings.music"), GameSettings.Music,
-                _ => GameSettings.Music = _, GameSettings.Save);
+                value => GameSettings.Music = value, GameSettings.Save);
             Slider effects = HudSkin.SliderRow(page.transform, Loc.T("settings.effects"), GameSettings.Effects,
-                _ => GameSettings.Effects = _, GameSettings.Save);
+                value => GameSettings.Effects = value, GameSettings.Save);
 
             Button modeBtn = null, resBtn = null, vsBtn = null, capBtn = null, muteBtn = null;
             Button fpsBtn = null, uiBtn = null, speedBtn = null, edgeBtn = null, shakeBtn = null, monitorBtn = null;
@@ -421,7 +421,7 @@ namespace WaterTD.Game
                 Current = this;
                 foreach ((Language lang, Button button) in rows)
                 {
-                    ((Graphic)button.GetComponentInChildren<Text>(true)).color =
+                    button.GetComponentInChildren<Text>(true).color =
                         lang == GameSettings.Language ? HudSkin.BlueInk : HudSkin.Ink;
                 }
 

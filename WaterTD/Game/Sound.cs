@@ -66,13 +66,13 @@ namespace WaterTD.Game
 
 		public static AudioClip Clip(string path)
 		{
-			if (clips.TryGetValue(path, out AudioClip stream))
-				return stream;
-			stream = Resources.Load<AudioClip>("Audio/" + path);
-			if (stream == null)
+			if (clips.TryGetValue(path, out AudioClip clip))
+				return clip;
+			clip = Resources.Load<AudioClip>("Audio/" + path);
+			if (clip == null)
 				Debug.LogWarning("Sound: no clip at Resources/Audio/" + path);
-			clips[path] = stream;
-			return stream;
+			clips[path] = clip;
+			return clip;
 		}
 
 		// The clip at path, then path_2, path_3 ... until one is missing or MaxTakes is reached.

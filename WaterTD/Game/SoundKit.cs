@@ -484,7 +484,7 @@ namespace WaterTD.Game
 
         public static string MixReport()
         {
-            return string.Format("pool peak {0}/{1}, dropped {2}, ", Sound.PeakInUse, 16, Sound.Dropped)
+            return string.Format("pool peak {0}/{1}, dropped {2}, ", Sound.PeakInUse, Sound.PoolSize, Sound.Dropped)
                  + string.Format("stolen {0}; output peak {1:0.000} ", Sound.Stolen, OutputPeak)
                  + string.Format("({0:0.0} dBFS), rms {1:0.000}", AudioBuses.LinearToDb(OutputPeak), OutputRms);
         }

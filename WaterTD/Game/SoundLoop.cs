@@ -120,7 +120,7 @@ namespace WaterTD.Game
             }
 
             float chain = Sound.SourceVolume(level, settings, onMixer);
-            float p1 = Mathf.Clamp(pan, -1f, 1f);
+            float clampedPan = Mathf.Clamp(pan, -1f, 1f);
             if (chain != p.volume)
             {
                 src.volume = chain;
@@ -131,10 +131,10 @@ namespace WaterTD.Game
                 src.pitch = rate;
                 p.pitch = rate;
             }
-            if (p1 != p.pan)
+            if (clampedPan != p.pan)
             {
-                src.panStereo = p1;
-                p.pan = p1;
+                src.panStereo = clampedPan;
+                p.pan = clampedPan;
             }
             if (filter != null && cutoff != p.cutoff)
             {

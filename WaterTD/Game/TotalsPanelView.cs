@@ -112,7 +112,7 @@ namespace WaterTD.Game
             rt.pivot = rt.anchorMax = rt.anchorMin = new Vector2(0f, 1f);
             rt.anchoredPosition = new Vector2(4f, -58f);
             rt.sizeDelta = new Vector2(Width, 0f);
-            ((Image)panel.transform.Find("Bg").GetComponent<Image>()).raycastTarget = false;
+            panel.transform.Find("Bg").GetComponent<Image>().raycastTarget = false;
             GameObject tabs = new GameObject("Tabs", typeof(RectTransform));
             tabs.transform.SetParent(panel.transform, false);
             HorizontalLayoutGroup row = tabs.AddComponent<HorizontalLayoutGroup>();
@@ -186,9 +186,9 @@ namespace WaterTD.Game
         {
             double max = 0;
             foreach (Row r in rows) max = Math.Max(max, r.value);
-            Color clear = damage ? HudSkin.Accent : HudSkin.Ink;
-            Color fill = Dim(clear, damage ? 0.72f : 0.42f);
-            Color top = Dim(clear, 0.8f);
+            Color colour = damage ? HudSkin.Accent : HudSkin.Ink;
+            Color fill = Dim(colour, damage ? 0.72f : 0.42f);
+            Color top = Dim(colour, 0.8f);
             for (int i = 0; i < rows.Count; i++)
             {
                 RowView v = i < pool.Count ? pool[i] : MakeRow();

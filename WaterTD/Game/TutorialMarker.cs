@@ -133,14 +133,14 @@ namespace WaterTD.Game
             alsoImg.raycastTarget = false;
             alsoGo.SetActive(false);
 
-            var o = new GameObject("Arrow", typeof(RectTransform));
-            o.transform.SetParent(root, false);
-            arrowRt = (RectTransform)o.transform;
+            var arrowGo = new GameObject("Arrow", typeof(RectTransform));
+            arrowGo.transform.SetParent(root, false);
+            arrowRt = (RectTransform)arrowGo.transform;
             arrowRt.anchorMin = arrowRt.anchorMax = new Vector2(0.5f, 0.5f);
             arrowRt.pivot = Vector2.zero;
-            arrowImg = o.AddComponent<RawImage>();
+            arrowImg = arrowGo.AddComponent<RawImage>();
             arrowImg.raycastTarget = false;
-            o.SetActive(false);
+            arrowGo.SetActive(false);
 
             var holder = new GameObject("CardHolder", typeof(RectTransform));
             holder.transform.SetParent(root, false);
@@ -292,8 +292,8 @@ namespace WaterTD.Game
         {
             var v = card.GetComponent<VerticalLayoutGroup>();
             var pad = (int)(on ? CardPadX - 2f : CardPadX);
-            v.padding = new RectOffset(pad, pad, on ? 8 : CardPadY, on ? 8 : CardPadY);
-            v.spacing = on ? 4 : CardSpacing;
+            v.padding = new RectOffset(pad, pad, on ? CompactPadY : CardPadY, on ? CompactPadY : CardPadY);
+            v.spacing = on ? CompactSpacing : CardSpacing;
             var s = on ? CompactLineSpacing : BodyLineSpacing;
             cardBody.lineSpacing = s;
             cardWarn.lineSpacing = s;

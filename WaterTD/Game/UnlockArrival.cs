@@ -32,7 +32,7 @@ namespace WaterTD.Game
         /// its order. Slot-relative, so a slot that is shown later still gets its wait.
         /// </summary>
         public static float StartDelay(bool turret, int order) =>
-            (turret ? TurretBeat : AbilityBeat) + Mathf.Max(0, order) * StaggerFrames / 30f;
+            (turret ? TurretBeat : AbilityBeat) + Mathf.Max(0, order) * StaggerFrames / PixelMotion.Fps;
 
         /// <summary>Whether a slot of this kind still owes its reveal.</summary>
         public static bool Owed(bool turret, int kind)
@@ -195,7 +195,7 @@ namespace WaterTD.Game
             r.sparkV.rectTransform.sizeDelta = new Vector2(1f, size);
             r.sparkBox.rectTransform.sizeDelta = new Vector2(thick, thick);
 
-            float u = (t / 2 * 2 + 1) / 30f;                        // the arc sampled at the middle of each two-frame hold
+            float u = (t / 2 * 2 + 1) / PixelMotion.Fps;          // the arc sampled at the middle of each two-frame hold
             for (int i = 0; i < r.pieces.Count; i++)
             {
                 var p = r.pieces[i];

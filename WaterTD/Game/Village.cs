@@ -163,7 +163,7 @@ namespace WaterTD.Game
         private int[] orderBuf = Array.Empty<int>();
         private Vector2[] positionsBuf = Array.Empty<Vector2>();
         private readonly NearestHitSorter sorter = new NearestHitSorter();
-        private readonly string[,] villagerKeys = new string[8, PoseCount];
+        private readonly string[,] villagerKeys = new string[VillageArt.Looks, PoseCount];
 
         private void BuildWaterline(WaterlinePlan plan)
         {
@@ -173,7 +173,7 @@ namespace WaterTD.Game
             {
                 float half = (b.ns ? Waterline.BagNS.x : Waterline.BagEW.y) * 0.5f;
                 AddPiece("Sandbag", b.ns ? ns : ew, b.variant, b.at,
-                    sortY: b.at.y - b.course * 4f * 0.0625f,
+                    sortY: b.at.y - b.course * Waterline.Course,
                     near: b.depth - half, mid: b.depth, far: b.depth + half);
             }
         }
@@ -278,7 +278,7 @@ namespace WaterTD.Game
             for (int i = 0; i < pop; i++)
             {
                 var at = map.RandomStand(rng);
-                brains.Add(new VillagerBrain(i, i % 8, at));
+                brains.Add(new VillagerBrain(i, i % VillageArt.Looks, at));
                 villagerViews.Add(NewRenderer("Villager " + i, Order));
             }
             for (int i = 0; i < 4; i++)
@@ -330,7 +330,7 @@ namespace WaterTD.Game
             if (Live == this) Live = null;
             if (roadTex != null)
             {
-                if (terrainRenderer != null && terrainRenderer.Roads == (Texture)roadTex)
+                if (terrainRenderer != null && terrainRenderer.Roads == roadTex)
                     terrainRenderer.SetRoads(null, default);
                 Destroy(roadTex);
             }
@@ -371,12 +371,12 @@ namespace WaterTD.Game
             float now = Time.time;
             float dt = Time.deltaTime;
             LevelPhase phase = game.Flow.Phase;
-            float cy = game.BaseHp != null && game.BaseHp.MaxHp > 0f
+            float soak = game.BaseHp != null && game.BaseHp.MaxHp > 0f
                 ? 1f - Mathf.Clamp01(game.BaseHp.Hp / game.BaseHp.MaxHp) : 0f;
             // The stain's reach follows the renderer's: one field, one boundary.
             float reach = terrainRenderer != null ? terrainRenderer.SoakReach : ground.MaxDepth + 2.7f;
             float fringe = terrainRenderer != null ? terrainRenderer.SoakFringe : 2.2f;
-            float front = StainFront.Depth(cy, reach);
+            float front = StainFront.Depth(soak, reach);
             WaterReading water = default(WaterReading);
             if (phase == LevelPhase.Wave && sim != null && game.WaterOnMap > 0)
             {

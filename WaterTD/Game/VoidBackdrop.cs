@@ -109,12 +109,12 @@ namespace WaterTD.Game
             /// also carries the drop shadow.</summary>
             public IEnumerable<RectInt> Strips()
             {
-                const int o = VoidBackdrop.SideRim;
+                const int rim = VoidBackdrop.SideRim;
                 const int east = 10;
-                const int a = VoidBackdrop.FaceRows + VoidBackdrop.FootRows + VoidBackdrop.ShadowPx;   // 25
-                yield return new RectInt(X0 - o, Y0 - a, (X1 - X0) + o + east, a);
-                yield return new RectInt(X0 - o, Y1, (X1 - X0) + 2 * o, VoidBackdrop.FootRows);
-                yield return new RectInt(X0 - o, Y0, o, Y1 - Y0);
+                const int southRows = VoidBackdrop.FaceRows + VoidBackdrop.FootRows + VoidBackdrop.ShadowPx;   // 25
+                yield return new RectInt(X0 - rim, Y0 - southRows, (X1 - X0) + rim + east, southRows);
+                yield return new RectInt(X0 - rim, Y1, (X1 - X0) + 2 * rim, VoidBackdrop.FootRows);
+                yield return new RectInt(X0 - rim, Y0, rim, Y1 - Y0);
                 yield return new RectInt(X1, Y0, east, Y1 - Y0);
             }
 
@@ -326,21 +326,20 @@ namespace WaterTD.Game
             var f = FindAnyObjectByType<TerrainFieldGpu>();
             if (f == null || f.Field == null || cam == null) return;
             TerrainField field = f.Field;
-            const int O = SideRim, K = FaceRows, J = FootRows, N = NorthLip;
 
             var box = new Vector2(field.Width, field.Height) * field.TexelSize;
             var origin = field.OriginWS;
-            var shelf = new Vector2(O, K + J) / Ppu;
+            var shelf = new Vector2(SideRim, FaceRows + FootRows) / Ppu;
             sea = gameObject.AddComponent<SeaSky>();
             sea.SetSeed(game != null && game.Level != null ? game.Level.name : "level");
-            sea.SetLevel(origin - shelf, origin + box + new Vector2(O, N) / Ppu);
+            sea.SetLevel(origin - shelf, origin + box + new Vector2(SideRim, NorthLip) / Ppu);
             if (game != null && game.Level != null)
             {
                 LevelAsset level = game.Level;
                 ThemeLook look = level.Theme.look;
-                var ctx = SeaProps.Place(level, origin, origin + box, look,
+                var props = SeaProps.Place(level, origin, origin + box, look,
                     LevelAsset.SeedFor(level.name));
-                SeaPropsView.Build(ctx, ArtPipeline.SpriteLibrary.Load(), look, sea, transform);
+                SeaPropsView.Build(props, ArtPipeline.SpriteLibrary.Load(), look, sea, transform);
 
                 var rig = cam.GetComponent<CameraRig>();
                 Vector2 farthest = rig != null ? rig.FarthestSeen(box)
