@@ -532,7 +532,7 @@ namespace WaterTD.Meta
             urt.anchorMin = urt.anchorMax = new Vector2(0.5f, 0f);
             urt.pivot = new Vector2(0.5f, 1f);
             urt.anchoredPosition = new Vector2(0f, -4f);
-            urt.sizeDelta = new Vector2(70f, 14f);
+            urt.sizeDelta = new Vector2(70f, UnderHeight);
             var urow = under.AddComponent<HorizontalLayoutGroup>();
             urow.spacing = 2f;
             urow.childAlignment = TextAnchor.MiddleCenter;
@@ -541,7 +541,7 @@ namespace WaterTD.Meta
             var mrow = new GameObject("Marks", typeof(RectTransform));
             mrow.transform.SetParent(under.transform, false);
             var mle = mrow.AddComponent<LayoutElement>();
-            mle.minHeight = mle.preferredHeight = 14f;
+            mle.minHeight = mle.preferredHeight = IslandMarkSize;
             var pips = new Image[1 + (campaign.challenges?.Length ?? 0)];
             for (int p = pips.Length - 1; p >= 0; p--)
             {
@@ -551,8 +551,8 @@ namespace WaterTD.Meta
                 var prt = (RectTransform)pip.transform;
                 prt.pivot = new Vector2(0f, 0.5f);
                 prt.anchorMin = prt.anchorMax = new Vector2(0f, 0.5f);
-                prt.sizeDelta = new Vector2(14f, 14f);
-                prt.anchoredPosition = new Vector2(p * 5f, 0f);
+                prt.sizeDelta = new Vector2(IslandMarkSize, IslandMarkSize);
+                prt.anchoredPosition = new Vector2(p * IslandMarkStep, 0f);
                 pips[p] = pip;
             }
             mrow.SetActive(false);
@@ -594,15 +594,15 @@ namespace WaterTD.Meta
             Vector2 box = island.sizeDelta;
             string key = SpriteKeys.Ui(box.x < 1.3f * box.y ? "island_lock_sq" : "island_lock");
             if (!HudSkin.HasRealIcon(key)) return;
-            Sprite tex = SpriteLibrary.Load().Resolve(key);
+            Sprite art = SpriteLibrary.Load().Resolve(key);
             var go = new GameObject("Lock", typeof(RectTransform));
             go.transform.SetParent(island, false);
             var img = go.AddComponent<Image>();
-            img.sprite = tex;
+            img.sprite = art;
             img.raycastTarget = false;
             var rt = (RectTransform)go.transform;
             rt.pivot = rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
-            rt.sizeDelta = tex.rect.size;
+            rt.sizeDelta = art.rect.size;
             rt.anchoredPosition = Vector2.zero;
         }
 
@@ -612,7 +612,7 @@ namespace WaterTD.Meta
         /// </summary>
         public static List<float> DotXs(float from, float to)
         {
-            const float step = 6f, edge = 4f;
+            const float step = DotPitch, edge = DotInset;
             var xs = new List<float>();
             float a = from + edge, b = to - edge;
             if (b < a) return xs;
@@ -631,7 +631,7 @@ namespace WaterTD.Meta
                 go.transform.SetParent(parent, false);
                 var rt = (RectTransform)go.transform;
                 rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
-                rt.sizeDelta = new Vector2(2f, 2f);
+                rt.sizeDelta = new Vector2(DotSize, DotSize);
                 rt.anchoredPosition = new Vector2(x, PathY);
                 var img = go.AddComponent<Image>();
                 img.sprite = ProceduralSprites.Pixel();
@@ -754,7 +754,7 @@ namespace WaterTD.Meta
                 if (show) cells[p].sprite = lib.Resolve(SpriteKeys.Ui(pips[p]));
             }
             var le = row.GetComponent<LayoutElement>();
-            le.minWidth = le.preferredWidth = 14f + Mathf.Max(0, pips.Count - 1) * 5f;
+            le.minWidth = le.preferredWidth = IslandMarkSize + Mathf.Max(0, pips.Count - 1) * IslandMarkStep;
         }
 
         /// <summary>An island's number colour: soft for a locked level, else the state's colour.</summary>
@@ -809,7 +809,7 @@ namespace WaterTD.Meta
             b.GetComponent<HorizontalLayoutGroup>().childAlignment = TextAnchor.MiddleCenter;
             SetChrome(b, "button");
             var bg = b.transform.Find("Bg");
-            if (bg != null) bg.GetComponent<Image>().color = new Color(1f, 1f, 1f, 0.5f);
+            if (bg != null) bg.GetComponent<Image>().color = new Color(1f, 1f, 1f, LockedPlankAlpha);
             b.interactable = false;
             return b;
         }
@@ -1268,7 +1268,7 @@ namespace WaterTD.Meta
                     foreach (var (rt, born) in swells)
                     {
                         float age = (now - born) / Seconds;
-                        if (age < 0f || SeaSky.Ripples.Count >= 16) continue;
+                        if (age < 0f || SeaSky.Ripples.Count >= SeaSky.MaxRipples) continue;
                         SeaSky.Ripples.Add(new SeaSky.Ripple
                         {
                             screen = rt.position,
@@ -1346,7 +1346,7 @@ namespace WaterTD.Meta
                     float e = Ease.OutCubic(t / Fly);
                     rt.anchoredPosition = Whole(Vector2.Lerp(rest, center, e));
                     // Scales in quarters, so the pixel art keeps whole steps.
-                    rt.localScale = Vector3.one * (Mathf.Round(Mathf.Lerp(1f, 3f, e) * 4f) / 4f);
+                    rt.localScale = Vector3.one * (Mathf.Round(Mathf.Lerp(1f, MomentScale, e) * 4f) / 4f);
                     dim.color = new Color(DimTone.r, DimTone.g, DimTone.b, t < 0.06f ? 0.2f : t < 0.12f ? 0.4f : 0.6f);
                     return;
                 }
@@ -1355,7 +1355,7 @@ namespace WaterTD.Meta
                 {
                     lit = true;
                     rt.anchoredPosition = center;
-                    rt.localScale = Vector3.one * 3f;
+                    rt.localScale = Vector3.one * MomentScale;
                     dim.color = new Color(DimTone.r, DimTone.g, DimTone.b, 0.6f);
                     // The map takes its open tone under the flash.
                     page.maps[i].color = Color.white;
@@ -1387,7 +1387,7 @@ namespace WaterTD.Meta
                     rays.enabled = false;
                     FlashAt(flash, 1f);
                     rt.anchoredPosition = Whole(Vector2.Lerp(center, rest, e));
-                    rt.localScale = Vector3.one * (Mathf.Round(Mathf.Lerp(3f, 1f, e) * 4f) / 4f);
+                    rt.localScale = Vector3.one * (Mathf.Round(Mathf.Lerp(MomentScale, 1f, e) * 4f) / 4f);
                     dim.color = new Color(DimTone.r, DimTone.g, DimTone.b, r < 0.6f ? 0.6f : r < 0.8f ? 0.4f : 0.2f);
                     return;
                 }

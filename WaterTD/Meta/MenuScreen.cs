@@ -382,18 +382,18 @@ namespace WaterTD.Meta
                     hg.childAlignment = TextAnchor.MiddleCenter;
                     hg.childControlHeight = hg.childControlWidth = true;
                     hg.childForceExpandHeight = hg.childForceExpandWidth = false;
-                    Image piggy = WaterTD.Game.HudSkin.IconCell(link.transform, "ui.icon.youtube_s");
-                    piggy.raycastTarget = true;
+                    Image youtubeMark = WaterTD.Game.HudSkin.IconCell(link.transform, "ui.icon.youtube_s");
+                    youtubeMark.raycastTarget = true;
                     UnityEngine.UI.Text channel = WaterTD.Game.HudSkin.Label(link.transform, Loc.T("credits.composer_channel"), 16);
                     channel.alignment = TextAnchor.MiddleCenter;
                     channel.color = WaterTD.Game.HudSkin.InkSoft;
                     channel.raycastTarget = true;
                     // The mark's cell matches the text's height, nudged down a pixel.
-                    LayoutElement piggySize = piggy.transform.parent.GetComponent<LayoutElement>();
-                    piggySize.preferredHeight = piggySize.minHeight = channel.preferredHeight;
-                    piggy.rectTransform.anchoredPosition += Vector2.down;
+                    LayoutElement youtubeMarkSize = youtubeMark.transform.parent.GetComponent<LayoutElement>();
+                    youtubeMarkSize.preferredHeight = youtubeMarkSize.minHeight = channel.preferredHeight;
+                    youtubeMark.rectTransform.anchoredPosition += Vector2.down;
                     Button linkHit = link.AddComponent<UnityEngine.UI.Button>();
-                    linkHit.targetGraphic = piggy; // only the mark tints
+                    linkHit.targetGraphic = youtubeMark; // only the mark tints
                     ColorBlock lc = linkHit.colors;
                     lc.normalColor = new Color(0.85f, 0.85f, 0.85f);
                     lc.highlightedColor = lc.selectedColor = Color.white;

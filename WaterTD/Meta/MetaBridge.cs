@@ -288,7 +288,7 @@ namespace WaterTD.Meta
             SkillEffects effects = tree != null ? SkillTree.Resolve(tree, save) : SkillEffects.DevDefaults;
 
             var bySource = game.KillsBySource;
-            int killed = bySource.Item1 + bySource.Item3 + bySource.Item2;
+            int killed = bySource.flame + bySource.ability + bySource.drain;
             float weightedKills = (killed + game.EvaporatedWater) * game.KillWorth;
             ChallengeDef challenge = game.Challenge;
             LevelAsset level = game.Level;

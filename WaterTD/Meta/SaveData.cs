@@ -13,7 +13,7 @@ namespace WaterTD.Meta {
         // this build knows makes the loaded save read-only.
         public int lastTreeVersion;
 
-        public int version = 3;
+        public int version = CurrentVersion;
         public int basicPoints;
         public int clearPoints;
         public int perfectPoints;

@@ -69,8 +69,7 @@ namespace WaterTD.Meta
             else
             {
                 r.next = r.now;
-                float one = Shown(r.now, r.dp);
-                r.step = one - Shown(Value(n.effect, SkillTree.Resolve(t, s, n.id, -1), defs).value ?? r.now, r.dp);
+                r.step = Shown(r.now, r.dp) - Shown(Value(n.effect, SkillTree.Resolve(t, s, n.id, -1), defs).value ?? r.now, r.dp);
             }
             return true;
         }

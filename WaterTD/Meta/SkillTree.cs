@@ -252,9 +252,9 @@ namespace WaterTD.Meta
     {
       int banked(CostKind kind, int amount) => before41 && kind == CostKind.Basic ? amount * BasicRescale : amount;
       SkillNode lookup(string id) => before47 ? Node46(id) : t.Find(id);
-      int span = 0;
+      int total = 0;
       SkillNode n = lookup(p.nodeId);
-      if (n == null && Replaced.TryGetValue(p.nodeId, out var prey)) n = lookup(prey);
+      if (n == null && Replaced.TryGetValue(p.nodeId, out var replacement)) n = lookup(replacement);
       if (n == null && RetiredCurves.TryGetValue(p.nodeId, out var lost)) n = lost;
       if (n != null)
       {
@@ -268,9 +268,9 @@ namespace WaterTD.Meta
           {
             int amount = banked(ancient[k].kind, ancient[k].amount);
             pay(ancient[k].kind, amount);
-            span += amount;
+            total += amount;
           }
-          return span;
+          return total;
         }
         for (int k = 0; k < ranks; k++)
         {
@@ -285,22 +285,22 @@ namespace WaterTD.Meta
           else if (c.kind == CostKind.Basic && before42) amount = PriceAt41(n, k);
           else if (c.kind == CostKind.Basic && curved) amount = SkillNode.CurveCost(cur.Item1, cur.Item2, k);
           pay(c.kind, amount);
-          span += amount;
+          total += amount;
         }
-        return span;
+        return total;
       }
-      if (Retired.TryGetValue(p.nodeId, out var low))
+      if (Retired.TryGetValue(p.nodeId, out var retired))
       {
-        int rows = Mathf.Min(p.ranks, low.Length);
+        int rows = Mathf.Min(p.ranks, retired.Length);
         for (int k = 0; k < rows; k++)
         {
-          int amount = banked(low[k].kind, low[k].amount);
-          pay(low[k].kind, amount);
-          span += amount;
+          int amount = banked(retired[k].kind, retired[k].amount);
+          pay(retired[k].kind, amount);
+          total += amount;
         }
       }
       // An id no tree and no ledger names refunds nothing.
-      return span;
+      return total;
     }
 
     private static SkillNode Ghost(string id, float first)
@@ -572,8 +572,8 @@ namespace WaterTD.Meta
     public static SkillNode Node46(string id)
     {
       if (string.IsNullOrEmpty(id)) return null;
-      if (Listed46.TryGetValue(id, out var deck))
-        return new SkillNode { id = id, role = NodeRole.Perk, rankCosts = deck };
+      if (Listed46.TryGetValue(id, out var costs))
+        return new SkillNode { id = id, role = NodeRole.Perk, rankCosts = costs };
       int tier = TierOf(id);
       if (!Curves46.TryGetValue(FamilyOf(id), out var c) || tier > c.Item3) return null;
       return Ghost(id, c.Item1 * Mathf.Pow(4f, tier - 1), c.Item2, 5);
@@ -754,15 +754,15 @@ namespace WaterTD.Meta
         return;
       }
       // Ranks past the node's MaxRanks give no effect.
-      int n2 = UnityEngine.Mathf.Min(owned, n.MaxRanks);
-      if (n2 <= 0) return;
-      float amt = n.perRank * n2;
+      int ranks = UnityEngine.Mathf.Min(owned, n.MaxRanks);
+      if (ranks <= 0) return;
+      float amt = n.perRank * ranks;
       float frac = amt / 100f; // percent-style effects apply as a fraction
       int whole = UnityEngine.Mathf.RoundToInt(amt);
       switch (n.effect)
       {
         case SkillEffectKind.UnlockFastForward: fx.fastForward = true; break;
-        case SkillEffectKind.KindCapPlus: fx.AddKindCap((BuildableKind)(int)n.perRank, n2); break;
+        case SkillEffectKind.KindCapPlus: fx.AddKindCap((BuildableKind)(int)n.perRank, ranks); break;
         case SkillEffectKind.BasicPointPercent: fx.basicPointMult += frac; break;
         case SkillEffectKind.BasicPointFlat: fx.basicPointFlat += amt; break;
         case SkillEffectKind.BaseHpFlat: fx.bonusBaseHp += amt; break;

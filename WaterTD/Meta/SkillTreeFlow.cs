@@ -34,7 +34,7 @@ namespace WaterTD.Meta
         {
             var px = new List<Vector2Int>();
             if (key < 0 || key >= RippleKeys) return px;
-            int radius = Mathf.RoundToInt(shape == "node_circle" ? 13f : shape == "node_hub" ? 28f : shape == "node_hex" ? 16f : 20f) + RippleGap + RippleStep * key;
+            int radius = Mathf.RoundToInt(shape == "node_circle" ? SkillTreeIslands.NodeRadius : shape == "node_hub" ? SkillTreeIslands.HubRadius : shape == "node_hex" ? SkillTreeIslands.HexRadius : SkillTreeIslands.DiamondRadius) + RippleGap + RippleStep * key;
             var rng = new System.Random(seed * 31 + key);
             float keep = RippleKeep(key);
             int minX = Mathf.FloorToInt(c.x) - radius - 2, maxX = Mathf.FloorToInt(c.x) + radius + 2;

@@ -84,7 +84,7 @@ namespace WaterTD.Meta
         /// <summary>The excess left of rank <paramref name="k"/>'s centred pips.</summary>
         public static float RankPipLeft(int k)
         {
-            return -Mathf.Floor((k * 4f - 1f) * 0.5f);
+            return -Mathf.Floor((k * MarkPitch - 1f) * 0.5f);
         }
 
         // --- Membership ---------------------------------------------------------------------------------
@@ -173,30 +173,30 @@ namespace WaterTD.Meta
             float half = SkillTreeLayout.TileSizeFor(n) * 0.5f;
             float priceY = SkillTreeTile.PriceY(shape);
 
-            var armour = new Rect[]
+            var parts = new Rect[]
             {
                 Rect.MinMaxRect(-half, -half, half, half),
                 Rect.MinMaxRect(stripX0, priceY - priceHalf, stripX1, priceY + priceHalf)
             };
-            if (n.MaxRanks <= 1) return armour;
+            if (n.MaxRanks <= 1) return parts;
 
             if (n.Endless)
             {
                 return new[]
                 {
-                    armour[0],
-                    armour[1],
+                    parts[0],
+                    parts[1],
                     Rect.MinMaxRect(-15f, -30f, 15f, -18f)
                 };
             }
 
             // the rank pips sit below the tile
             float topY = half - 1f;
-            float x0 = RankPipLeft(n.MaxRanks), x1 = x0 + n.MaxRanks * 4f - 1f;
+            float x0 = RankPipLeft(n.MaxRanks), x1 = x0 + n.MaxRanks * MarkPitch - 1f;
             return new[]
             {
-                armour[0], armour[1],
-                Rect.MinMaxRect(x0, -(topY + 4f + 3f), x1, -(topY + 4f))
+                parts[0], parts[1],
+                Rect.MinMaxRect(x0, -(topY + MarksDrop + MarksHeight), x1, -(topY + MarksDrop))
             };
         }
 
@@ -620,13 +620,13 @@ namespace WaterTD.Meta
         /// </summary>
         private static Dictionary<string, (double, double)> Seed(List<string> islands, List<(string, string)> links)
         {
-            var head = new Dictionary<string, int>();
-            for (int i = 0; i < islands.Count; i++) head[islands[i]] = 0;
+            var depth = new Dictionary<string, int>();
+            for (int i = 0; i < islands.Count; i++) depth[islands[i]] = 0;
             for (int r = 0; r < islands.Count; r++)
                 for (int i = 0; i < links.Count; i++)
                 {
                     var (a, b) = links[i];
-                    if (head.ContainsKey(a) && head.ContainsKey(b)) head[b] = Math.Max(head[b], head[a] + 1);
+                    if (depth.ContainsKey(a) && depth.ContainsKey(b)) depth[b] = Math.Max(depth[b], depth[a] + 1);
                 }
             var levels = new SortedDictionary<int, List<string>>();
             var seeds = new Dictionary<string, (double, double)>();
@@ -644,7 +644,7 @@ namespace WaterTD.Meta
                 if (!fixedHub)
                 {
                     List<string> level;
-                    if (!levels.TryGetValue(head[island], out level)) levels[head[island]] = level = new List<string>();
+                    if (!levels.TryGetValue(depth[island], out level)) levels[depth[island]] = level = new List<string>();
                     level.Add(island);
                 }
             }
@@ -790,15 +790,15 @@ namespace WaterTD.Meta
                 foreach (var dir in dirs) near[k] = Math.Min(near[k], AngleDistDeg(at, dir));
             }
             var slots = new List<int>();
-            var newcomers = new List<int>();
-            for (int i = 0; i < n; i++) { slots.Add(i); newcomers.Add(i); }
+            var bySize = new List<int>();
+            for (int i = 0; i < n; i++) { slots.Add(i); bySize.Add(i); }
             slots.Sort((x, y) => near[x] != near[y] ? near[x].CompareTo(near[y]) : x.CompareTo(y));
-            newcomers.Sort((x, y) => {
+            bySize.Sort((x, y) => {
                 if (fams[x].Count == fams[y].Count) return x.CompareTo(y);
                 return fams[x].Count.CompareTo(fams[y].Count);
             });
             var nearest = new List<SkillNode>[n];
-            for (int i = 0; i < n; i++) nearest[slots[i]] = fams[newcomers[i]];
+            for (int i = 0; i < n; i++) nearest[slots[i]] = fams[bySize[i]];
             return new List<List<SkillNode>>(nearest);
         }
 
@@ -946,10 +946,10 @@ namespace WaterTD.Meta
                     {
                         double qx, qy;
                         var dp = SegDist(ax, ay, bx, by, px, py, out qx, out qy);
-                        var vOwn = pr + LinkClear;
-                        if (dp >= vOwn) continue;
+                        var need = pr + LinkClear;
+                        if (dp >= need) continue;
                         // A point on the far side of the link from the hub has to cross it.
-                        push = Math.Max(push, qx * nx + qy * ny >= 0 ? vOwn - dp : vOwn + dp);
+                        push = Math.Max(push, qx * nx + qy * ny >= 0 ? need - dp : need + dp);
                     }
                     if (push <= 0) continue;
                     bad = "the " + l.Item1 + " - " + l.Item2 + " link and " + island;
@@ -988,7 +988,7 @@ namespace WaterTD.Meta
             var now = new Dictionary<string, Vector2>();
             foreach (var p in placedChart.islets)
                 if (p.kind == IsletKind.Hub) now[p.id] = p.centre;
-                else if (p.kind == IsletKind.Node) now[p.id] = p.centre - new Vector2(0, (float)IsletDy);
+                else if (p.kind == IsletKind.Node) now[p.id] = p.centre - new Vector2(0, IsletDy);
             foreach (var node in nodes)
             {
                 Vector2 s;

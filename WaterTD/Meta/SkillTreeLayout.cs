@@ -286,14 +286,14 @@ namespace WaterTD.Meta
         public static float TiersBelow(SkillTreeAsset t, SkillNode n)
         {
             if (t == null || n == null || string.IsNullOrEmpty(n.id)) return 0f;
-            float by = 0f;
+            float sum = 0f;
             string family = SkillTree.FamilyOf(n.id);
             for (int i = 1; i < SkillTree.TierOf(n.id); i++)
             {
                 SkillNode below = t.Find(SkillTree.TierId(family, i));
-                if (below != null && below.effect == n.effect) by += below.perRank * below.MaxRanks;
+                if (below != null && below.effect == n.effect) sum += below.perRank * below.MaxRanks;
             }
-            return by;
+            return sum;
         }
         // "A/B" reads against the node's real ceiling — a cap's ceiling counts its chain; endless nodes show the rank alone.
         public static string RankText(SkillNode n, int ranks, SkillTreeAsset t)

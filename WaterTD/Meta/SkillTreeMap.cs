@@ -145,8 +145,8 @@ namespace WaterTD.Meta
             float w = textWidth > 0f ? Mathf.Min(textWidth, width) : width;
             w = 2f * Mathf.Ceil((w + 10f) * 0.5f);
             w = Mathf.Min(w, width + 10f);
-            float top = -(hubHalf + 4f);
-            return Rect.MinMaxRect(-w * 0.5f, top - 18f, w * 0.5f, top);
+            float top = -(hubHalf + SkillTreeIslands.SignDrop);
+            return Rect.MinMaxRect(-w * 0.5f, top - SkillTreeIslands.SignHeight, w * 0.5f, top);
         }
 
         public static SkillTreeMap Build(RectTransform content, SkillTreeAsset tree)
@@ -281,18 +281,18 @@ namespace WaterTD.Meta
             text.raycastTarget = false;
             // The plate clears half the hub, or half the big tile when the
             // state look draws one.
-            float hubHalf = 28f;
+            float hubHalf = SkillTreeIslands.HubRadius;
             if (SkillTreeTile.StateLook >= 4 && hubId != "home")
                 hubHalf = SkillTreeTile.BigSize("node_hub") * 0.5f;
             Rect plate = PlateRect(text.preferredWidth,
                 PlateLetters(hubId == "home" ? null : tree.Find(hubId), name), hubHalf);
             // Two outline blocks round two fill blocks: a plate with its
             // corners cut by one pixel.
-            Transform glassOf = go.transform;
-            Block(glassOf, "EdgeH", Rect.MinMaxRect(plate.xMin + 1f, plate.yMin, plate.xMax - 1f, plate.yMax), SkillTreeLayout.OutlineInk);
-            Block(glassOf, "EdgeV", Rect.MinMaxRect(plate.xMin, plate.yMin + 1f, plate.xMax, plate.yMax - 1f), SkillTreeLayout.OutlineInk);
-            Block(glassOf, "FillH", Rect.MinMaxRect(plate.xMin + 2f, plate.yMin + 1f, plate.xMax - 2f, plate.yMax - 1f), SkillTreeLayout.SignFill);
-            Block(glassOf, "FillV", Rect.MinMaxRect(plate.xMin + 1f, plate.yMin + 2f, plate.xMax - 1f, plate.yMax - 2f), SkillTreeLayout.SignFill);
+            Transform sign = go.transform;
+            Block(sign, "EdgeH", Rect.MinMaxRect(plate.xMin + 1f, plate.yMin, plate.xMax - 1f, plate.yMax), SkillTreeLayout.OutlineInk);
+            Block(sign, "EdgeV", Rect.MinMaxRect(plate.xMin, plate.yMin + 1f, plate.xMax, plate.yMax - 1f), SkillTreeLayout.OutlineInk);
+            Block(sign, "FillH", Rect.MinMaxRect(plate.xMin + 2f, plate.yMin + 1f, plate.xMax - 2f, plate.yMax - 1f), SkillTreeLayout.SignFill);
+            Block(sign, "FillV", Rect.MinMaxRect(plate.xMin + 1f, plate.yMin + 2f, plate.xMax - 1f, plate.yMax - 2f), SkillTreeLayout.SignFill);
             text.transform.SetAsLastSibling();
             // The words start one inset in from the plate's left end; a name
             // wider than its box overruns both ends evenly.
