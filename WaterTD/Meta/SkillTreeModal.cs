@@ -122,9 +122,9 @@ using static WaterTD.Localization.Loc;
                 p.wishlist.gameObject.SetActive(false);
             }
 
-            var gain = new GameObject("Foot", typeof(RectTransform));
-            gain.transform.SetParent(root.transform, false);
-            LayoutElement footElement = gain.AddComponent<LayoutElement>(); footElement.minHeight=FootRoom;
+            var foot = new GameObject("Foot", typeof(RectTransform));
+            foot.transform.SetParent(root.transform, false);
+            LayoutElement footElement = foot.AddComponent<LayoutElement>(); footElement.minHeight=FootRoom;
 
             p.BuildTab(root.transform, onBuy);
             
@@ -133,7 +133,7 @@ using static WaterTD.Localization.Loc;
             p.notch.gameObject.SetActive(false);
             if (onClose != null) {
                 p.close = HudSkin.CornerClose(root.transform, () => onClose());
-                p.close.GetComponent<RectTransform>().anchoredPosition = new Vector2(-5f,-5f);
+                p.close.GetComponent<RectTransform>().anchoredPosition = new Vector2(-CloseInset,-CloseInset);
             }
             root.SetActive(false);
             return p;
@@ -201,8 +201,8 @@ using static WaterTD.Localization.Loc;
             band.type = Image.Type.Simple;
             band.color = Band;
             // The band reaches 4 px past the row on either side.
-            band.rectTransform.offsetMin = new Vector2(-4f, 0f);
-            band.rectTransform.offsetMax = new Vector2(4f, 0f);
+            band.rectTransform.offsetMin = new Vector2(-BandReach, 0f);
+            band.rectTransform.offsetMax = new Vector2(BandReach, 0f);
             // Alternate rows carry the band.
             band.enabled = i % 2 == 0;
             var label = HudSkin.Label(go.transform, "", 16); label.color = HudSkin.InkSoft;
@@ -231,8 +231,8 @@ using static WaterTD.Localization.Loc;
             tab.pivot = new Vector2(0.5f, 0.5f);
             tab.anchoredPosition = Vector2.zero;               // straddling the card's bottom edge
             var horizontal = g.AddComponent<HorizontalLayoutGroup>();
-            int den = Mathf.RoundToInt(TabPad);
-            horizontal.padding = new RectOffset(den, den, 0, 0);
+            int pad = Mathf.RoundToInt(TabPad);
+            horizontal.padding = new RectOffset(pad, pad, 0, 0);
             horizontal.spacing = 8f;
             horizontal.childControlWidth = horizontal.childControlHeight = true;
             horizontal.childForceExpandWidth = horizontal.childForceExpandHeight = false;

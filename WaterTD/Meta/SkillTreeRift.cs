@@ -45,8 +45,8 @@ public static class SkillTreeRift
     public static Vector2 Spine(int i)
     {
         float t = i / (float)Samples;
-        float th = 6f + 34f * Mathf.Sin(t * 3.3f + 0.2f) - 52f * t;
-        return new Vector2(StartX + t * Length, th);
+        float y = 6f + 34f * Mathf.Sin(t * 3.3f + 0.2f) - 52f * t;
+        return new Vector2(StartX + t * Length, y);
     }
 
     public static float HalfHeight(int i)

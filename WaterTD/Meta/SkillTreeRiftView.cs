@@ -168,11 +168,11 @@ namespace WaterTD.Meta
         /// spine it sits and how far from the spine.</summary>
         static Opening BuildOpening(Field f)
         {
-            var out_ = new Opening();
-            const int regions = 154976;
+            var result = new Opening();
+            const int pixelCount = W * H;
             int seedCount = f.seedSd.Length;
             var pieces = new int[W * H];
-            out_.piece = pieces;
+            result.piece = pieces;
             var edge = new int[W * H];
 
             for (int i = 0; i < pieces.Length; i++)
@@ -205,7 +205,7 @@ namespace WaterTD.Meta
                 cy[i] = ((i / lx) + (float)rng.NextDouble()) * 14f;
             }
 
-            for (int i = 0; i < regions; i++)
+            for (int i = 0; i < pixelCount; i++)
             {
                 if (pieces[i] >= 0 || edge[i] < 40)
                 {
@@ -240,7 +240,7 @@ namespace WaterTD.Meta
             var sum = new Vector2[pieceCount];
             var n = new int[pieceCount];
             var pix = new List<int>();
-            for (int i = 0; i < regions; i++)
+            for (int i = 0; i < pixelCount; i++)
             {
                 int p = pieces[i];
                 if (p < 0)
@@ -253,65 +253,65 @@ namespace WaterTD.Meta
                 n[p]++;
             }
 
-            out_.pix = pix.ToArray();
-            out_.pieceC = new Vector2[pieceCount];
-            out_.pieceT = new float[pieceCount];
-            out_.inner = new bool[pieceCount];
-            out_.whole = new bool[pieceCount];
+            result.pix = pix.ToArray();
+            result.pieceC = new Vector2[pieceCount];
+            result.pieceT = new float[pieceCount];
+            result.inner = new bool[pieceCount];
+            result.whole = new bool[pieceCount];
             for (int p = 0; p < pieceCount; p++)
             {
                 if (n[p] == 0)
                 {
-                    out_.pieceT[p] = 1e9f;
+                    result.pieceT[p] = 1e9f;
                     continue;
                 }
 
                 var c = sum[p] / n[p];
-                out_.pieceC[p] = c;
+                result.pieceC[p] = c;
 
                 var raw = p < seedCount ? f.seedSd[p] : 44f;
                 float grain = Hash(p);
 
                 // Deep pieces shrink away; pieces well outside the outline never part.
-                out_.inner[p] = raw >= 10;
-                out_.whole[p] = raw <= -18;
-                if (out_.whole[p])
+                result.inner[p] = raw >= 10;
+                result.whole[p] = raw <= -18;
+                if (result.whole[p])
                 {
-                    out_.pieceT[p] = 1e9f;
+                    result.pieceT[p] = 1e9f;
                     continue;
                 }
 
                 // The centroid's position along the spine and its distance from it, scaled by
                 // the rift's half-height there.
-                float tt = Mathf.Clamp01((c.x + 0.5f - 30f) / 606f);
-                float pyDown = -116f + ((H - 1) - c.y) + 0.5f;
+                float tt = Mathf.Clamp01((c.x + 0.5f - SkillTreeRift.StartX) / SkillTreeRift.Length);
+                float pyDown = SkillTreeRift.GridY + ((H - 1) - c.y) + 0.5f;
                 float frac = Mathf.Max(0, (tt - 0.12f) / 0.88f);
                 float amp = 1.5f + (60 * Mathf.Pow(Mathf.Sin(Mathf.PI * frac), 0.7f));
-                float jaggies = Mathf.Min(1.4f, Mathf.Abs(pyDown - SpineY(tt)) / Mathf.Max(amp, 8f));
+                float offSpine = Mathf.Min(1.4f, Mathf.Abs(pyDown - SpineY(tt)) / Mathf.Max(amp, 8f));
 
-                out_.pieceT[p] = ZipAt + (ZipRun * tt) + (Widen * jaggies / 1.4f) + 0.04f * grain;
+                result.pieceT[p] = ZipAt + (ZipRun * tt) + (Widen * offSpine / 1.4f) + 0.04f * grain;
             }
 
-            out_.edge = new bool[regions];
-            foreach (int i in out_.pix)
+            result.edge = new bool[pixelCount];
+            foreach (int i in result.pix)
             {
                 int p = pieces[i], x = i % W, y = i / W;
                 int right = x < W - 1 ? pieces[i + 1] : -1;
                 int up = y < H - 1 ? pieces[i + W] : -1;
                 bool across = (right >= 0 && right != p && (right >= seedCount) == (p >= seedCount))
                    || (up >= 0 && up != p && (up >= seedCount) == (p >= seedCount));
-                out_.edge[i] = across;
+                result.edge[i] = across;
             }
 
             // The spine's texture row at every column, with a random stepped jag for the crack.
-            out_.spineRow = new int[W];
-            out_.jag = new int[W];
+            result.spineRow = new int[W];
+            result.jag = new int[W];
             int jagT = 0, jagHold = 0;
             for (int x = 0; x < W; x++)
             {
-                float tt = (x + 0.5f - 30f) / 606f;
-                out_.spineRow[x] = (tt is < -0.02f or > 1) ? -1
-                    : (H - 1) - Mathf.RoundToInt(SpineY(Mathf.Clamp01(tt)) - -116f - 0.5f);
+                float tt = (x + 0.5f - SkillTreeRift.StartX) / SkillTreeRift.Length;
+                result.spineRow[x] = (tt is < -0.02f or > 1) ? -1
+                    : (H - 1) - Mathf.RoundToInt(SpineY(Mathf.Clamp01(tt)) - SkillTreeRift.GridY - 0.5f);
 
                 if (--jagHold <= 0)
                 {
@@ -319,10 +319,10 @@ namespace WaterTD.Meta
                     jagT = Mathf.Clamp(jagT + ((rng.Next(2) == 0 ? -1 : 1) * (1 + rng.Next(2))), -3, 3);
                 }
 
-                out_.jag[x] = jagT;
+                result.jag[x] = jagT;
             }
 
-            return out_;
+            return result;
         }
 
         /// <summary>Seeds whose piece has not parted yet are hidden; a seed that just parted
@@ -401,9 +401,9 @@ namespace WaterTD.Meta
 
             // The crack grows from the left end of the spine to the right.
             float eased = Mathf.Clamp01((t - CrackAt) / CrackRun);
-            int centre = Mathf.Max(0, Mathf.RoundToInt(26f));
-            int right = Mathf.Min(W - 1, Mathf.RoundToInt(636f));
-            int reach = Mathf.RoundToInt(Mathf.Lerp(centre, right, eased));
+            int left = Mathf.Max(0, 26);
+            int right = Mathf.Min(W - 1, 636);
+            int reach = Mathf.RoundToInt(Mathf.Lerp(left, right, eased));
 
             // While growing, the last 60px flicker by one row.
             bool moving = eased < 1;
@@ -411,10 +411,10 @@ namespace WaterTD.Meta
             int flick = moving ? ((frame % 3) - 1) : 0;
 
             // The zip erases the line from the left once it starts.
-            float zipX = t < ZipAt ? -1 : Mathf.Lerp(centre, right, (t - ZipAt) / ZipRun);
+            float zipX = t < ZipAt ? -1 : Mathf.Lerp(left, right, (t - ZipAt) / ZipRun);
 
             int frontRow = -1;
-            for (int x = centre; x <= reach; x++)
+            for (int x = left; x <= reach; x++)
             {
                 int baseRow = d.spineRow[x];
                 if (baseRow < 0 || x < zipX)
@@ -818,7 +818,7 @@ namespace WaterTD.Meta
         /// <summary>The 12 Hz frame key, looping every 240 frames.</summary>
         public static int FrameAt(float seconds)
         {
-            int frames = Mathf.RoundToInt(240f);
+            int frames = 240;
             return (int)Mathf.Repeat(Mathf.Floor(seconds * 12f), frames);
         }
 
@@ -853,7 +853,7 @@ namespace WaterTD.Meta
             var rng = new System.Random(12);
 
             // Outline: top and bottom edges along the spine, jittered past the gap.
-            const int steps = 70;
+            const int steps = SkillTreeRift.Samples;
             var yTop = new float[steps + 1];
             var yBot = new float[steps + 1];
             var spX = new float[steps + 1];
@@ -886,7 +886,7 @@ namespace WaterTD.Meta
                 float t0 = Mathf.Lerp(yTop[seg], yTop[seg + 1], u), t1 = Mathf.Lerp(yBot[seg], yBot[seg + 1], u);
                 for (int y = 0; y < H; y++)
                 {
-                    float yy = -116f + y + 0.5f;
+                    float yy = SkillTreeRift.GridY + y + 0.5f;
                     if (yy >= t0 && yy <= t1)
                     {
                         inside[(y * W) + x] = true;
@@ -1001,10 +1001,10 @@ namespace WaterTD.Meta
             var still = new Color32[W * H];
             var stillSolid = new bool[W * H];
             var inBand = new bool[W * H];
-            var workersX = new List<int>();
-            var workersY = new List<int>();
-            var workerWho = new List<int>();
-            var workerBay = new List<float>();
+            var plateX = new List<int>();
+            var plateY = new List<int>();
+            var plateWho = new List<int>();
+            var plateBay = new List<float>();
             var band = new int[cand.Length];
             for (int i = 0; i < cand.Length; i++)
             {
@@ -1023,10 +1023,10 @@ namespace WaterTD.Meta
                 float need = 0.6f + (4.5f * Mathf.Clamp01((owner + 14) / 40f));
                 if (plated[bandWho[i]] && stepBias[i] > need)
                 {
-                    workersX.Add(x);
-                    workersY.Add((H - 1) - y);
-                    workerWho.Add(bandWho[i]);
-                    workerBay.Add(BayerAt(x, y));
+                    plateX.Add(x);
+                    plateY.Add((H - 1) - y);
+                    plateWho.Add(bandWho[i]);
+                    plateBay.Add(BayerAt(x, y));
                 }
             }
 
@@ -1048,10 +1048,10 @@ namespace WaterTD.Meta
                 }
             }
 
-            var px = workersX.ToArray();
-            var py = workersY.ToArray();
-            var pWho = workerWho.ToArray();
-            var pBay = workerBay.ToArray();
+            var px = plateX.ToArray();
+            var py = plateY.ToArray();
+            var pWho = plateWho.ToArray();
+            var pBay = plateBay.ToArray();
 
             // Per seed: the direction toward the spine, sway phases, and whether it drifts loose.
             var inward = new Vector2[count];
@@ -1061,7 +1061,7 @@ namespace WaterTD.Meta
             var speed = new int[count];
             for (int i = 0; i < count; i++)
             {
-                float ox = seedX[i], oy = -116f + seedY[i];
+                float ox = seedX[i], oy = SkillTreeRift.GridY + seedY[i];
                 int seg = Mathf.Clamp(Mathf.RoundToInt((ox - spX[0]) / (spX[steps] - spX[0]) * steps), 0, steps);
                 var toSpine = new Vector2(spX[seg] - ox, -(spY[seg] - oy));
                 inward[i] = toSpine.sqrMagnitude > 1e-6f ? toSpine.normalized : Vector2.zero;
@@ -1216,7 +1216,7 @@ namespace WaterTD.Meta
             }
 
             var f = field;
-            int frames = Mathf.RoundToInt(240f);
+            int frames = 240;
             float cycleT = (float)frame / frames;
 
             buf ??= new Color32[W * H];

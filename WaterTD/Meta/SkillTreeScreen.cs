@@ -251,7 +251,7 @@ namespace WaterTD.Meta
                             RiftRipple(tile, true);
                     });
                 }
-                if (Crossed(arrives + 0.45f))
+                if (Crossed(arrives + SkillTreeRiftView.PriceAfter))
                 {
                     tile.priceHeld = false;
                     RiftReapply(tile);
@@ -369,7 +369,7 @@ namespace WaterTD.Meta
                 {
                     riftSwells.RemoveAt(i);
                 }
-                else if (age >= 0f && SeaSky.Ripples.Count < 16)
+                else if (age >= 0f && SeaSky.Ripples.Count < SeaSky.MaxRipples)
                 {
                     float k = age / RiftSwellSeconds;
                     SeaSky.Ripples.Add(new SeaSky.Ripple
@@ -1321,7 +1321,7 @@ namespace WaterTD.Meta
             splashes.RemoveAll(s => s.tile == null || !SplashAt(now - s.at, out _, out _));
             foreach ((SkillTreeTile tile, float at) in splashes)
             {
-                if (SeaSky.Ripples.Count >= 16)
+                if (SeaSky.Ripples.Count >= SeaSky.MaxRipples)
                     return;
                 SplashAt(now - at, out float front, out float strength);
                 SeaSky.Ripples.Add(new SeaSky.Ripple

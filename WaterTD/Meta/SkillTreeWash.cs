@@ -95,7 +95,7 @@ public sealed class SkillTreeWash : MaskableGraphic
         void Strip(List<Vector2> cut, float from, float to)
         {
             float prev = -Reach;
-            foreach (var cut2 in cut) { Quad(prev, from, cut2.x, to); prev = cut2.y; }
+            foreach (var span in cut) { Quad(prev, from, span.x, to); prev = span.y; }
             Quad(prev, from, Reach, to);
         }
 

@@ -71,8 +71,8 @@ namespace WaterTD.Meta
                 }
             switch (stage)
             {
-                case 1:    // the carve
-                case 3:    // the canals
+                case Carve:    // the carve
+                case Canals:    // the canals
                     int bottom = H - floorRows;
                     float depth = bottom - floorRows;
                     var clear = TerrainField.SquaredDistance(letters, W, H, true);
@@ -83,7 +83,7 @@ namespace WaterTD.Meta
                         if (letters[i]) continue;
                         land[i] = true;
                         float k;
-                        if (stage == 1)    // the rain: humidity by row, plus grain
+                        if (stage == Carve)    // the rain: humidity by row, plus grain
                         {
                             float wet = (bottom - 1 - y) / depth;
                             float grain = Mathf.PerlinNoise(x * 0.017f + 3.1f, y * 0.0035f + 9.7f) * 0.7f
@@ -98,14 +98,14 @@ namespace WaterTD.Meta
                         id = 1 + Mathf.Clamp(Mathf.RoundToInt(k * 47), 0, 47);
                         idArr[i] = (uint)id;
                         }
-                    if (stage != 3) return idArr;
+                    if (stage != Canals) return idArr;
                     var component = new uint[W * H];
-                    var texts = TitleLetters.Segment(letters, W, H, 64, component);
-                    for (int k = 0; k < texts.Count; k++)
+                    var pieces = TitleLetters.Segment(letters, W, H, 64, component);
+                    for (int k = 0; k < pieces.Count; k++)
                     {
-                        var b = texts[k].Bounds;
+                        var b = pieces[k].Bounds;
                         bounds.Add(b);
-                        foreach (int i in texts[k].Texels)
+                        foreach (int i in pieces[k].Texels)
                         {
                             land[i] = false;
                             idArr[i] = (uint)(49 + k);
@@ -159,9 +159,9 @@ namespace WaterTD.Meta
             boot.gravity = sim.Settings.gravity;
             sim.Settings.gravity = boot.gravity * GravityBoost;
 
-            float right = boundsMax.y - 2f;
+            float top = boundsMax.y - 2f;
             float width = boundsMax.x - boundsMin.x;
-            if (stage == 2)    // the closing: a ring of emitters around the whole box, the four sides
+            if (stage == CloseIn)    // the closing: a ring of emitters around the whole box, the four sides
                                // each flowing inward toward a point pull in the middle
             {
                 sim.Settings.riverPull = false;
@@ -189,9 +189,9 @@ namespace WaterTD.Meta
             {
                 boot.emitters = new Vector2[16];
                 for (int i = 0; i < 16; i++)
-                    boot.emitters[i] = new Vector2(boundsMin.x + width * (i + 0.5f) / 16f, right);
+                    boot.emitters[i] = new Vector2(boundsMin.x + width * (i + 0.5f) / 16f, top);
                 boot.perEmitter = 18;
-                boot.target = stage == 3 ? 32000 : 26000;
+                boot.target = stage == Canals ? 32000 : 26000;
                 boot.jet = new Vector2(0f, -14f);
             }
             return boot;
@@ -219,7 +219,7 @@ namespace WaterTD.Meta
         public bool Rain()
         {
             if (tailDone) return false;
-            if (stage == 2)    // the pull swings side to side
+            if (stage == CloseIn)    // the pull swings side to side
             {
                 pullTick++;
                 sim.GravityPoint = new Vector2(Mathf.Sin(pullTick * 2.4f) * 16f, TitleWater.LogoCentreY);
@@ -227,8 +227,8 @@ namespace WaterTD.Meta
             if (Finished || killing) sim.KillInRegion(ids, FloorId);
             if (Finished) return true;
             if (!started) return true;    // the screen is still arriving: no water in an empty sky
-            if (stage == 1 && t > 1.54f) return true;
-            if (stage == 2 && t > CloseSeconds) return true;
+            if (stage == Carve && t > 1.54f) return true;
+            if (stage == CloseIn && t > CloseSeconds) return true;
             int needed = target - sim.AliveCount;
             if (needed <= 0) return true;
             int per = Mathf.Min(perEmitter, needed / emitters.Length);
@@ -258,8 +258,8 @@ namespace WaterTD.Meta
                 killing = true;
             }
             t += Mathf.Min(Time.deltaTime, 1f / 30f);
-            if (stage == 1) StepCarve();
-            else if (stage == 2) StepClose();
+            if (stage == Carve) StepCarve();
+            else if (stage == CloseIn) StepClose();
             else StepCanals();
         }
 
@@ -300,7 +300,7 @@ namespace WaterTD.Meta
             for (int k = 0; k < restored.Length; k++)
             {
                 if (restored[k]) continue;
-                if (p < letterBounds[k].center.x / (float)W) continue;
+                if (p < letterBounds[k].center.x / W) continue;
                 restored[k] = true;
                 erosion.RestoreRegion(ids, 49 + k, material);
             }

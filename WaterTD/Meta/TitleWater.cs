@@ -110,7 +110,7 @@ namespace WaterTD.Meta
         public bool RevealWithLogo()
         {
             var cam = Camera.main;
-            if (TitleBoot.Stage != 0)
+            if (TitleBoot.Stage != TitleBoot.Off)
             {
                 SceneWipe.RevealLive(() => TitleBoot.Finished);
                 return true;
@@ -202,10 +202,10 @@ namespace WaterTD.Meta
                 }
             }
 
-            List<int> bootOrder = null;
+            List<int> bootFeeders = null;
             List<RectInt> bootRects = null;
-            uint[] bootPlan = TitleBoot.Stage != 0
-                ? TitleBoot.Plan(TitleBoot.Stage, slab, letters, w, h, floorRows, holeHalf, out bootOrder, out bootRects)
+            uint[] bootPlan = TitleBoot.Stage != TitleBoot.Off
+                ? TitleBoot.Plan(TitleBoot.Stage, slab, letters, w, h, floorRows, holeHalf, out bootFeeders, out bootRects)
                 : null;
 
             field.FromMask(slab, 1);
@@ -278,7 +278,7 @@ namespace WaterTD.Meta
             // --- the boot shape ---------------------------------------------------
             if (bootPlan != null)
             {
-                boot = TitleBoot.Attach(transform, TitleBoot.Stage, bootPlan, bootOrder, bootRects,
+                boot = TitleBoot.Attach(transform, TitleBoot.Stage, bootPlan, bootFeeders, bootRects,
                                         field, erosion, sim, terrainRenderer,
                                         boundsMin, boundsMax, LetterMaterial, AttachLetters);
             }

@@ -213,8 +213,8 @@ namespace WaterTD.Meta
             float reach = unlock ? ReachUnlock : openedAny ? ReachOpen : ReachRank;
             var c = f.nc[node];
 
-            var pair = new HashSet<int>();
-            if (openedAny) foreach (var q in opened) { int j = System.Array.IndexOf(tileOf, q); if (j >= 0) pair.Add(j); }
+            var openedNodes = new HashSet<int>();
+            if (openedAny) foreach (var q in opened) { int j = System.Array.IndexOf(tileOf, q); if (j >= 0) openedNodes.Add(j); }
 
             var plate = new List<int>(); var ks = new List<int>(); var ux = new List<float>(); var uy = new List<float>();
             float open = f.reach[node] - f.band[node];   // the inner radius of the bought node
@@ -223,7 +223,7 @@ namespace WaterTD.Meta
             {
                 if (p == node || f.pCount[p] == 0) continue;
                 var d = f.pc[p] - c; float dist = d.magnitude;
-                if (pair.Contains(f.pOwner[p]))
+                if (openedNodes.Contains(f.pOwner[p]))
                 {
                     // pieces of an opened node rise on their own clock
                     float delay = unlock ? 2f + Mathf.Max(0f, dist - open) / RiseSpeed : 3f + (p < f.N ? 0 : 1);
@@ -247,7 +247,7 @@ namespace WaterTD.Meta
             // Pulses along the link into the bought node, and out toward each node it opened.
             for (int l = 0; l < f.L; l++)
                 if (f.lChild[l] == node && jState[l] != SSunk) pulses.Add((l, now, true));
-                else if (f.lParent[l] == node && pair.Contains(f.lChild[l])) pulses.Add((l, now, false));
+                else if (f.lParent[l] == node && openedNodes.Contains(f.lChild[l])) pulses.Add((l, now, false));
 
             float r = f.reach[node] + 6f;
             if (unlock)
@@ -337,7 +337,7 @@ namespace WaterTD.Meta
                 var s = swells[i];
                 float age = frame.now - s.start;
                 if (s.tile == null || age >= s.dur || age < -5f) { swells.RemoveAt(i); continue; }
-                if (age < 0 || SeaSky.Ripples.Count >= 16) continue;
+                if (age < 0 || SeaSky.Ripples.Count >= SeaSky.MaxRipples) continue;
                 float e = age / s.dur;
                 var ripple = new SeaSky.Ripple {
                     screen = s.tile.Rt.position, radiusPx = s.r * frame.unitPx,
@@ -398,8 +398,8 @@ namespace WaterTD.Meta
                 var hit = hits[i];
                 int k = KeyOf(hit.start, now);
                 if (k < 0 || k > hit.keys) { hits.RemoveAt(i); continue; }
-                int[] menu = hit.unlock ? Heave : Thump;
-                if (k < menu.Length) offY[hit.node] += menu[k];
+                int[] curve = hit.unlock ? Heave : Thump;
+                if (k < curve.Length) offY[hit.node] += curve[k];
                 if (k < (hit.unlock ? 3 : 2)) hot[hit.node] = 2;
                 var plate = hit.plate; var kss = hit.ks; var ux = hit.ux; var uy = hit.uy;
                 for (int j = 0; j < plate.Length; j++)
@@ -494,15 +494,15 @@ namespace WaterTD.Meta
 
                 Color32[] colours = Tones[(p < f.N ? (s >= SOwned ? 2 : s == SBuy ? 1 : 0) : (s >= SOwned ? 4 : 3)) * 3 + (p < f.N ? 0 : p % 3)];
                 bool mark = s == SMaxed && p < f.N;    // a maxed node's gold outline
-                byte hh_ = hot[p];
-                Color32 lift = hh_ == 2 ? White : hh_ == 1 ? (s >= SOwned ? f.arm[f.pOwner[p]] : White) : Clear;
+                byte heat = hot[p];
+                Color32 lift = heat == 2 ? White : heat == 1 ? (s >= SOwned ? f.arm[f.pOwner[p]] : White) : Clear;
                 for (int i = i0; i < i1; i++)
                 {
                     int cl = f.cls[i];
                     Color32 cc = colours[cl & 15];
                     if (rt == 2) cc = White;   // a piece coming up flashes white as a whole
-                    else if (hh_ != 0 && (cl & COutline) != 0) cc = lift;
-                    else if (hh_ == 2 && (cl & CNear) != 0) cc = White;
+                    else if (heat != 0 && (cl & COutline) != 0) cc = lift;
+                    else if (heat == 2 && (cl & CNear) != 0) cc = White;
                     else if (mark && (cl & COutline) != 0) cc = (cl & 15) >= CSide ? GoldDark : Gold;
                     else if (s == SBuy && p < f.N && (cl & CNear) != 0 && (cl & 15) == 0 && (cl & COutline) == 0) cc = colours[CLit];
                     int x2 = f.px[i] + rox, y2 = f.py[i] + roy;
@@ -751,7 +751,7 @@ namespace WaterTD.Meta
                 var shape = nd != null ? SkillTreeLayout.TileShape(nd) : "node_hub";
                 a.f.arm[i] = nd != null ? SkillTreeLayout.ArmColour(SkillTreeLayout.ArmOf(tree, nd)) : SkillTreeLayout.ArmColour("base");
                 string isl = nd != null ? SkillTreeIslands.IslandOf(tree.nodes, nd.id) : "home";
-                a.f.hubOf[i] = byId.TryGetValue(isl, out int hh_) ? hh_ : home;
+                a.f.hubOf[i] = byId.TryGetValue(isl, out int hubIndex) ? hubIndex : home;
                 int lobes; float ilo, ihi;
                 if (shape == "node_hub") { lobes = 10; ilo = 46f; ihi = 57f; a.f.band[i] = 15f; kind[i] = KHub; }
                 else if (shape == "node_circle") { lobes = 7; ilo = 20f; ihi = 26f; a.f.band[i] = 11f; kind[i] = KNode; }
@@ -1031,9 +1031,9 @@ namespace WaterTD.Meta
             }
 
             // The sea, at half resolution, shaded by the distance to the ice.
-            int hwt = a.f.hw = (a.W + 1) / 2, hhv = a.f.hh = (H + 1) / 2;
-            var d0 = new int[hwt * hhv];
-            for (int yy = 0; yy < hhv; yy++) for (int xx = 0; xx < hwt; xx++)
+            int hw = a.f.hw = (a.W + 1) / 2, hh = a.f.hh = (H + 1) / 2;
+            var d0 = new int[hw * hh];
+            for (int yy = 0; yy < hh; yy++) for (int xx = 0; xx < hw; xx++)
             {
                 bool has = false;
                 for (int dy = 0; dy < 2 && !has; dy++) for (int dx = 0; dx < 2; dx++)
@@ -1042,42 +1042,42 @@ namespace WaterTD.Meta
                     if (x >= a.W || y >= H) continue;
                     if (PieceAt(y * a.W + x, ref a) >= 0) { has = true; break; }
                 }
-                d0[yy * hwt + xx] = has ? 0 : 255;
+                d0[yy * hw + xx] = has ? 0 : 255;
             }
-            for (int yy = 0; yy < hhv; yy++) for (int xx = 0; xx < hwt; xx++)
+            for (int yy = 0; yy < hh; yy++) for (int xx = 0; xx < hw; xx++)
             {
-                int bb = yy * hwt + xx, d = d0[bb];
+                int bb = yy * hw + xx, d = d0[bb];
                 if (xx > 0) d = Mathf.Min(d, d0[bb - 1] + 1);
                 if (yy > 0)
                 {
-                    d = Mathf.Min(d, d0[bb - hwt] + 1);
-                    if (xx > 0) d = Mathf.Min(d, d0[bb - hwt - 1] + 1);
-                    if (xx < hwt - 1) d = Mathf.Min(d, d0[bb - hwt + 1] + 1);
+                    d = Mathf.Min(d, d0[bb - hw] + 1);
+                    if (xx > 0) d = Mathf.Min(d, d0[bb - hw - 1] + 1);
+                    if (xx < hw - 1) d = Mathf.Min(d, d0[bb - hw + 1] + 1);
                 }
                 d0[bb] = d;
             }
-            for (int yy = hhv - 1; yy >= 0; yy--) for (int xx = hwt - 1; xx >= 0; xx--)
+            for (int yy = hh - 1; yy >= 0; yy--) for (int xx = hw - 1; xx >= 0; xx--)
             {
-                int bb = yy * hwt + xx, d = d0[bb];
-                if (xx < hwt - 1) d = Mathf.Min(d, d0[bb + 1] + 1);
-                if (yy < hhv - 1)
+                int bb = yy * hw + xx, d = d0[bb];
+                if (xx < hw - 1) d = Mathf.Min(d, d0[bb + 1] + 1);
+                if (yy < hh - 1)
                 {
-                    d = Mathf.Min(d, d0[bb + hwt] + 1);
-                    if (xx > 0) d = Mathf.Min(d, d0[bb + hwt - 1] + 1);
-                    if (xx < hwt - 1) d = Mathf.Min(d, d0[bb + hwt + 1] + 1);
+                    d = Mathf.Min(d, d0[bb + hw] + 1);
+                    if (xx > 0) d = Mathf.Min(d, d0[bb + hw - 1] + 1);
+                    if (xx < hw - 1) d = Mathf.Min(d, d0[bb + hw + 1] + 1);
                 }
                 d0[bb] = d;
             }
 
-            a.f.tone = new byte[hwt * hhv]; a.f.warp = new byte[hwt * hhv];
-            for (int yy = 0; yy < hhv; yy++) for (int xx = 0; xx < hwt; xx++)
+            a.f.tone = new byte[hw * hh]; a.f.warp = new byte[hw * hh];
+            for (int yy = 0; yy < hh; yy++) for (int xx = 0; xx < hw; xx++)
             {
-                int bb = yy * hwt + xx;
-                float cx = d0[bb] * 2f, wx = xx * 2f, wy = yy * 2f;
+                int bb = yy * hw + xx;
+                float dist = d0[bb] * 2f, wx = xx * 2f, wy = yy * 2f;
                 float wn = Noise(wx * 0.6f + 300f, wy * 0.6f) * 1.5f;
-                float near = Mathf.Clamp01(1f - (cx - 3 + wn) / 20f);
+                float near = Mathf.Clamp01(1f - (dist - 3 + wn) / 20f);
                 float rough = (Noise(wx / 13f, wy / 13f + 77) / 8f + 0.5f) * 0.65f + (Noise(wx / 5f + 50, wy / 5f) / 8f + 0.5f) * 0.35f;
-                float farTone = Mathf.Clamp01((cx - 44f) / 80f) * Mathf.Clamp01((rough - 0.4f) * 4f);
+                float farTone = Mathf.Clamp01((dist - 44f) / 80f) * Mathf.Clamp01((rough - 0.4f) * 4f);
                 a.f.tone[bb] = (byte)(Mathf.RoundToInt(near * 15) | Mathf.RoundToInt(farTone * 13) << 4);
                 a.f.warp[bb] = (byte)Mathf.Clamp((Noise(wx / 9f, wy / 9f + 31) / 8f + 0.5f) * 255f, 0, 255);
             }

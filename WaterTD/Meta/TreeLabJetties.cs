@@ -383,8 +383,8 @@ namespace WaterTD.Meta
                     f.shelf[i] = s > 60f ? (byte)255 : (byte)Mathf.Clamp(Mathf.RoundToInt(s), 0, 254);
                     float q = Noise(rx / 170f, ry / 170f + 77f) * 0.7f + Noise(rx / 60f + 50f, ry / 60f) * 0.3f;
                     int cls = d > 64f && q > 0.6f ? 2 : (d > 50f && q > 0.5f ? 1 : 0);
-                    int wide = (int)(Noise(rx / 90f + 5f, ry / 90f + 5f) * 4f) & 3;
-                    f.deep[i] = (byte)(cls | (wide << 4));
+                    int tide = (int)(Noise(rx / 90f + 5f, ry / 90f + 5f) * 4f) & 3;
+                    f.deep[i] = (byte)(cls | (tide << 4));
                 }
             return f;
         }
@@ -503,9 +503,9 @@ namespace WaterTD.Meta
 
             float now = WaterTD.ArtPipeline.VisualClock.Now;
             bool buildAny = nPrev[node] < SOwned;
-            var opened2 = new HashSet<int>();
+            var openedNodes = new HashSet<int>();
             if (opened != null)
-                foreach (SkillTreeTile t in opened) { int j = Array.IndexOf(tileOf, t); if (j >= 0) opened2.Add(j); }
+                foreach (SkillTreeTile t in opened) { int j = Array.IndexOf(tileOf, t); if (j >= 0) openedNodes.Add(j); }
             Vector2 o = new Vector2(f.cx[node], f.cy[node]);
             int big = RBig[f.kind[node]];
             float landsAt = now;
@@ -537,7 +537,7 @@ namespace WaterTD.Meta
             {
                 hitAt[node] = now;
                 if (buildAny) rimAt[node] = now;
-                bool heavy = buildAny || opened2.Count > 0;
+                bool heavy = buildAny || openedNodes.Count > 0;
                 int n = heavy ? 9 : 6;
                 for (int s = 0; s < n; s++)
                 {
@@ -549,7 +549,7 @@ namespace WaterTD.Meta
             for (int l = 0; l < f.L; l++)
             {
                 if (f.lChild[l] == node && buildAny) { fxStart[l] = now; fxFromChild[l] = true; fxPrev[l] = 1; fxSpeed[l] = LaySpeed; }
-                else if (opened2.Contains(f.lChild[l]))
+                else if (openedNodes.Contains(f.lChild[l]))
                 {
                     fxStart[l] = landsAt; fxFromChild[l] = false; fxPrev[l] = 0; fxSpeed[l] = FrameSpeed;
                     // the opened node pops when the board reaches it
@@ -617,7 +617,7 @@ namespace WaterTD.Meta
                 var (t, size, started, life, spread, amp) = swells[i];
                 float age = frame.now - started;
                 if (t == null || age >= life || age < -5f) { swells.RemoveAt(i); continue; }
-                if (age < 0f || WaterTD.Game.SeaSky.Ripples.Count >= 16) continue;
+                if (age < 0f || WaterTD.Game.SeaSky.Ripples.Count >= WaterTD.Game.SeaSky.MaxRipples) continue;
                 float k = age / life;
                 WaterTD.Game.SeaSky.Ripples.Add(new WaterTD.Game.SeaSky.Ripple { screen = t.Rt.position, radiusPx = size * frame.unitPx, front = spread * (1f - (1f - k) * (1f - k)), strength = amp * Mathf.Clamp01((1f - k) / 0.45f) });
             }
