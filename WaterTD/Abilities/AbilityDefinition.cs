@@ -39,7 +39,7 @@ namespace WaterTD.Abilities
         [Tooltip("Each hop's damage as a fraction of the previous one.")]
         public float hopDamageFalloff = 0.7f;
         // Hits a strike lands on every drop it touches: the strike, then a re-hit
-        // every 0.5 s at the strike's damage for that drop (2026-10-09, spec §7;
+        // every 0.5 s at the strike's damage for that drop (2026-10-09;
         // Lightning Ticks adds to it).
         [Tooltip("Hits a strike lands on every drop it touches: the strike, then a re-hit every 0.5 s at the strike's damage for that drop (2026-10-09, spec §7; Lightning Ticks adds to it).")]
         public int ticks = 1;

@@ -288,9 +288,9 @@ namespace WaterTD.Abilities
             float rr = Mathf.Max(6f, radius / cell);
             Color warm = Tone(BoltGold, ready);
             Color pale = Tone(BoltPale, ready);
-            Color bolt = Tone(BoltBrown, ready);
+            Color brown = Tone(BoltBrown, ready);
             Color cream = Tone(BoltCream, ready);
-            Color orange = Tone(BoltBronze, ready);
+            Color bronze = Tone(BoltBronze, ready);
             scratch.Clear();
             PixelMesh.Ring(c, (rr - 3f) * cell, (rr + 1f) * cell, cell, Everywhere, scratch);
             for (int k = 0; k < scratch.Count; k++)
@@ -299,9 +299,9 @@ namespace WaterTD.Abilities
                 float dp = (PixelMesh.CellCentre(cc, cell) - c).magnitude / cell;
                 switch (FireRingBand(dp, rr))
                 {
-                    case 1: m.Quad(m.Centre(cc), warm, 1); break;
-                    case 2: m.Quad(m.Centre(cc), pale, 1); break;
-                    case 3: m.Quad(m.Centre(cc), bolt, 1); break;
+                    case RingYellow: m.Quad(m.Centre(cc), warm, 1); break;
+                    case RingOrange: m.Quad(m.Centre(cc), pale, 1); break;
+                    case RingRed: m.Quad(m.Centre(cc), brown, 1); break;
                 }
             }
             // Past the radius, bronze dashes turn round the reach's rim (see
@@ -315,29 +315,29 @@ namespace WaterTD.Abilities
                 {
                     var off = PixelMesh.CellCentre(scratch[k], cell) - c;
                     if (ReachDot(Mathf.Atan2(off.y, off.x), t))
-                        m.Quad(m.Centre(scratch[k]), orange, 1);
+                        m.Quad(m.Centre(scratch[k]), bronze, 1);
                 }
             }
             // The sparks leaping off the ring, redrawn SparkHz times a second
             // from a replayed random sequence.
-            var sr = SparkDraws;
-            sr.Begin(Mathf.FloorToInt(t * SparkHz));
+            var rng = SparkDraws;
+            rng.Begin(Mathf.FloorToInt(t * SparkHz));
             for (int arc = 0; arc < RimSparks; arc++)
             {
-                float a = (float)(sr.NextDouble() * Mathf.PI * 2.0);
+                float a = (float)(rng.NextDouble() * Mathf.PI * 2.0);
                 var dir = new Vector2(Mathf.Cos(a), Mathf.Sin(a));
                 var sp = c + dir * (rr * cell);
                 for (int k = 0; k < SparkPixels; k++)
                 {
-                    sp += dir * (cell * 1.5f) + new Vector2((float)(sr.NextDouble() * 2.0 - 1.0),
-                                                             (float)(sr.NextDouble() * 2.0 - 1.0))
+                    sp += dir * (cell * 1.5f) + new Vector2((float)(rng.NextDouble() * 2.0 - 1.0),
+                                                             (float)(rng.NextDouble() * 2.0 - 1.0))
                                                  * cell;
                     m.Quad(m.Centre(PixelMesh.CellOf(sp, cell)),
                            k == 0 ? cream : pale, 1);
                 }
             }
             // The centre cross: a cream core, gold arm tips, brown outline.
-            Cross(m, c0, cream, warm, bolt);
+            Cross(m, c0, cream, warm, brown);
         }
 
         // The empty cells bordering a pixel shape: each one cell out from the
@@ -425,19 +425,19 @@ namespace WaterTD.Abilities
             float hexSize = HexRadius * Mathf.Max(1f, iceHalf / IceHalfWidth) / HexUnits;
             if (pendingA == null)
             {
-                Place(hexA, iceFrames, 4f, cursor, hexSize, Tone(Color.white, ready), t);
+                Place(hexA, iceFrames, IceFps, cursor, hexSize, Tone(Color.white, ready), t);
                 return;
             }
             Vector2 a = pendingA.Value, end = ClampEnd(a, cursor, length);
-            Place(hexA, iceFrames, 4f, a, hexSize, Tone(Color.white, ready), t);
-            Place(hexB, iceFrames, 4f, end, hexSize, Tone(Color.white, ready, 0.8f), t + 0.5f);
+            Place(hexA, iceFrames, IceFps, a, hexSize, Tone(Color.white, ready), t);
+            Place(hexB, iceFrames, IceFps, end, hexSize, Tone(Color.white, ready, 0.8f), t + 0.5f);
             Band(a, end, Tone(Ice, ready, 0.28f), Tone(IceBright, ready, 0.9f));
             float dist = Vector2.Distance(a, end);
             int cell = Mathf.Min(cells.Count, Mathf.FloorToInt(dist));
             for (int i = 0, k = 1; k <= cell && i < cells.Count; k++)
             {
                 Vector2 p = Vector2.Lerp(a, end, k / (dist + 0.001f));
-                float pulse = HexRadius + ReachTurn * Mathf.Sin(t * 5f - k * 0.9f);
+                float pulse = 0.6f + 0.4f * Mathf.Sin(t * 5f - k * 0.9f);
                 Cell(i++, p, Tone(IceBright, ready, pulse), 2.5f);
             }
         }

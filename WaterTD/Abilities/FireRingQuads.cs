@@ -71,8 +71,8 @@ namespace WaterTD.Abilities
 
 		/// <summary>Palette entry <c>k</c>: the ring tone of <c>k % 5</c>, with the
 		/// reticle's flag set for the first five entries.</summary>
-		public static Color PaletteColour(int k) => AbilityReticle.ToneOf(AbilityReticle.RingTone(k % 5),
-			k < 5);
+		public static Color PaletteColour(int k) => AbilityReticle.ToneOf(AbilityReticle.RingTone(k % AbilityReticle.RingTones),
+			k < AbilityReticle.RingTones);
 
 		public void Clear()
 		{

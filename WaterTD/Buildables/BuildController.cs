@@ -40,7 +40,7 @@ namespace WaterTD.Buildables
         {
             if (s == null || guide == null) return;
             Vector2? toward = guide.Toward;
-            if (toward.HasValue) s.Confine(toward.Value, KeyFps, BuildGuide.AimRefusal);
+            if (toward.HasValue) s.Confine(toward.Value, BuildGuide.ConeHalfDegrees, BuildGuide.AimRefusal);
         }
 
         private static int Standing()
@@ -56,7 +56,7 @@ namespace WaterTD.Buildables
         private SpecKind placeSpec;
         /// <summary>The Specialist command: only one turret kind may stand at a time.</summary>
         public bool Specialist;
-        public float ReinforceRadius = 1.5f;
+        public float ReinforceRadius = DefaultReinforceRadius;
         public int LevelStamps = int.MaxValue;
         private readonly HashSet<BuildableKind> lockedKinds =
             new HashSet<BuildableKind>();
@@ -497,7 +497,7 @@ namespace WaterTD.Buildables
             var b = HandleTarget();
             if (b == null || !HandleFree) return false;
             var p = b.HandlePoint(0);
-            if (Vector2.Distance(world, p) > 0.45f) return false;
+            if (Vector2.Distance(world, p) > CoverageOutline.HandleGrabRadius) return false;
             if (reaimSession == null)
             {
                 reaimSession = new AimSession(b);
@@ -527,8 +527,8 @@ namespace WaterTD.Buildables
         /// <summary>A displacement rounded to whole pixels.</summary>
         public static Vector2 WholePixels(Vector2 move)
         {
-            return new Vector2(Mathf.Round(move.x / 0.0625f), Mathf.Round(move.y / 0.0625f))
-                 * 0.0625f;
+            return new Vector2(Mathf.Round(move.x / PixelMesh.ArtPixel), Mathf.Round(move.y / PixelMesh.ArtPixel))
+                 * PixelMesh.ArtPixel;
         }
 
         /// <summary>Finish the session on a legal target, or return the refusal and leave the aim unchanged.</summary>
@@ -552,13 +552,13 @@ namespace WaterTD.Buildables
             Buildable target = HandleTarget();
             if (target == null || !HandleFree) { HideHandle(); return; }
             if (handleMesh == null)
-                handleMesh = PixelMesh.Create(transform, "ReaimHandle", 11, 0.0625f, null, -0.6f);
+                handleMesh = PixelMesh.Create(transform, "ReaimHandle", 11, PixelMesh.ArtPixel, null, -0.6f);
 
             Vector2 p = target.HandlePoint(0);
-            bool hot = draggingHandle || (!overUi && Vector2.Distance(world, p) <= 0.45f);
+            bool hot = draggingHandle || (!overUi && Vector2.Distance(world, p) <= CoverageOutline.HandleGrabRadius);
             HandleHot = hot;
             HandleBracket = BracketAt(VisualClock.Now - lockedAt);   // 0 = settled
-            Vector2Int cell = PixelMesh.CellOf(p, 0.0625f);
+            Vector2Int cell = PixelMesh.CellOf(p, PixelMesh.ArtPixel);
 
             // Redraw only when the handle's cell, hot state or bracket frame changes.
             if (!handleMesh.gameObject.activeSelf) handleMesh.gameObject.SetActive(true);
@@ -586,7 +586,7 @@ namespace WaterTD.Buildables
             if (aim != null) { PixelCursor.Want(aim.Refusal(world) != null ? PixelCursor.Kind.No : PixelCursor.Kind.Place); return; }
             if (Tool != BuildTool.Select) { PixelCursor.Want(moving != null ? PixelCursor.Kind.Hold : PixelCursor.Kind.Place); if (ghostRefused) PixelCursor.Want(PixelCursor.Kind.No); return; }
             var b = HandleTarget();
-            if (b != null && HandleFree && Vector2.Distance(world, b.HandlePoint(0)) <= 0.45f)
+            if (b != null && HandleFree && Vector2.Distance(world, b.HandlePoint(0)) <= CoverageOutline.HandleGrabRadius)
                 PixelCursor.Want(PixelCursor.Kind.Grab);
         }
 

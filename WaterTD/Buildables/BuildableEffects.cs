@@ -211,7 +211,7 @@ namespace WaterTD.Buildables
                     // can be in any of the three bands: pixels contend through
                     // the miter, each state its own salt and its own gone, so
                     // no two share a (salt, gone) window. 2026-10-06.
-                    const float outerHalf = 0.35f * 0.5f;
+                    const float outerHalf = ArcHazeWidth * 0.5f;
                     const float innerHalf = 0.09625f;
                     // Gpu haze path (foreground, 2026-10-10). The chain's pixels are
                     // recentred above: every dynamic-mesh cell is its centre. The

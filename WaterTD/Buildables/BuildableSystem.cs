@@ -186,7 +186,7 @@ namespace WaterTD.Buildables
         // The most volumes a full roster of the placeable kinds can write at once.
         public static int VolumeBudgetNeeded =>
             VolumeKindCap * (MaxVolumesFor(BuildableKind.Laser) + MaxVolumesFor(BuildableKind.Tesla))
-            + 4 * MaxVolumesFor(BuildableKind.BlackHole) + 1;
+            + BlackHoleCap * MaxVolumesFor(BuildableKind.BlackHole) + 1;
 
         public static int SlotsUsed
         {
@@ -324,14 +324,14 @@ namespace WaterTD.Buildables
         public static uint PrismBoltsFor(Buildable b)
         {
             if (b == null || !b.Has(SpecKind.LaserBounce)) return 0u;
-            return (uint)Mathf.Clamp(Ranks.prismBolts, 0, 7);
+            return (uint)Mathf.Clamp(Ranks.prismBolts, 0, SpecRanks.MaxPrismBolts);
         }
 
         public static FluidSim.BlastCmd TeslaHit(Vector2 at, float radius, float damage, uint credit)
         {
             return new FluidSim.BlastCmd
             {
-                lane = 0, source = 2,
+                lane = FluidSim.LaneTurret, source = FluidSim.HurtElectric,
                 center = at,
                 radius = radius,
                 damage = damage, impulse = 0f, falloff = 0f,
@@ -357,7 +357,7 @@ namespace WaterTD.Buildables
                 var st = b.Stats;
                 sim.Blast(new WaterTD.Fluid.FluidSim.BlastCmd
                 {
-                    lane = 0, source = 4,
+                    lane = FluidSim.LaneTurret, source = FluidSim.HurtImpact,
                     center = (Vector2)b.transform.position,
                     radius = r,
                     damage = 30f * st.tickDamage, impulse = 12f, falloff = 0f,
@@ -444,7 +444,7 @@ namespace WaterTD.Buildables
                 var b = active[ti];
                 if (b == null || b.Definition == null || b.Definition.kind != BuildableKind.Tesla) continue;
                 var st = b.EffectiveStats;
-                bool gc = b.Has(SpecKind.TeslaChain);
+                bool fork = b.Has(SpecKind.TeslaChain);
                 bool jolt = b.Has(SpecKind.TeslaJolt);
                 int chainBounces = TeslaBouncesFor(jolt, st.bounces + TeslaExtraBounces);
 
@@ -472,7 +472,7 @@ namespace WaterTD.Buildables
                     var next = b.TeslaShot == b.TeslaShotA ? b.TeslaShotB : b.TeslaShotA;
                     TeslaBolt.Plan(
                         sim.GridCounts, sim.GridDims, sim.CellSize, sim.GridOrigin,
-                        b.transform.position, b.TeslaRange, chainBounces, ForkChainsFor(gc),
+                        b.transform.position, b.TeslaRange, chainBounces, ForkChainsFor(fork),
                         b.Targeting, key, NearMouth, next, b.TeslaSpare);
                     if (next.Count > 0)
                     {
@@ -507,7 +507,7 @@ namespace WaterTD.Buildables
         }
 
         Func<Vector2, bool> NearMouth =>
-            nearMouth ?? (nearMouth = p => FluidSim.NearMouth(sim.RiftMouths, p, 3f));
+            nearMouth ?? (nearMouth = p => FluidSim.NearMouth(sim.RiftMouths, p, TeslaBolt.MouthClearance));
 
         Func<Vector2, float> BaseDistance()
         {

@@ -69,7 +69,7 @@ namespace WaterTD.Buildables
             v.body.sortingOrder = 10;
             if (b.Definition.kind == BuildableKind.BlackHole)
             {
-                UnderWater.Sink(v.body, 2995);
+                UnderWater.Sink(v.body, UnderWater.HoleDiscQueue);
                 v.bodyZ = HoleDiscZ(holeSerial++);
                 go.transform.localPosition = new Vector3(0f, 0f, v.bodyZ);
             }
@@ -100,7 +100,7 @@ namespace WaterTD.Buildables
         {
             bool intense = warning >= 0.5f;
             int art = intense ? 2 : 1;
-            int visibility = Mathf.CeilToInt((intense ? 3f : 2f) * Mathf.Max(0f, artPixelsPerScreenPixel) - HoleDiscStep);
+            int visibility = Mathf.CeilToInt((intense ? 3f : 2f) * Mathf.Max(0f, artPixelsPerScreenPixel) - 0.001f);
             return Mathf.Max(art, visibility);
         }
 

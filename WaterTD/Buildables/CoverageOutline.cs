@@ -49,7 +49,7 @@ namespace WaterTD.Buildables
         /// <summary>Colour of the outline and its rings.</summary>
         public static readonly Color LineColor = new Color(1f, 1f, 1f, 0.5f);
 
-        private static readonly System.ValueTuple<float, float>[] landingBuf = new System.ValueTuple<float, float>[8];
+        private static readonly System.ValueTuple<float, float>[] landingBuf = new System.ValueTuple<float, float>[SpecRanks.MaxBarrageShells];
 
         /// <summary>The outline's LineRenderer (null until first shown).</summary>
         public LineRenderer Line { get { return lr; } }
@@ -194,7 +194,7 @@ namespace WaterTD.Buildables
                 Color32[] pixels = new Color32[32];
                 for (int row = 0; row < 16; row++)
                 {
-                    byte alpha = (byte)Mathf.RoundToInt(255f * SoftEdge((row + 0.5f) / PixelsPerUnit));
+                    byte alpha = (byte)Mathf.RoundToInt(255f * SoftEdge((row + 0.5f) / 16f));
                     pixels[row * 2] = pixels[row * 2 + 1] = new Color32(255, 255, 255, alpha);
                 }
 
@@ -428,13 +428,13 @@ namespace WaterTD.Buildables
         public static int MortarRings(Buildable b, Vector2 pos, List<List<Vector3>> dst)
         {
             BuildableDefinition.Stats stats = b.EffectiveStats;
-            float maxReach = Buildable.MinReachOf(stats.reach);
+            float minReach = Buildable.MinReachOf(stats.reach);
             Vector2 aim = b.GetAim(0);
             int written = 0;
-            Circle(pos, maxReach, Loop(dst, written++));
+            Circle(pos, minReach, Loop(dst, written++));
             bool cluster = b.Has(SpecKind.MortarCluster);
 
-            int lanes = Buildable.PullLandings(b.GetRange(0), maxReach, stats.reach,
+            int lanes = Buildable.PullLandings(b.GetRange(0), minReach, stats.reach,
                 stats.maxScatter, b.Has(SpecKind.MortarBarrage), landingBuf);
             for (int i = 0; i < lanes; i++)
             {
@@ -575,7 +575,7 @@ namespace WaterTD.Buildables
         /// </summary>
         public static float FlameHalfAngle(BuildableDefinition.Stats t)
         {
-            return Mathf.Atan2(t.width * 0.5f, Mathf.Max(SoftLineWidth, t.reach));
+            return Mathf.Atan2(t.width * 0.5f, Mathf.Max(0.1f, t.reach));
         }
 
         /// <summary>

@@ -157,7 +157,7 @@ namespace WaterTD.Buildables
                 var value = sums[key];
                 if (value.Item1 > 0 || value.Item2 > 0) yield return (key, value.Item1, value.Item2);
             }
-            foreach (uint id in new uint[] { 61, 62, 63 })
+            foreach (uint id in new uint[] { FluidSim.CreditFireball, FluidSim.CreditLightning, FluidSim.CreditUndertow })
             {
                 var value = OfAbility(id);
                 if (value.Kills > 0 || value.Damage > 0)

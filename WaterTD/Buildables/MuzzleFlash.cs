@@ -69,11 +69,11 @@ namespace WaterTD.Buildables {
         }
 
         void Burst(bool heavy, float interval) {
-            float scale = heavy ? 1.7f : 1f;
+            float scale = heavy ? HeavyScale : 1f;
             Vector3 tip = nozzle.TransformPoint(new Vector3(BarrelLength, 0f, -0.1f));
             var right = (Vector2)nozzle.right;
             float aim = Mathf.Atan2(right.y, right.x);
-            Spawn(tip, tip, TipSeconds * scale, 2, false);
+            Spawn(tip, tip, TipSeconds * scale, TipTones, false);
             Throw(tip, aim, 0f, Random.Range(0.45f, 0.6f) * scale, ForwardSeconds * scale);
             for (int i = 0, n = SidePixels(interval, heavy); i < n; i++) {
                 float angle = (i < 2 ? 0.9f : 0.45f) * ((i & 1) == 0 ? 1f : -1f);
@@ -84,7 +84,7 @@ namespace WaterTD.Buildables {
 
         void Throw(Vector3 tip, float aim, float angle, float reach, float life) {
             float a = aim + angle;
-            Vector3 from = tip, to = from + new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f) * reach;
+            Vector3 to = tip + new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f) * reach;
             Spawn(tip, to, life, Ramp.Length, true);
         }
 

@@ -54,7 +54,7 @@ namespace WaterTD.Buildables {
             if (p.breakup) {
                 // Breaking up: each cell goes out at its own hashed moment.
                 if (tone < 0) return -1;
-                float gone = Cell * Hash01(CellHash(i, j), p.deaths);
+                float gone = LaserBeam.BreakupSeconds * Hash01(CellHash(i, j), p.deaths);
                 if (p.since >= gone) return -1;
                 return tone <= 2 && p.since < gone * 0.5f ? 3 : 4;
             }
@@ -96,7 +96,7 @@ namespace WaterTD.Buildables {
 
             float k0 = best;
             float m = HalfAt(alongAtBest, p.half);
-            float n = (p.tick - p.phase) / 24f;
+            float n = (p.tick - p.phase) / LaserBeam.AnimHz;
             float chev = Mathf.Sin(2f * Mathf.PI * (alongAtBest - p.flow * n)
                                    + (crossAtBest >= 0f ? 0f : Mathf.PI / 2f)) > 0.35f
                                ? Cell : 0f;

@@ -342,7 +342,7 @@ namespace WaterTD.Buildables
                     TeslaSurge.Step(f, dt, counts, dims, cell, origin, cells, shares);
                     for (int k = 0; k < cells.Count; k++)
                         hit(cells[k], f.damage * shares[k], f.credit);
-                    if (f.Done && (f.doneFor += dt) >= 0.1f)
+                    if (f.Done && (f.doneFor += dt) >= LingerSeconds)
                         Drop(i);
                 }
             }

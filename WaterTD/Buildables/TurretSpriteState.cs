@@ -25,7 +25,7 @@ namespace WaterTD.Buildables
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         static void ResetForceFiring() => ForceFiring = false;
 
-        public static int ArtVariant(BuildableKind kind) => 0;
+        public static int ArtVariant(BuildableKind kind) => ArtTier;
 
         // Firing while firing is enabled or forced, idle otherwise.
         public static string Anim(BuildableKind kind, bool waterContact)
