@@ -8,7 +8,7 @@ using UnityEngine.Serialization;
 namespace WaterTD.Fluid
 {
     /// <summary>
-    /// Pure helpers for the enemies that arrive in droplets - testable with no Unity scene (MonoBehaviours stay thin; CLAUDE.md).
+    /// Pure helpers for the enemies that arrive in droplets - testable with no Unity scene (MonoBehaviours stay thin).
     /// </summary>
     public static class BallMath
     {

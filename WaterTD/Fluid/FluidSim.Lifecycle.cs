@@ -117,7 +117,7 @@ namespace WaterTD.Fluid
             killCounters.SetData(new uint[KillCounterCount]);
             volumeContacts = NewBuffer(ContactsBufferLength, sizeof(uint));
             volumeContacts.SetData(new uint[ContactsBufferLength]);
-            beamReqs = NewBuffer(16, 32);
+            beamReqs = NewBuffer(MaxBeams, 32);
             beamSegs = NewBuffer(1024, 16);
             beamSegs.SetData(new Vector4[1024]);
             drainBudgets = NewBuffer(16, sizeof(uint));
@@ -129,8 +129,8 @@ namespace WaterTD.Fluid
             dummyBasePull = NewBuffer(1, sizeof(float) * 2);
             dummyViscDv = NewBuffer(1, sizeof(float) * 2);
             volumesBuffer = NewBuffer(MaxVolumes, VolumeStride);
-            blastsBuffer = NewBuffer(1024, 64);
-            surgesBuffer = NewBuffer(MaxSurgeCells, 16);
+            blastsBuffer = NewBuffer(MaxBlasts, BlastStride);
+            surgesBuffer = NewBuffer(MaxSurgeCells, SurgeStride);
             volumeCount = 0;
             InitWhirlpools();
             ResetCounters();
@@ -157,8 +157,8 @@ namespace WaterTD.Fluid
             deaths.Clear();
             if (slotKills != null)
                 Array.Clear(slotKills, 0, slotKills.Length);
-            Array.Clear(creditKills, 0, 64);
-            Array.Clear(creditDamage, 0, 64);
+            Array.Clear(creditKills, 0, CreditCount);
+            Array.Clear(creditDamage, 0, CreditCount);
             if (VolumeContacts != null)
                 Array.Clear(VolumeContacts, 0, VolumeContacts.Length);
             VolumeKeyCount = 0;
@@ -298,9 +298,9 @@ namespace WaterTD.Fluid
             if (slotKills == null) slotKills = new uint[16];
             for (int i = 0; i < 16 && 4 + i < data.Length; i++)
                 slotKills[i] = data[4 + i];
-            for (int i = 0; i < 64 && CreditBase + i < data.Length; i++)
+            for (int i = 0; i < CreditCount && CreditBase + i < data.Length; i++)
                 creditKills[i] = data[CreditBase + i];
-            for (int i = 0; i < 64 && DamageBase + 2 * i + 1 < data.Length; i++)
+            for (int i = 0; i < CreditCount && DamageBase + 2 * i + 1 < data.Length; i++)
                 creditDamage[i] = data[DamageBase + 2 * i] | ((ulong)data[DamageBase + 2 * i + 1] << 32);
         }
 
@@ -549,8 +549,8 @@ namespace WaterTD.Fluid
         public static Vector2 SpawnJitter(Vector2 cell, float spacing)
         {
             return new Vector2(
-                Mathf.Max(WindDragPerSecond * spacing, cell.x - 0.6f * spacing),
-                Mathf.Max(WindDragPerSecond * spacing, cell.y - 0.6f * spacing));
+                Mathf.Max(0.4f * spacing, cell.x - 0.6f * spacing),
+                Mathf.Max(0.4f * spacing, cell.y - 0.6f * spacing));
         }
 
         public int SpawnRect(int count, Vector2 center, Vector2 size, Vector2 velocity, float hpMultiplier = 1f, float advance = -1f, Vector2 face = default, WaterKind kind = WaterKind.Water)
@@ -636,7 +636,7 @@ namespace WaterTD.Fluid
             numCells = gridDims.x * gridDims.y;
 
             // 4x4-cell tiles for projectiles and effects.
-            var projDims = new Vector2Int((gridDims.x + 4 - 1) / 4, (gridDims.y + 4 - 1) / 4);
+            var projDims = new Vector2Int((gridDims.x + ProjTileCells - 1) / ProjTileCells, (gridDims.y + ProjTileCells - 1) / ProjTileCells);
             if (projTiles == null || projDims != projTileDims)
             {
                 Release(ref projTiles);
@@ -649,12 +649,12 @@ namespace WaterTD.Fluid
             }
 
             // 8x8-cell tiles for volumes, four words each.
-            var volDims = new Vector2Int((gridDims.x + 8 - 1) / 8, (gridDims.y + 8 - 1) / 8);
+            var volDims = new Vector2Int((gridDims.x + VolTileCells - 1) / VolTileCells, (gridDims.y + VolTileCells - 1) / VolTileCells);
             if (volTiles == null || volDims != volTileDims)
             {
                 Release(ref volTiles);
                 volTileDims = volDims;
-                volTiles = NewBuffer(volDims.x * volDims.y * 4, sizeof(uint));
+                volTiles = NewBuffer(volDims.x * volDims.y * VolTileWords, sizeof(uint));
             }
 
             if (numCells > gridCapacity)
@@ -671,7 +671,7 @@ namespace WaterTD.Fluid
             EnsureSurgeMap();
         }
 
-        private static int Groups(int n) => (n + 256 - 1) / 256;
+        private static int Groups(int n) => (n + Threads - 1) / Threads;
 
         public int PoolCapacity => capacity;
 
@@ -684,7 +684,7 @@ namespace WaterTD.Fluid
         public static int InitialCapacityFor(int pool, int initial)
         {
             if (initial > 0)
-                return Mathf.Min(pool, RoundUpToBlock(Mathf.Max(initial, 1024)));
+                return Mathf.Min(pool, RoundUpToBlock(Mathf.Max(initial, PoolBlock)));
             return pool;
         }
 

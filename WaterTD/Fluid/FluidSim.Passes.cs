@@ -78,8 +78,8 @@ namespace WaterTD.Fluid
             for (int i = 0; i < volumeCount; i++)
             {
                 BuildableVolume v = volumesStaging[i];
-                if (v.kind == 2) return true;
-                if (v.kind == 5 || v.kind == 6 || v.kind == 8) return true;
+                if (v.kind == BuildableVolume.KindDrain) return true;
+                if (v.kind == BuildableVolume.KindLaser || v.kind == BuildableVolume.KindTesla || v.kind == BuildableVolume.KindBlackHole) return true;
             }
             return false;
         }
@@ -87,24 +87,24 @@ namespace WaterTD.Fluid
         {
             Array.Clear(drainBudgetStaging, 0, 16);
             Array.Clear(drainCapStaging, 0, 16);
-            float hpScale = Mathf.Max(0.01f, settings.particleHp) * 1000f;
+            float hpScale = Mathf.Max(0.01f, settings.particleHp) * DrainBudgetFixedPoint;
             for (int i = 0; i < volumeCount; i++)
             {
                 BuildableVolume v = volumesStaging[i];
-                if (v.drainIndex >= FlagSlipstream) continue;
-                float qp, qh; const float stock = 0.5f;
+                if (v.drainIndex >= MaxSlots) continue;
+                float dps, scale;
                 switch (v.kind)
                 {
-                    case 2:
-                        qp = v.dps; qh = hpScale;
+                    case BuildableVolume.KindDrain:
+                        dps = v.dps; scale = hpScale;
                         // The fractional part carries over to the next frame.
-                        if (qp > 0f)
+                        if (dps > 0f)
                         {
-                            drainAccum[v.drainIndex] += qp * dt * qh;
+                            drainAccum[v.drainIndex] += dps * dt * scale;
                             uint budget = (uint)drainAccum[v.drainIndex];
                             drainAccum[v.drainIndex] -= budget;
                             drainBudgetStaging[v.drainIndex] = budget;
-                            drainCapStaging[v.drainIndex] = (uint)Mathf.Max(budget, qp * stock * qh);
+                            drainCapStaging[v.drainIndex] = (uint)Mathf.Max(budget, dps * DrainBankSeconds * scale);
                         }
                         break;
                     default: break;
@@ -164,7 +164,7 @@ namespace WaterTD.Fluid
         }
         GraphicsBuffer RunScan(GraphicsBuffer src, int count)
         {
-            int blocks = (count + 1024 - 1) / 1024;
+            int blocks = (count + ScanBlockElems - 1) / ScanBlockElems;
             compute.SetInt(Ids.NumCells, count);
             compute.SetBuffer(kScanBlocks, Ids.ScanSrc, src);
             compute.SetBuffer(kScanBlocks, Ids.ScanDst, scanA);
@@ -172,7 +172,7 @@ namespace WaterTD.Fluid
             compute.Dispatch(kScanBlocks, blocks, 1, 1);
             if (blocks > 1)
             {
-                int sumBlocks = (blocks + 1024 - 1) / 1024;
+                int sumBlocks = (blocks + ScanBlockElems - 1) / ScanBlockElems;
                 GraphicsBuffer offsets = scanB;
                 if (sumBlocks > 1)
                 {
@@ -254,7 +254,7 @@ namespace WaterTD.Fluid
             compute.SetFloat(Ids.Stiffness, settings.stiffness);
             compute.SetFloat(Ids.NearStiffness, settings.nearStiffness);
             compute.SetFloat(Ids.Cohesion, settings.cohesion);
-            compute.SetFloat(Ids.RelaxShare, Mathf.Clamp(settings.relaxationShare, HurtSeenWindow, 1f));
+            compute.SetFloat(Ids.RelaxShare, Mathf.Clamp(settings.relaxationShare, 0.25f, 1f));
             compute.SetFloat(Ids.ViscositySigma, settings.viscositySigma);
             compute.SetFloat(Ids.ViscosityBeta, settings.viscosityBeta);
             compute.SetVector(Ids.BoundsMin, settings.BoundsMin);
@@ -275,7 +275,7 @@ namespace WaterTD.Fluid
                 ? new Vector2(1f / terrainSize.x, 1f / terrainSize.y) : Vector2.zero);
             compute.SetFloat(Ids.SdfTexel, Mathf.Max(terrainTexel, 0.01f));
             compute.SetInt(Ids.RunwayCount, runwayCountBound);
-            compute.SetFloat(Ids.RunwayDrive, 6f);
+            compute.SetFloat(Ids.RunwayDrive, RunwayDrive);
             compute.SetFloat(Ids.RunwayAccel, Mathf.Max(0f, settings.runwayAccel));
             compute.SetFloat(Ids.ParticleRadius, settings.particleRadius);
             compute.SetFloat(Ids.HitRadius, HitRadius);
@@ -322,7 +322,7 @@ namespace WaterTD.Fluid
                 ReservePool(cmd.count);
                 compute.SetInt(Ids.SpawnFlags, (int)cmd.flags);
                 compute.SetVector(Ids.SpawnMix, cmd.mix);
-                if ((cmd.flags & 4u) != 0) prefillLanded = true;
+                if ((cmd.flags & FlagArriving) != 0) prefillLanded = true;
                 compute.SetInt(Ids.SpawnCount, cmd.count);
                 compute.SetVector(Ids.SpawnOrigin, cmd.origin);
                 compute.SetVector(Ids.SpawnSpacing, cmd.spacing);
@@ -338,7 +338,7 @@ namespace WaterTD.Fluid
                 compute.SetBuffer(kSpawn, Ids.SpawnInfo, spawnInfo);
                 compute.Dispatch(kSpawn, Groups(cmd.count), 1, 1);
                 if (ballsOn) LayBalls(cmd.ballSize, cmd.count);
-                if (ballsOn && cmd.ballSize >= 1 && cmd.ballSize < 4) bigBallsLaid++;
+                if (ballsOn && cmd.ballSize >= 1 && cmd.ballSize < BallMath.Smallest) bigBallsLaid++;
                 AliveCount = Mathf.Min(maxParticles, AliveCount + cmd.count);
                 spawnedTotal += cmd.count;
             }
@@ -361,7 +361,7 @@ namespace WaterTD.Fluid
                 compute.SetFloat(Ids.EmitContact, cmd.contactDamage);
                 compute.SetFloat(Ids.EmitRadius, cmd.radius);
                 compute.SetInt(Ids.EmitSource, ((int)cmd.source) & 0xFFF);
-                compute.SetInt(Ids.EmitType, (int)(cmd.type | cmd.flags) | (((int)cmd.credit & 63) << 12));
+                compute.SetInt(Ids.EmitType, (int)(cmd.type | cmd.flags) | (((int)cmd.credit & 63) << FxCreditShift));
                 compute.SetInt(Ids.EmitSerial, (int)++emitSerial);
                 compute.SetInt(Ids.Seed, (int)(spawnSeed = spawnSeed * 747796405u + 2891336453u));
                 compute.SetBuffer(kSpawnReserve, Ids.AliveCounter, aliveCounter);
@@ -373,7 +373,7 @@ namespace WaterTD.Fluid
                 AliveCount = Mathf.Min(maxParticles, AliveCount + cmd.count);
                 spawnedTotal += cmd.count;
                 effectEverEmitted = true;
-                float release = simTime + 8f;
+                float release = simTime + EffectTailSeconds;
                 if ((cmd.flags & FlagWildfireEmber) != 0)
                     release += (Mathf.Clamp(WildfireJumps, 0, MaxWildfireJumps) + 1) * cmd.burnSeconds;
                 effectWindowUntil = Mathf.Max(effectWindowUntil, release);
@@ -387,7 +387,7 @@ namespace WaterTD.Fluid
         }
         void PollReadback()
         {
-            if (!alivePending && (ballsOn || Time.frameCount % MaxWildfireJumps == 0) && aliveCounter != null)
+            if (!alivePending && (ballsOn || Time.frameCount % 15 == 0) && aliveCounter != null)
             {
                 alivePending = true;
                 spawnedAtRequest = spawnedTotal;
@@ -396,7 +396,7 @@ namespace WaterTD.Fluid
                 AsyncGPUReadback.Request(aliveCounter, aliveReads.For((spawnedAtRequest, gen, bigBallsLaid)));
             }
             bool wantDeaths = !deathsPending && Time.frameCount % 2 == 0 && killCounters != null && AliveCount > 0;
-            bool wantKills = !killsPending && Time.frameCount % MaxWildfireJumps == 7 && killCounters != null;
+            bool wantKills = !killsPending && Time.frameCount % 15 == 7 && killCounters != null;
             if (wantDeaths || wantKills)
             {
                 // One round-trip serves both producer kinds.
@@ -425,25 +425,25 @@ namespace WaterTD.Fluid
                 AsyncGPUReadback.Request(beamSegs, beamReads.For(gen));
             }
             int requestFrame = Time.frameCount;
-            bool wantFrameHas = gridWantFrame >= requestFrame - 1 && gridWantLo <= gridWantHi;
-            if (!gridPending && wantFrameHas && requestFrame - gridLastRequest >= 1
+            bool wanted = gridWantFrame >= requestFrame - 1 && gridWantLo <= gridWantHi;
+            if (!gridPending && wanted && requestFrame - gridLastRequest >= GridReadbackFrames
                 && waterCells != null && numCells > 0)
             {
                 Vector2Int rows = GridRows(gridWantLo, gridWantHi, GridOrigin.y, CellSize, gridDims.y);
                 gridWantLo = float.PositiveInfinity; gridWantHi = float.NegativeInfinity;
                 // A long gap means the reader stopped: zero its rows so the
                 // re-requested data replaces rather than joins stale counts.
-                bool rcold = requestFrame - gridLastRequest > 12;
+                bool lapsed = requestFrame - gridLastRequest > GridLapseFrames;
                 gridLastRequest = requestFrame;
-                if (rcold && GridCounts != null) { Array.Clear(GridCounts, 0, GridCounts.Length); gridRow0 = 0; gridRow1 = -1; GridVersion++; }
+                if (lapsed && GridCounts != null) { Array.Clear(GridCounts, 0, GridCounts.Length); gridRow0 = 0; gridRow1 = -1; GridVersion++; }
                 gridPending = true;
                 int gen = resetGeneration;
-                Vector2Int gd = gridDims; int gw = gridDims.x; int r0 = rows.x, r1 = rows.y; int gc = numCells;
+                int width = gridDims.x; int r0 = rows.x, r1 = rows.y;
                 gridReads ??= new ReadbackPool<GridRead>(OnGridRead);
-                BinWaterRows(r0 * gw, (r1 - r0 + 1) * gw);
+                BinWaterRows(r0 * width, (r1 - r0 + 1) * width);
                 // Only the touched rows travel.
-                AsyncGPUReadback.Request(waterCells, (r1 - r0 + 1) * gw * sizeof(uint), r0 * gw * sizeof(uint),
-                    gridReads.For(new GridRead { gen = gen, dims = gd, w = gw, r0 = r0, r1 = r1, cells = gc }));
+                AsyncGPUReadback.Request(waterCells, (r1 - r0 + 1) * width * sizeof(uint), r0 * width * sizeof(uint),
+                    gridReads.For(new GridRead { gen = gen, dims = gridDims, w = width, r0 = r0, r1 = r1, cells = numCells }));
             }
             PollInletReadback();
             PollWhirlpoolReadback();

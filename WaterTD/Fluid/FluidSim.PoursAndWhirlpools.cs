@@ -105,7 +105,7 @@ namespace WaterTD.Fluid
         public bool InletBlocked(int opening)
         {
             ActivePour p = FindPour(opening);
-            return p != null && p.blockedFor >= 3f;
+            return p != null && p.blockedFor >= InletBlockedSeconds;
         }
 
         // Synchronous read -- exact and current, for the monitor and tests only.
@@ -115,7 +115,7 @@ namespace WaterTD.Fluid
                 if (pourSlots[s] != null && pourSlots[s].def.opening == opening && inletPourState != null)
                 {
                     AsyncGPUReadbackRequest rq = AsyncGPUReadback.Request(inletPourState, sizeof(int),
-                                                                          (s * PourStateStride + 4) * 4);
+                                                                          (s * PourStateStride + StateSpent) * 4);
                     rq.WaitForCompletion();
                     return rq.hasError ? 0 : rq.GetData<int>(0)[0];
                 }
@@ -148,9 +148,9 @@ namespace WaterTD.Fluid
         {
             System.Array.Clear(stripTarget, 0, stripTarget.Length);
             System.Array.Clear(stripFed, 0, stripFed.Length);
-            for (int base_ = 0; base_ < MaxSequences; base_++)
+            for (int s = 0; s < MaxSequences; s++)
             {
-                ActivePour p = pourSlots[base_];
+                ActivePour p = pourSlots[s];
                 int[] strips = p?.def.strips;
                 if (strips == null) continue;
                 foreach (int id in strips)
@@ -159,9 +159,9 @@ namespace WaterTD.Fluid
             for (int i = 0; i < inletStrips.Count && i < stripFed.Length; i++)
                 if (stripFed[i]) inletStrips[i].clock += dt;
 
-            for (int base_ = 0; base_ < MaxSequences; base_++)
+            for (int s = 0; s < MaxSequences; s++)
             {
-                ActivePour p = pourSlots[base_];
+                ActivePour p = pourSlots[s];
                 if (p?.def.strips == null) continue;
                 InletPour src = p.def;
                 for (int ki = 0; ki < src.strips.Length; ki++)
@@ -225,10 +225,10 @@ namespace WaterTD.Fluid
                 {
                     ActivePour p = pourSlots[s];
                     if (p == null) continue;
-                    System.Array.Clear(pourStateStaging, 0, 8);
-                    pourStateStaging[1] = Mathf.Max(0, p.def.budget - p.spent);
-                    pourStateStaging[4] = p.spent;
-                    inletPourState.SetData(pourStateStaging, 0, s * PourStateStride, 8);
+                    System.Array.Clear(pourStateStaging, 0, PourStateInts);
+                    pourStateStaging[StateBudget] = Mathf.Max(0, p.def.budget - p.spent);
+                    pourStateStaging[StateSpent] = p.spent;
+                    inletPourState.SetData(pourStateStaging, 0, s * PourStateStride, PourStateInts);
                 }
             }
 
@@ -284,7 +284,7 @@ namespace WaterTD.Fluid
                         float speed = PourSpeedOf(i);
                         if (speed <= 0f && i * 2 + 1 < priorTable.Length) speed = priorTable[i * 2 + 1].z;
                         runwayTable[i * 2 + 1] =
-                            new Vector4(fwd.x, fwd.y, Mathf.Max(speed, 1f), 1f);
+                            new Vector4(fwd.x, fwd.y, Mathf.Max(speed, MinRunwaySpeed), 1f);
                     }
                     else
                     {
@@ -375,13 +375,13 @@ namespace WaterTD.Fluid
             int minted = 0;
             int credit = ballsOn ? BallMath.Weight(1) : 1;
             StepStripTargets(dt);
-            for (int base_ = 0; base_ < MaxSequences; base_++)
+            for (int s = 0; s < MaxSequences; s++)
             {
-                ActivePour p = pourSlots[base_];
+                ActivePour p = pourSlots[s];
                 if (p == null)
                 {
-                    pourParams[base_] = Vector4.zero;
-                    pourMixes[base_]  = Vector2.zero;
+                    pourParams[s] = Vector4.zero;
+                    pourMixes[s]  = Vector2.zero;
                     continue;
                 }
                 p.clock += dt;
@@ -391,12 +391,12 @@ namespace WaterTD.Fluid
                 // and foreign pours do not count: the mouth belongs to this pour alone.
                 int allowance = InletMath.Allowance(src.maxRate / credit, dt, ref p.carry);
 
-                pourParams[base_] = new Vector4(
+                pourParams[s] = new Vector4(
                     Mathf.Clamp(src.fill, InletMath.FillMin, InletMath.FillMax) * InletMath.RestPerCell,
                     src.speed,
                     Mathf.Max(MinRateMultiplier, src.hpMultiplier),
                     allowance);
-                pourMixes[base_] = WaterKinds.Mix(src.mix.x, src.mix.y);
+                pourMixes[s] = WaterKinds.Mix(src.mix.x, src.mix.y);
 
                 minted += InletMath.CouldGrant(p.slotCount,
                                                InletMath.UnitsFor(src.budget - p.spent, credit),
@@ -482,15 +482,14 @@ namespace WaterTD.Fluid
             if (read.fresh && read.resetGen == resetGeneration && state.Length >= SharedTailInts)
                 AliveCount = InletMath.TrueUpBound(AliveCount, InletMath.CounterAfterGrant(state, MaxSequences),
                                                    spawnedTotal, read.spawnedAtGrant);
-            int go = HasRunways && state.Length > SharedTailInts ? state[SharedTailInts] : 0;
-            RunwayWater      = go;
+            RunwayWater = HasRunways && state.Length > SharedTailInts ? state[SharedTailInts] : 0;
             for (int s = 0; s < MaxSequences; s++)
             {
                 ActivePour p = pourSlots[s];
                 if (p != null)
                 {
-                    p.spent = Mathf.Max(p.spent, state[s * PourStateStride + 4]);  // local slot view; never writes the opening ledger
-                    bool wet = state[s * PourStateStride + 6] > 0; // drier walk reached ≥1 seat this grant
+                    p.spent = Mathf.Max(p.spent, state[s * PourStateStride + StateSpent]);  // local slot view; never writes the opening ledger
+                    bool wet = state[s * PourStateStride + StateOpenSeen] > 0; // drier walk reached ≥1 seat this grant
                     p.blockedFor = wet ? 0f : p.blockedFor + (simTime - p.lastRead);
                     p.lastRead = simTime;
                 }

@@ -44,8 +44,8 @@ namespace WaterTD.Fluid
         {
             int next = RoundUpToBlock(Mathf.Max(numCells, capacity));
             if (next <= scanCapacity) return;
-            int blocks = Mathf.Max(1024, (next + 1024 - 1) / 1024);
-            int upper = Mathf.Max(1024, (blocks + 1024 - 1) / 1024);
+            int blocks = Mathf.Max(1024, (next + ScanBlockElems - 1) / ScanBlockElems);
+            int upper = Mathf.Max(1024, (blocks + ScanBlockElems - 1) / ScanBlockElems);
             if (scanA == null)
             {
                 scanA = NewBuffer(next, 4); scanB = NewBuffer(blocks, 4);
@@ -136,7 +136,7 @@ namespace WaterTD.Fluid
             compute.SetInt(Ids.HurtRoll, windowStarted ? 1 : 0);
             compute.SetFloat(Ids.SimTime, simTime);
             compute.SetFloat(Ids.BurnTickEvery, Mathf.Max(0.02f, BurnTickEvery));
-            compute.SetFloat(Ids.ZapTickEvery, 0.5f);
+            compute.SetFloat(Ids.ZapTickEvery, ZapTickEvery);
             compute.SetInt(Ids.WildfireJumps, Mathf.Clamp(WildfireJumps, 0, MaxWildfireJumps));
             compute.SetFloat(Ids.NapalmPatchSeconds, Mathf.Max(0f, NapalmSeconds));
             compute.SetFloat(Ids.Substeps, Mathf.Max(1, settings.substeps));
@@ -178,9 +178,8 @@ namespace WaterTD.Fluid
                 {
                     if (++sortSerial == 0) sortSerial = 1;   // 0 stays reserved for "never seeded"
                     compute.SetInt(Ids.SortSerial, (int)sortSerial);
-                    bool carried = heldLive;
                     bool carryBallSizes = ballsOn;
-                    compute.SetInt(Ids.SortCarry, (carried ? 1 : 0) | (carryBallSizes ? 2 : 0));
+                    compute.SetInt(Ids.SortCarry, (heldLive ? 1 : 0) | (carryBallSizes ? 2 : 0));
                     compute.SetInt(Ids.SortFirst, sub == 0 ? 1 : 0);
                     compute.SetBuffer(reorderKernel, Ids.FxNear, fxNear);
                     compute.SetBuffer(reorderKernel, Ids.AliveCounterRO, aliveCounter);
@@ -237,7 +236,7 @@ namespace WaterTD.Fluid
                         compute.SetBuffer(kVisc, Ids.Runways, runways ?? RunwayDummy());
                         compute.SetBuffer(kVisc, Ids.BallSizesRO, ballSizes);
                         compute.Dispatch(kVisc, groups, 1, 1);
-                        GraphicsBuffer tmpVel = prevPositions; prevPositions = positions; positions = tmpVel;
+                        GraphicsBuffer tmpPrev = prevPositions; prevPositions = positions; positions = tmpPrev;
                     }
                 }
 
@@ -305,7 +304,7 @@ namespace WaterTD.Fluid
             }
 
             // Keep the effect window open while more particles are alive than water particles.
-            if (GpuAliveCount > GpuWaterParticles) effectWindowUntil = Mathf.Max(effectWindowUntil, simTime + 8f);
+            if (GpuAliveCount > GpuWaterParticles) effectWindowUntil = Mathf.Max(effectWindowUntil, simTime + EffectTailSeconds);
             if (effectEverEmitted && simTime <= effectWindowUntil)
             {
                 using (SimStage.Scope effects = SimStage.Effects.Auto())
@@ -378,9 +377,9 @@ namespace WaterTD.Fluid
                     {
                         effectEverEmitted = true;
                         effectWindowUntil = Mathf.Max(effectWindowUntil,
-                            simTime + (float)pendingBlasts[i].burnTicks * 0.5f + 8f);
+                            simTime + (float)pendingBlasts[i].burnTicks * 0.5f + EffectTailSeconds);
                     }
-                    if (pendingBlasts[i].source == 2u && pendingBlasts[i].light == 0u)
+                    if (pendingBlasts[i].source == HurtElectric && pendingBlasts[i].light == 0u)
                         HoldZapWindow(dt);
                 }
                 blastsBuffer.SetData(blastStaging, 0, 0, pendingBlasts.Count);
@@ -558,10 +557,10 @@ namespace WaterTD.Fluid
         /// </summary>
         void MarkEffectTiles(GraphicsBuffer starts, int pg)
         {
-            int tclear = projTileDims.x * projTileDims.y;
-            compute.SetInt(Ids.TileMaskCount, tclear);
+            int tileCount = projTileDims.x * projTileDims.y;
+            compute.SetInt(Ids.TileMaskCount, tileCount);
             compute.SetBuffer(kClearTileMask, Ids.TileMask, effectTiles);
-            compute.Dispatch(kClearTileMask, Groups(tclear), 1, 1);
+            compute.Dispatch(kClearTileMask, Groups(tileCount), 1, 1);
             compute.SetBuffer(kMarkEffects, Ids.TileMask, effectTiles);
             compute.SetBuffer(kMarkEffects, Ids.FlagsRO, flags);
             compute.SetBuffer(kMarkEffects, Ids.AliveCounterRO, aliveCounter);

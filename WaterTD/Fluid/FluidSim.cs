@@ -571,7 +571,7 @@ namespace WaterTD.Fluid
             compute.SetInt(Ids.BallSearch, BallSearchCells);
             compute.SetFloat(Ids.BallContact, Mathf.Clamp01(BallContact));
             compute.SetFloat(Ids.BallPackedSpacing, PackedSpacing);
-            compute.SetFloat(Ids.BallHpScale, 0.125f);
+            compute.SetFloat(Ids.BallHpScale, BallMath.HpScale);
             compute.SetFloat(Ids.BallSplitPush, Mathf.Max(0f, BallSplitPush));
         }
 
@@ -626,7 +626,7 @@ namespace WaterTD.Fluid
 
         public void SpawnBallBlock(Vector2 centre, int columns, int rows, int size, Vector2 velocity)
         {
-            if (columns <= 0 || rows <= 0 || size < 1 || size > 4)
+            if (columns <= 0 || rows <= 0 || size < 1 || size > BallMath.Smallest)
                 return;
             if (!ballsOn)
             {

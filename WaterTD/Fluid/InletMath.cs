@@ -93,7 +93,7 @@ namespace WaterTD.Fluid
         // target, never less than MinBallClearance radii.
         public static float BallClearance(float dropSpacing, float step, float target, float weight, float redRadius)
         {
-            return Mathf.Max(weight * dropSpacing * dropSpacing * RestPerCell / Mathf.Max(step * target, 1e-4f), 1.5f * redRadius);
+            return Mathf.Max(weight * dropSpacing * dropSpacing * RestPerCell / Mathf.Max(step * target, 1e-4f), MinBallClearance * redRadius);
         }
 
         // Each slot's rank among the earlier slots that fall in the same cell.

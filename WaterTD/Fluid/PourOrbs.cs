@@ -80,11 +80,11 @@ namespace WaterTD.Fluid
             if (!launching) { owed = 0f; return; }
             owed += 0.3f * width * travel;
             // The debt is capped at four largest balls' worth of area.
-            owed = Mathf.Min(owed, 4f * 3.1415927f * RHi * RHi);
+            owed = Mathf.Min(owed, 4f * Mathf.PI * RHi * RHi);
             for (int tries = 0; tries < Tries && owed > 0f; )
             {
                 float r = Mathf.Min(nextR, width * 0.5f);
-                float area = 3.1415927f * r * r;
+                float area = Mathf.PI * r * r;
                 float half = width * 0.5f - r;
                 float a = half > 0f ? Mathf.Lerp(-half, half, Next01()) : 0f;
                 if (!Clear(a, r)) { tries++; continue; }

@@ -24,11 +24,11 @@ namespace WaterTD.Fluid
             blobs = Mathf.Max(0f, blobs);
             rush = Mathf.Max(0f, rush);
             steadyOnly = blobs + rush <= 0f;
-            float perSite = steady / 14f, perBlobs = blobs / 14f, perRush = rush / 4f;
-            float sum = perSite + perBlobs + perRush;
+            float perSteady = steady / 14f, perBlobs = blobs / 14f, perRush = rush / 4f;
+            float sum = perSteady + perBlobs + perRush;
             float rushShare = sum > 0f ? perRush / sum : 0f;
             rushAfterCalm = rushShare >= 0.5f ? 1f : rushShare / (1f - rushShare);
-            steadyShare = perSite + perBlobs > 0f ? perSite / (perSite + perBlobs) : 1f;
+            steadyShare = perSteady + perBlobs > 0f ? perSteady / (perSteady + perBlobs) : 1f;
             state = Hash((uint)(seed * unchecked((int)0x9e3779b9)) ^ (uint)(zone * unchecked((int)0x85ebca6b)) + 0x27d4eb2f);
         }
 

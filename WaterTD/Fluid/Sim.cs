@@ -12,7 +12,7 @@ public static class WaterKinds {
 
     /// <summary>Kind bits for a particle's flags word - 0 for Split.</summary>
     public static uint FlagsOf(WaterKind kind) =>
-        kind == WaterKind.Split ? 0u : ((uint)kind & 3u) << Shift;
+        kind == WaterKind.Split ? 0u : ((uint)kind & Mask) << Shift;
 
     /// <summary>Kind back out of a particle's flags word.</summary>
     public static WaterKind Of(uint flags) =>

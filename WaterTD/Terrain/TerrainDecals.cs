@@ -84,13 +84,13 @@ namespace WaterTD.Terrain {
                     float acc = 0F;
                     for (int k = 1; k < ft.track.Length; k++) {
                         acc += (ft.track[k] - ft.track[k - 1]).magnitude;
-                        if (k == 1 || acc >= 2F) {
-                            clear.Add(new Vector4(ft.track[k].x, ft.track[k].y, 0.75F, 0));
+                        if (k == 1 || acc >= TrackClearStep) {
+                            clear.Add(new Vector4(ft.track[k].x, ft.track[k].y, TrackClearRadius, 0));
                             acc = 0F;
                         }
                     }
                 } else clear.Add(new Vector4(ft.anchor.x, ft.anchor.y,
-                    SlotRadius(apx, atlas.width, slotPx, ft.slot) / ppu + 0.25F, 0));
+                    SlotRadius(apx, atlas.width, slotPx, ft.slot) / ppu + FoliageClearings.Margin, 0));
             }
             FoliageClearings.SetFixed(clear);
             return decals;

@@ -205,9 +205,9 @@ namespace WaterTD.Terrain
         {
             if (!s.bankKeptTrue)
                 return s.maxCarvePerSecond;
-            float perEgg = Mathf.Max(s.bankRecession, 0f) * texelSize
-                / Mathf.Max(s.redistanceInterval, MeltSettle);
-            return Mathf.Min(s.maxCarvePerSecond, perEgg);
+            float perSecond = Mathf.Max(s.bankRecession, 0f) * texelSize
+                / Mathf.Max(s.redistanceInterval, 0.001f);
+            return Mathf.Min(s.maxCarvePerSecond, perSecond);
         }
 
         public static float BankReach(float contactBand, float texelSize)

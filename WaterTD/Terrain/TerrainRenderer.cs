@@ -3,7 +3,7 @@ using UnityEngine;
 namespace WaterTD.Terrain
 {
     /// <summary>
-    /// One full-screen-world draw of the unified terrain (design.md §5.3). Owns no texture:
+    /// One full-screen-world draw of the unified terrain. Owns no texture:
     /// it only reads the field's Sdf/Materials targets and the erosion damage targets, and
     /// pushes the world shape (ramps, band/grass parameters, the damage texture) to the
     /// surface shader each frame. Erosion is what changes those textures, so the renderer
@@ -112,12 +112,12 @@ namespace WaterTD.Terrain
         public TerrainTheme Theme => TerrainTheme.Resolve(theme);
         public void SetTheme(TerrainTheme t) => theme = t;
 
-        /// <summary>Soak keyed to the WORLD (design.md 11c): 0 dry, 1 saturated.</summary>
+        /// <summary>Soak keyed to the WORLD: 0 dry, 1 saturated.</summary>
         public float BaseSoak { get; set; }
-        /// <summary>Scorched (design.md 11d): the soak ramp and front turn to embers and ash,
+        /// <summary>Scorched: the soak ramp and front turn to embers and ash,
         /// so BaseSoak drives the wet reveal and this the burnt one.</summary>
         public bool Scorched { get; set; }
-        /// <summary>The swarm age's veil (design.md 11b): the soak ramp becomes the swarm ramp
+        /// <summary>The swarm age's veil: the soak ramp becomes the swarm ramp
         /// and the front is dropped.</summary>
         public bool Dyed { get; set; }
 
@@ -213,8 +213,8 @@ namespace WaterTD.Terrain
         private Texture2D rectsFor;
         private int rectsSlot;
         private int propCount;
-        private readonly Vector4[] propRects = new Vector4[24];
-        private readonly Vector4[] propSlots = new Vector4[24];
+        private readonly Vector4[] propRects = new Vector4[FoliagePlacement.MaxProps];
+        private readonly Vector4[] propSlots = new Vector4[FoliagePlacement.MaxProps];
         private FoliageSlot[] slotsFor;
         private void RefreshPropRects(TerrainTheme th)
         {
@@ -390,7 +390,7 @@ namespace WaterTD.Terrain
             PushTexture(28, "_DamageTex",
                 erosion != null && erosion.DamageTex != null ? erosion.DamageTex : Texture2D.blackTexture);
             PushTexture(29, "_BaseDepthTex", terrain.BaseDepth != null ? terrain.BaseDepth : Texture2D.blackTexture);
-            PushFloat(30, "_BaseDepthScale", 8f);
+            PushFloat(30, "_BaseDepthScale", TerrainFieldGpu.BaseDepthScale);
             PushTexture(57, "_BankTex", terrain.BankBand != null ? terrain.BankBand : Texture2D.blackTexture);
             PushColor(31, "_BaseRim", th.baseRim.linear);
             PushFloat(32, "_BaseRimWidth", baseRimWidth);
@@ -412,8 +412,8 @@ namespace WaterTD.Terrain
         }
         // The understory slot 62 = _UnderAtlas, 63 = _Under (on, count), 64 = _UnderRects,
         // 65 = _UnderSlots.
-        private readonly Vector4[] underRects = new Vector4[12];
-        private readonly Vector4[] underSlots = new Vector4[12];
+        private readonly Vector4[] underRects = new Vector4[FoliagePlacement.MaxUnder];
+        private readonly Vector4[] underSlots = new Vector4[FoliagePlacement.MaxUnder];
         private int underCount;
         private Texture2D underRectsFor;
         private FoliageSlot[] underSlotsFor;
