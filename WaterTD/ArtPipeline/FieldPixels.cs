@@ -47,10 +47,10 @@ namespace WaterTD.ArtPipeline
         {
             var go = new GameObject("FieldPixels");
             go.transform.SetParent(parent, false);
-            var ev = go.AddComponent<FieldPixels>();
-            ev.mesh = PixelMesh.Create(go.transform, "FieldPixelCells", sortingOrder, cell, null, -0.6f);
-            Current = ev;
-            return ev;
+            var pixels = go.AddComponent<FieldPixels>();
+            pixels.mesh = PixelMesh.Create(go.transform, "FieldPixelCells", sortingOrder, cell, null, -0.6f);
+            Current = pixels;
+            return pixels;
         }
 
         void OnDestroy()

@@ -75,8 +75,7 @@ namespace WaterTD.ArtPipeline
                 shownAs.a = c.a;
                 shownFor = c; hasShown = true;
             }
-            Color lc = shownAs;
-            colours[v] = colours[v + 1] = colours[v + 2] = colours[v + 3] = lc;
+            colours[v] = colours[v + 1] = colours[v + 2] = colours[v + 3] = shownAs;
             // The index list only grows, so each quad's indices are appended once and
             // reused on later frames.
             if (tris.Count < (v / 4) * 6 + 6)
@@ -248,11 +247,11 @@ namespace WaterTD.ArtPipeline
                         float t = l2 > 1e-8f ? Mathf.Clamp01(((px - a.x) * d.x + (py - a.y) * d.y) / l2) : 0f;
                         float ex = a.x + d.x * t - px, ey = a.y + d.y * t - py;
                         if (ex * ex + ey * ey > r2) continue;
-                        bool sealed_ = ex * ex + ey * ey <= ri2;
+                        bool inInner = ex * ex + ey * ey <= ri2;
                         var k = new Vector2Int(x, y);
                         if (at.TryGetValue(k, out int j))
-                        { if (sealed_) inner[j] = true; }
-                        else { at[k] = into.Count; into.Add(k); inner.Add(sealed_); }
+                        { if (inInner) inner[j] = true; }
+                        else { at[k] = into.Count; into.Add(k); inner.Add(inInner); }
                     }
                 }
             }
@@ -296,7 +295,7 @@ namespace WaterTD.ArtPipeline
             {
                 int h = (((c.x * 73856093) ^ (c.y * 19349663)) * -1640531535) ^ (salt * 40503);
                 h = (h ^ (int)((uint)h >> 15)) * -2048144777;
-                return (float)((uint)((h ^ (int)((uint)h >> 13)) & 0xFFFF)) / 65536f;
+                return (uint)((h ^ (int)((uint)h >> 13)) & 0xFFFF) / 65536f;
             }
         }
     }

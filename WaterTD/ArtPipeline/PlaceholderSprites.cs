@@ -4,7 +4,7 @@ using UnityEngine;
 namespace WaterTD.ArtPipeline
 {
     /// <summary>
-    /// Category-coloured placeholders (design/ART-PIPELINE.md §5.1) — shape,
+    /// Category-coloured placeholders — shape,
     /// category colour and dark edge, never a final. Sized per key so the canvas
     /// convention holds while they stand in, and cached per key so a thousand
     /// placeholder villagers share a dozen textures, not a dozen thousand.

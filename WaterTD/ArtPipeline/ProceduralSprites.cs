@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace WaterTD.ArtPipeline
 {
-    /// <summary>Effect sprites that stay procedural — design/ART-PIPELINE.md §9.</summary>
+    /// <summary>Effect sprites that stay procedural.</summary>
     public static class ProceduralSprites
     {
         static Sprite disc, glow, drawnGlow, pixel;

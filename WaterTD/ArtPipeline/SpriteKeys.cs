@@ -1,7 +1,7 @@
 namespace WaterTD.ArtPipeline
 {
     /// <summary>
-    /// Stable sprite keys (design/ART-PIPELINE.md §3). Enemy and terrain rows join as
+    /// Stable sprite keys. Enemy and terrain rows join as
     /// the critters and the district stages get painted; a key with no painted sprite
     /// falls back to a placeholder, so the dictionary can name keys nobody has drawn yet.
     /// </summary>
@@ -21,11 +21,11 @@ namespace WaterTD.ArtPipeline
         public static string TurretSpec(string kind, string spec, string anim) =>
             Turret(kind + "_" + spec, 0, anim);
 
-        /// <summary>The animation sheets a kind is painted in (design/TOWER-ART.md §2).
+        /// <summary>The animation sheets a kind is painted in.
         /// Every turret is one still now, so there is only ever one sheet.</summary>
         public static int SheetsFor(string kind) => 1;
 
-        // Village kind keys (design/ART-PIPELINE.md §4.4): "village.<name>" lit, with
+        // Village kind keys: "village.<name>" lit, with
         // "_lava" and "_swarm" the part-outage buildings still standing and
         // "_<stage>_lava" / "_<stage>_swarm" their replacements.
         public static string Village(string name) => "village." + name;
@@ -37,11 +37,10 @@ namespace WaterTD.ArtPipeline
                 : $"bubble.{id}_{lang}_{(tailLeft ? "l" : "r")}";
 
         /// <summary>Glyph bubbles carry no words, so they never pick up a language suffix
-        /// and fall back to English (design/ART-PIPELINE.md §11).</summary>
+        /// and fall back to English.</summary>
         public static bool BubbleHasWords(string id)
         {
-            var r = System.Array.IndexOf(WordlessBubbleIds, id) < 0;
-            return r;
+            return System.Array.IndexOf(WordlessBubbleIds, id) < 0;
         }
 
         public static string Sea(string name) => "sea." + name;
@@ -52,14 +51,14 @@ namespace WaterTD.ArtPipeline
         public static string VillageLava(string name) => Village(name + LavaSheet);
         public static string VillageSwarm(string name) => Village(name + SwarmSheet);
         /// <summary>A villager animation in the part-outage sheets too, so a swarm girl's
-        /// swim does not flip to its untextured placeholder (design/ART-PIPELINE.md §4.6).</summary>
+        /// swim does not flip to its untextured placeholder.</summary>
         public static string VillageRun(string name, string sheet) => Village(name + sheet);
 
         public static string Ui(string name) => "ui." + name;
         public static string Fx(string name) => "fx." + name;
 
         /// <summary>The canvas a sprite is drawn at, by first key segment.
-        /// This must agree with design/ART-PIPELINE.md §5.2–§5.4 or the artists redraw.</summary>
+        /// This must agree with the art's canvas convention or the artists redraw.</summary>
         public static (int w, int h) CanvasFor(string key)
         {
             switch (key.Split('.')[0].Split('_')[0])       // "tesla"/"laser" are the kind stems now
@@ -70,16 +69,16 @@ namespace WaterTD.ArtPipeline
                 case "flame": case "fan": case "auto": return (48, 48);
                 case "ui": return key.StartsWith("ui.slot") ? (40, 40) : (32, 32);
                 case "fx": return (64, 64);
-                case "village": return (32, 32);            // §4.3: 16px subject, 32px canvas
-                case "bubble": return (32, 16);            // §4.5: tail 3px beyond a 26×12 body
+                case "village": return (32, 32);            // 16px subject, 32px canvas
+                case "bubble": return (32, 16);            // tail 3px beyond a 26×12 body
                 default: return (16, 16);
             }
         }
 
         // ── Enumerables: the full key list, so a baker can be ungated once the
-        //    library is complete (design/ART-PIPELINE.md §7 step 5) ──
+        //    library is complete ──
 
-        /// <summary>Turret specialisations (design/TOWER-ART.md §5): kind/spec for each,
+        /// <summary>Turret specialisations: kind/spec for each,
         /// kept in table order.</summary>
         public static readonly (string kind, string spec)[] TurretSpecs =
         {
@@ -92,8 +91,7 @@ namespace WaterTD.ArtPipeline
             ("blackhole", "event_horizon"), ("blackhole", "supernova"),
         };
         public static readonly string[] BubbleLangs = {"en", "ru", "es"};
-        /// <summary>Glyph bubbles — carry no words, so no language suffix ever resolves
-        /// (design/ART-PIPELINE.md §11).</summary>
+        /// <summary>Glyph bubbles — carry no words, so no language suffix ever resolves.</summary>
         public static readonly string[] WordlessBubbleIds =
             {"heart", "drop", "skull", "note", "laugh", "cry",
              "scared", "sweat", "grin", "dots", "q", "bang", "bangbang"};

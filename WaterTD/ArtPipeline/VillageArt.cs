@@ -10,11 +10,10 @@ namespace WaterTD.ArtPipeline
     {
         public const int Looks = 8;
 
-        /// <summary>The pivot band each mechanism's subject fits into
-        /// (design/ART-PIPELINE.md §4.3).</summary>
+        /// <summary>The pivot band each mechanism's subject fits into.</summary>
         public const int Margin = 14;
 
-        /// <summary>Swim frames (design/ART-PIPELINE.md §4.6).</summary>
+        /// <summary>Swim frames.</summary>
         public const int SwimFrames = 4;
 
         /// <summary>A house: its key, size and door offset.</summary>
@@ -26,7 +25,7 @@ namespace WaterTD.ArtPipeline
             { Key = key; W = w; H = h; Door = door; }
         }
 
-        /// <summary>Where a prop stands around a house (design/ART-PIPELINE.md §4.2).</summary>
+        /// <summary>Where a prop stands around a house.</summary>
         public enum Role { Side, Door, Yard, Square, Tree, Shrub }
 
         public readonly struct Prop
@@ -56,7 +55,7 @@ namespace WaterTD.ArtPipeline
                 SpriteKeys.Village($"{Name}_v{look}_{anim}{sheet}");
         }
 
-        // One set per climate: its houses and its props (design/ART-PIPELINE.md §4.1).
+        // One set per climate: its houses and its props.
         static readonly Set[] sets =
         {
             new Set("meadow", new[] {

@@ -66,7 +66,7 @@ namespace WaterTD.FluidRendering
         private readonly Vector4[] holeLooks = new Vector4[8];
         private readonly Vector4[] whirlRings = new Vector4[16];
         private readonly Vector4[] horizonRamp = new Vector4[8];
-        private readonly Vector4[] flareTones = new Vector4[8 * 32];
+        private readonly Vector4[] flareTones = new Vector4[8 * BlackHoleRing.FlareBins];
         private readonly Vector4[] flareEmber = new Vector4[8];
         private readonly Vector4[] hurtColors = new Vector4[6];
 
@@ -194,8 +194,8 @@ namespace WaterTD.FluidRendering
             dotProps ??= new MaterialPropertyBlock();
             EnsureColourPass();
 
-            Buffers();
-            var pullOn = Reals();
+            BindBuffers();
+            var pullOn = BindValues();
 
             var rp = new RenderParams(dotMaterial)
             {
@@ -261,7 +261,7 @@ namespace WaterTD.FluidRendering
         /// </summary>
         private void RunColourPass()
         {
-            int slots = DotQuads.Instances(sim.AliveCount) * 4096;
+            int slots = DotQuads.Instances(sim.AliveCount) * DotQuads.PerInstance;
             if (dotColours == null || dotColours.count < slots)
             {
                 dotColours?.Release();
@@ -287,7 +287,7 @@ namespace WaterTD.FluidRendering
         private void PColor(int id, Color c)
         {
             dotProps.SetColor(id, c);
-            if (colourCs != null) colourCs.SetVector(id, (Color)(QualitySettings.activeColorSpace == ColorSpace.Linear ? c.linear : c));
+            if (colourCs != null) colourCs.SetVector(id, QualitySettings.activeColorSpace == ColorSpace.Linear ? c.linear : c);
         }
 
         private void PArray(int id, Vector4[] v) { dotProps.SetVectorArray(id, v); if (colourCs != null) colourCs.SetVectorArray(id, v); }
@@ -332,7 +332,7 @@ namespace WaterTD.FluidRendering
             DotQuads.Draw(rp, dotIndex, sim.AliveCount);
         }
 
-        private void Buffers()
+        private void BindBuffers()
         {
             PBuffer(Ids.Positions, sim.PositionsBuffer);
             PBuffer(Ids.Velocities, sim.VelocitiesBuffer);
@@ -345,7 +345,7 @@ namespace WaterTD.FluidRendering
 
         /// <summary>Binds every value, array and crowd buffer the dot shader reads; returns whether the
         /// pull band is on.</summary>
-        private bool Reals()
+        private bool BindValues()
         {
             PFloat(Ids.DotSize, settings.dotSize);
             PFloat(Ids.EffectDotSize, settings.effectDotSize);
@@ -440,8 +440,7 @@ namespace WaterTD.FluidRendering
             PArray(Ids.ChargeHits, chargeHits);
             PFloat(Ids.ChargeCount, chargeCount);
             PArray(Ids.FanRamp, fanRamp);
-            var time = Time.time;
-            PFloat(Ids.StatusTime, time);
+            PFloat(Ids.StatusTime, Time.time);
 
             if (!statusTried)
             {
@@ -514,8 +513,8 @@ namespace WaterTD.FluidRendering
         private void FillHurtColors()
         {
             var linear = QualitySettings.activeColorSpace == ColorSpace.Linear;
-            hurtColors[2] = (Vector4)(linear ? settings.hurtFlash.linear : settings.hurtFlash);
-            hurtColors[4] = (Vector4)(linear ? settings.hurtImpact.linear : settings.hurtImpact);
+            hurtColors[2] = linear ? settings.hurtFlash.linear : settings.hurtFlash;
+            hurtColors[4] = linear ? settings.hurtImpact.linear : settings.hurtImpact;
         }
 
         private static Color RampTone(Color[] ramp, int i)
@@ -530,14 +529,13 @@ namespace WaterTD.FluidRendering
         {
             for (int i = 0; i < holeCount; i++)
             {
-                var positioned = new Vector2(holes[i].x, holes[i].y);
-                float loop = BlackHoleRing.LoopTime(positioned, time);
-                for (int b = 0; b < 32; b++)
+                float loop = BlackHoleRing.LoopTime(new Vector2(holes[i].x, holes[i].y), time);
+                for (int b = 0; b < BlackHoleRing.FlareBins; b++)
                 {
                     float angle = BlackHoleRing.BinAngle(b);
-                    flareTones[i * 32 + b] = new Vector4(
-                        (float)BlackHoleRing.FlareTone(angle, loop, 0, singular[i]),
-                        (float)BlackHoleRing.FlareTone(angle, loop, 1, singular[i]),
+                    flareTones[i * BlackHoleRing.FlareBins + b] = new Vector4(
+                        BlackHoleRing.FlareTone(angle, loop, 0, singular[i]),
+                        BlackHoleRing.FlareTone(angle, loop, 1, singular[i]),
                         0f, 0f);
                 }
             }
@@ -606,14 +604,14 @@ namespace WaterTD.FluidRendering
             if (lutTex != null && h == bakedLutHash) return;
             if (lutTex == null)
             {
-                lutTex = new Texture2D(32, 16, TextureFormat.RGBA32, false)
+                lutTex = new Texture2D(WaterRenderSettings.LutWidth, WaterRenderSettings.LutHeight, TextureFormat.RGBA32, false)
                 {
                     filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Clamp
                 };
             }
 
             var px = PaletteLut.Bake(settings.speedRamp, settings.pressureDark, settings.maxDarken, settings.palette,
-                32, 16);
+                WaterRenderSettings.LutWidth, WaterRenderSettings.LutHeight);
             lutTex.SetPixels32(px);
             lutTex.Apply();
             bakedLutHash = h;
@@ -640,9 +638,9 @@ namespace WaterTD.FluidRendering
             surfaceMaterial.SetColor(Ids.UnderlayColor, settings.underlayColor);
             surfaceMaterial.SetFloat(Ids.WaterAlpha, settings.waterAlpha);
             surfaceMaterial.SetFloat(Ids.PixelsPerUnit, settings.pixelsPerUnit);
-            var sim_b = sim.Settings.boundsSize;
-            surfaceMaterial.SetVector(Ids.WorldMin, -sim_b * 0.5f);
-            surfaceMaterial.SetVector(Ids.WorldSize, sim_b);
+            var bounds = sim.Settings.boundsSize;
+            surfaceMaterial.SetVector(Ids.WorldMin, -bounds * 0.5f);
+            surfaceMaterial.SetVector(Ids.WorldSize, bounds);
 
             Graphics.DrawMesh(surfaceQuad, Matrix4x4.identity, surfaceMaterial, 0);
         }

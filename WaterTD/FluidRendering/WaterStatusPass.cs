@@ -201,11 +201,11 @@ namespace WaterTD.FluidRendering
             props.SetBuffer(Ids.Entries, entries);
             props.SetBuffer(Ids.StatusCounts, counts);
             var bounds = new Bounds(Vector3.zero, new Vector3(10000f, 10000f, 100f));
-            var under2 = new RenderParams(under) { worldBounds = bounds, matProps = props };
-            Graphics.RenderPrimitivesIndexedIndirect(in under2, MeshTopology.Triangles, quadIndex,
+            var underParams = new RenderParams(under) { worldBounds = bounds, matProps = props };
+            Graphics.RenderPrimitivesIndexedIndirect(in underParams, MeshTopology.Triangles, quadIndex,
                 args, 1, 1);
-            var over2 = new RenderParams(over) { worldBounds = bounds, matProps = props };
-            Graphics.RenderPrimitivesIndexedIndirect(in over2, MeshTopology.Triangles, quadIndex,
+            var overParams = new RenderParams(over) { worldBounds = bounds, matProps = props };
+            Graphics.RenderPrimitivesIndexedIndirect(in overParams, MeshTopology.Triangles, quadIndex,
                 args, 1, 0);
         }
 

@@ -228,8 +228,7 @@ namespace WaterTD.Localization
         // versus "67.300" / "67 300" elsewhere. Integers only: rates compose their own decimals.
         public static string Number(long n)
         {
-            var invariant = CultureInfo.InvariantCulture;
-            return Grouped(n < 0, Math.Abs(n).ToString(invariant));
+            return Grouped(n < 0, Math.Abs(n).ToString(CultureInfo.InvariantCulture));
         }
 
         static string Grouped(bool negative, string digits)
