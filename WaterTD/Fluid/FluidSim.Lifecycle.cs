@@ -120,10 +120,10 @@ namespace WaterTD.Fluid
             beamReqs = NewBuffer(MaxBeams, 32);
             beamSegs = NewBuffer(1024, 16);
             beamSegs.SetData(new Vector4[1024]);
-            drainBudgets = NewBuffer(16, sizeof(uint));
-            drainBudgets.SetData(new uint[16]);
-            drainBudgetAdd = NewBuffer(16, sizeof(uint));
-            drainBudgetCap = NewBuffer(16, sizeof(uint));
+            drainBudgets = NewBuffer(MaxSlots, sizeof(uint));
+            drainBudgets.SetData(new uint[MaxSlots]);
+            drainBudgetAdd = NewBuffer(MaxSlots, sizeof(uint));
+            drainBudgetCap = NewBuffer(MaxSlots, sizeof(uint));
             dummyDamage = NewBuffer(1, sizeof(uint));
             dummyTiles = NewBuffer(1, sizeof(uint));
             dummyBasePull = NewBuffer(1, sizeof(float) * 2);
@@ -295,8 +295,8 @@ namespace WaterTD.Fluid
             BaseHits = (int)data[2];
             AbilityKills = (int)data[3];
             BallSplits = (int)data[20];
-            if (slotKills == null) slotKills = new uint[16];
-            for (int i = 0; i < 16 && 4 + i < data.Length; i++)
+            if (slotKills == null) slotKills = new uint[MaxSlots];
+            for (int i = 0; i < MaxSlots && 4 + i < data.Length; i++)
                 slotKills[i] = data[4 + i];
             for (int i = 0; i < CreditCount && CreditBase + i < data.Length; i++)
                 creditKills[i] = data[CreditBase + i];

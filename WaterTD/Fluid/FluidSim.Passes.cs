@@ -85,8 +85,8 @@ namespace WaterTD.Fluid
         }
         void UploadDrainBudgets(float dt)
         {
-            Array.Clear(drainBudgetStaging, 0, 16);
-            Array.Clear(drainCapStaging, 0, 16);
+            Array.Clear(drainBudgetStaging, 0, MaxSlots);
+            Array.Clear(drainCapStaging, 0, MaxSlots);
             float hpScale = Mathf.Max(0.01f, settings.particleHp) * DrainBudgetFixedPoint;
             for (int i = 0; i < volumeCount; i++)
             {
