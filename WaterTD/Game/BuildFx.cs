@@ -88,7 +88,7 @@ namespace WaterTD.Game
                 && FxSprites.Play(SpriteKeys.Fx("place"), b.transform.position,
                     SmokeSeconds, 8, 0f, 1f, false, z: SheetZ))
                 return;
-            Ring(b.transform.position, b.Definition.footprintRadius * ScatterMin, b.Definition.footprintRadius * 1.5f,
+            Ring(b.transform.position, b.Definition.footprintRadius * 0.6f, b.Definition.footprintRadius * 1.5f,
                 DustCount, DustColor, DustSeconds, 11);
         }
 
@@ -106,7 +106,7 @@ namespace WaterTD.Game
             var keys = SquashKeysFor(b);
             Squash(b.transform, new[] { keys[1], keys[1] });
             FxSprites.Play(SpriteKeys.Fx("flare"), b.transform.position,
-                FlareSeconds, ShimmerCount, 0f, 1f, false, z: SheetZ);
+                FlareSeconds, 12, 0f, 1f, false, z: SheetZ);
         }
 
         private void OnSpecNamed(Buildable b, Vector2 at, SpecKind spec)
@@ -197,7 +197,7 @@ namespace WaterTD.Game
                 Tween.Run(SellSeconds, k =>
                 {
                     if (t == null) return;
-                    t.localScale = Vector3.Scale(start, new Vector3(1f - DustSeconds * k, 1f - k, 1f));
+                    t.localScale = Vector3.Scale(start, new Vector3(1f - 0.4f * k, 1f - k, 1f));
                 }, k => k * k, 0f, () => { if (copy != null) Destroy(copy); }, scaled: false);
             }
         }

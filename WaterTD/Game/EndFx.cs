@@ -117,7 +117,7 @@ namespace WaterTD.Game
                     float s = Mathf.Lerp(0.8f, 2f, k);
                     flash.transform.localScale = new Vector3(s, s, 1f);
                     flash.color = new Color(
-                        color.r, color.g, color.b, BurstLife * (1f - k));
+                        color.r, color.g, color.b, 0.9f * (1f - k));
                 },
                 t => t, 0f, () =>
                 {

@@ -208,9 +208,9 @@ namespace WaterTD.Game
             cell.transform.SetParent(parent, false);
             // Same box at one scale, so the flow column never shifts when the art does.
             var cellLE = cell.AddComponent<LayoutElement>();
-            cellLE.minWidth = cellLE.preferredWidth = CloseSize;
+            cellLE.minWidth = cellLE.preferredWidth = SmallIconCell;
             bool empty = string.IsNullOrEmpty(iconKey);
-            cellLE.minHeight = cellLE.preferredHeight = CloseSize;
+            cellLE.minHeight = cellLE.preferredHeight = SmallIconCell;
             var go = new GameObject("Icon", typeof(RectTransform));
             go.transform.SetParent(cell.transform, false);
             var img = go.AddComponent<Image>();
@@ -222,7 +222,7 @@ namespace WaterTD.Game
             rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
             rt.pivot = img.sprite != null ? new Vector2(img.sprite.pivot.x / img.sprite.rect.width, img.sprite.pivot.y / img.sprite.rect.height) : new Vector2(0.5f, 0.5f);
             var box = NativeSize(img.sprite);
-            rt.sizeDelta = new Vector2(Mathf.Min(box.x, HudSkin.CloseSize), Mathf.Min(box.y, HudSkin.CloseSize));
+            rt.sizeDelta = new Vector2(Mathf.Min(box.x, HudSkin.SmallIconCell), Mathf.Min(box.y, HudSkin.SmallIconCell));
             rt.anchoredPosition = Vector2.zero;
             return img;
         }
@@ -414,8 +414,8 @@ namespace WaterTD.Game
                 var img = mouse.AddComponent<Image>();
                 img.sprite = IconSprite(SpriteKeys.Ui(key == "RMB" ? "icon.mouse_right_s" : key == "MMB" ? "icon.mouse_middle_s" : "icon.mouse_left_s"));
                 var mle = mouse.gameObject.AddComponent<LayoutElement>();
-                mle.minWidth = mle.preferredWidth = CloseSize;
-                mle.minHeight = mle.preferredHeight = CloseSize;
+                mle.minWidth = mle.preferredWidth = SmallIconCell;
+                mle.minHeight = mle.preferredHeight = SmallIconCell;
                 if (key == "LMB2") Label(go.transform, "x2").color = BlueInk;
             }
             else
@@ -442,7 +442,7 @@ namespace WaterTD.Game
             row.childForceExpandWidth = row.childForceExpandHeight = false;
             row.childAlignment = TextAnchor.MiddleCenter;
             var le = cap.AddComponent<LayoutElement>();
-            le.minWidth = HandleHeight;
+            le.minWidth = 14f;
             Label(cap.transform, key).alignment = TextAnchor.MiddleCenter;
         }
 
@@ -1277,7 +1277,7 @@ namespace WaterTD.Game
         /// <summary>Small countdown text for inside a cooldown ring.</summary>
         public static Text CooldownSeconds(Transform slot)
         {
-            var t = Label(slot, "", IconSize);
+            var t = Label(slot, "", 32);
             t.raycastTarget = false;
             t.alignment = TextAnchor.MiddleCenter;
             var le = t.GetComponent<LayoutElement>();
@@ -1378,7 +1378,7 @@ namespace WaterTD.Game
                 hkrt.pivot = new Vector2(0f, 1f);
                 hkrt.anchorMax = hkrt.anchorMin = new Vector2(0f, 1f);
                 hkrt.anchoredPosition = new Vector2(4, -3);
-                hkrt.sizeDelta = new Vector2(SmallIconCell / 2, TrackHeight);
+                hkrt.sizeDelta = new Vector2(8f, 10f);
                 PixelOutline.On(hk, Recess);
             }
 
@@ -1406,7 +1406,7 @@ namespace WaterTD.Game
             var rt = t.rectTransform;
             rt.pivot = new Vector2(1f, 0f);
             rt.anchorMin = rt.anchorMax = new Vector2(1f, 0f);
-            rt.sizeDelta = new Vector2(ReadoutWidth, TrackHeight);
+            rt.sizeDelta = new Vector2(34f, 10f);
             rt.anchoredPosition = new Vector2(-3, 2);
             PixelOutline.On(t, Recess);
             slot.Count = t;
@@ -1431,8 +1431,8 @@ namespace WaterTD.Game
                 pips[i] = pip.AddComponent<Image>();
                 pips[i].raycastTarget = false;
                 var le = pip.AddComponent<LayoutElement>();
-                le.minWidth = le.preferredWidth = HandleWidth;
-                le.minHeight = le.preferredHeight = TrackHeight;
+                le.minWidth = le.preferredWidth = 12f;
+                le.minHeight = le.preferredHeight = 10f;
             }
             var row = new PipRow(pips);
             row.Set(1f);

@@ -404,7 +404,7 @@ namespace WaterTD.Game
             {
                 if (Random.value < 0.5f) continue;
                 Vector3 start = at + (Vector3)Random.insideUnitCircle * 0.25f;
-                Vector3 end = start + new Vector3(Random.Range(-0.2f, 0.2f), Random.Range(RingRadius, 1.3f), 0f);
+                Vector3 end = start + new Vector3(Random.Range(-0.2f, 0.2f), Random.Range(0.6f, 1.3f), 0f);
                 Pixel(start, end, EmberRamp, Random.Range(0.7f, 1.3f), OutCubicEase);
             }
         }
@@ -456,7 +456,7 @@ namespace WaterTD.Game
             {
                 float a = turn + ray * Mathf.PI * 2f / ZapRays + Random.Range(-0.25f, 0.25f);
                 var direction = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
-                float reach = Random.Range(GunSeconds, RingSeconds * 0.8f);
+                float reach = Random.Range(0.2f, 0.4f * 0.8f);
                 for (int copy = 1; copy <= ZapRayPixels; copy++)
                 {
                     Vector3 from = at + direction * (cell * copy);
@@ -483,9 +483,9 @@ namespace WaterTD.Game
             for (int copy = 0; copy < sprays; copy++)
             {
                 float turn = Random.Range(0f, Mathf.PI * 2f);
-                float reach = Random.Range(RingBallRadius, 2.2f);
+                float reach = Random.Range(0.9f, 2.2f);
                 field.Bounce(at, new Vector2(Mathf.Cos(turn) * reach, Mathf.Sin(turn) * reach * 0.7f),
-                             0.08f, Random.Range(3.3f, 5f), Random.Range(NovaSeconds, 1.3f), DirtRamp);
+                             0.08f, Random.Range(3.3f, 5f), Random.Range(0.8f, 1.3f), DirtRamp);
             }
         }
 
@@ -535,7 +535,7 @@ namespace WaterTD.Game
         {
             var direction = BuildFx.RingDirection(0, 1, Random.Range(0f, Mathf.PI * 2f));
             float from = radius * Random.Range(0.7f, 0.95f);
-            Pixel(at + direction * from, at + direction * (from + Random.Range(GunSeconds, 0.4f)),
+            Pixel(at + direction * from, at + direction * (from + Random.Range(0.2f, 0.4f)),
                   StampRamp, Random.Range(0.32f, 0.5f), OutCubicEase);
         }
 

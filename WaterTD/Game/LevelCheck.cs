@@ -263,7 +263,7 @@ namespace WaterTD.Game
                     }
                 }
                 if (hasBaseNeighbor) continue;
-                float area = comp.Count * SpawnSample;
+                float area = comp.Count * (Cell * Cell);
                 if (area < s.minWaterPocketArea) continue;      // under the threshold: cosmetic, not fatal
                 total += area;
                 Vector2 centroid = sum / comp.Count;

@@ -783,7 +783,7 @@ namespace WaterTD.Game
             GameObject counters = new GameObject("Counters", typeof(RectTransform));
             counters.transform.SetParent(hp.transform, false);
             HorizontalLayoutGroup cLayout = counters.AddComponent<HorizontalLayoutGroup>();
-            cLayout.spacing = KeyColumn;
+            cLayout.spacing = 20f;
             cLayout.childForceExpandWidth = cLayout.childForceExpandHeight = false;
             cLayout.childControlWidth = cLayout.childControlHeight = true;
             cLayout.childAlignment = TextAnchor.MiddleCenter;
@@ -881,7 +881,7 @@ namespace WaterTD.Game
             titleRow.transform.SetParent(selectedPanel.transform, false);
             HorizontalLayoutGroup titleH = titleRow.AddComponent<HorizontalLayoutGroup>();
             titleH.spacing = 3f;
-            titleH.padding = new RectOffset(0, Mathf.RoundToInt(SlotRise), 0, 0);
+            titleH.padding = new RectOffset(0, Mathf.RoundToInt(HudSkin.CloseSize), 0, 0);
             titleH.childForceExpandWidth = false;
             titleH.childForceExpandHeight = false;
             titleH.childControlWidth = titleH.childControlHeight = true;
@@ -890,8 +890,8 @@ namespace WaterTD.Game
             popupIcon.transform.SetParent(titleRow.transform, false);
             popupIcon.raycastTarget = false;
             LayoutElement iconSize = popupIcon.gameObject.AddComponent<LayoutElement>();
-            iconSize.minWidth = iconSize.preferredWidth = SlotRise;
-            iconSize.minHeight = iconSize.preferredHeight = SlotRise;
+            iconSize.minWidth = iconSize.preferredWidth = 16f;
+            iconSize.minHeight = iconSize.preferredHeight = 16f;
             selectedText = HudSkin.Label(titleRow.transform, "");
             BuildCardBody(selectedPanel.transform);
             aimBtn = HudSkin.IconButton(selectedPanel.transform, "ui.icon.select_s",
@@ -1581,7 +1581,7 @@ namespace WaterTD.Game
                 if (selectedText.text != title) {
                     selectedText.text = title;
                     // Widen the card so the title never truncates.
-                    float needed = 26f + Mathf.Ceil(selectedText.preferredWidth) + SlotRise + 7f;
+                    float needed = 26f + Mathf.Ceil(selectedText.preferredWidth) + HudSkin.CloseSize + 7f;
                     popupRt.sizeDelta = new Vector2(Mathf.Max(PopupWidth, needed), popupRt.sizeDelta.y);
                 }
                 RefreshCardBody(selected, def.kind, editing);

@@ -216,25 +216,25 @@ namespace WaterTD.Game
 
         // The whale holds the ray's depth, rises to the surface, stays there,
         // dives to a quarter's depth, then sinks away.
-        public static float WhaleDepth(float f) => f < GiantDepth ? SmallDepth
-            : f < 0.38f ? Mathf.Lerp(SmallDepth, 0f, (f - GiantDepth) / 0.08f)
+        public static float WhaleDepth(float f) => f < 0.30f ? SmallDepth
+            : f < 0.38f ? Mathf.Lerp(SmallDepth, 0f, (f - 0.30f) / 0.08f)
             : f < 0.58f ? 0f
-            : f < SmallAmount ? Mathf.Lerp(0f, 0.25f, (f - 0.58f) / 0.04f)
+            : f < 0.62f ? Mathf.Lerp(0f, 0.25f, (f - 0.58f) / 0.04f)
             : f < 0.80f ? 0.25f
-            : Mathf.Lerp(0.25f, 0.6f, Mathf.Clamp01((f - 0.80f) / ShoalDepth));
+            : Mathf.Lerp(0.25f, 0.6f, Mathf.Clamp01((f - 0.80f) / 0.15f));
 
         // Shallower mid-window.
         public static float DeepDepth(float f) =>
-            Mathf.Max(1f - Mathf.Min(Mathf.Clamp01(f / 0.32f), Mathf.Clamp01((1f - f) / GiantDepth)), 0.22f);
+            Mathf.Max(1f - Mathf.Min(Mathf.Clamp01(f / 0.32f), Mathf.Clamp01((1f - f) / 0.30f)), 0.22f);
 
         void LeviathanOver(Live l, Vector2 at, float f, int phase, float fade, float sc)
         {
             float texel = Px * sc;
             Vector2 hump = at + l.dir * (HumpXPx * texel);
-            l.hump.enabled = f >= 0.42f && f < SmallAmount;
+            l.hump.enabled = f >= 0.42f && f < 0.62f;
             if (l.hump.enabled)
             {
-                float hf = (f - 0.42f) / (SmallAmount - 0.42f);
+                float hf = (f - 0.42f) / (0.62f - 0.42f);
                 int hp = hf < 0.2f ? 0 : hf < 0.4f ? 1 : hf < 0.6f ? 2 : hf < 0.8f ? 1 : 0;
                 l.hump.sprite = l.humpFrames[hp * LevPhases + phase % LevPhases];
                 l.hump.color = new Color(1f, 1f, 1f, fade);
@@ -243,10 +243,10 @@ namespace WaterTD.Game
                 l.ringAt = hump;
                 l.ringSet = true;
             }
-            l.ring.enabled = l.ringSet && f >= SmallAmount && f < 0.74f;
+            l.ring.enabled = l.ringSet && f >= 0.62f && f < 0.74f;
             if (l.ring.enabled)
             {
-                int rp = Mathf.Min(Mathf.FloorToInt((f - SmallAmount) / (0.74f - SmallAmount) * l.ringFrames.Length), l.ringFrames.Length - 1);
+                int rp = Mathf.Min(Mathf.FloorToInt((f - 0.62f) / (0.74f - 0.62f) * l.ringFrames.Length), l.ringFrames.Length - 1);
                 l.ring.sprite = l.ringFrames[rp];
                 l.ring.color = new Color(1f, 1f, 1f, fade);
                 l.ring.transform.localScale = Vector3.one * sc;

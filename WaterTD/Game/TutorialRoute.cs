@@ -46,7 +46,7 @@ namespace WaterTD.Game
             {
                 int cell = river.CellOf(at);
                 float d = river.Distance[cell];
-                if (!float.IsInfinity(d) && d <= river.Cell * ChevronScale)
+                if (!float.IsInfinity(d) && d <= river.Cell * 1.5f)
                     break;
                 if ((baseCentre - at).sqrMagnitude < 1f)
                     break;

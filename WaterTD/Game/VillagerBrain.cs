@@ -295,7 +295,7 @@ namespace WaterTD.Game
                     else if (Arrived() && (timer -= io.Dt) <= 0f)
                     {
                         double roll = rng.NextDouble();
-                        timer = 1f + (float)rng.NextDouble() * SepWeight;
+                        timer = 1f + (float)rng.NextDouble() * 1.5f;
                         if (roll < 0.2 && map.TryDoor(rng, io.Front, out Vector2 door, out int building))
                         {
                             State = VillagerState.Visit;
@@ -360,7 +360,7 @@ namespace WaterTD.Game
         private void Calm()
         {
             State = VillagerState.Relief;
-            timer = SepWeight;
+            timer = 1.5f;
             if (!relieved)
             {
                 Say = Mood.Relief;
@@ -459,7 +459,7 @@ namespace WaterTD.Game
 
         private void StepAside(Vector2 towards, float dt, IVillageMap map)
         {
-            if (Heading == Vector2.zero || Vector2.Dot(Heading, towards) < WalkExit) return;
+            if (Heading == Vector2.zero || Vector2.Dot(Heading, towards) < 0.2f) return;
             Vector2 step = new Vector2(Heading.y, -Heading.x) * (WalkSpeed * dt * SideStep);
             if (!Nudge(step, map)) Nudge(-step, map);
         }
