@@ -103,10 +103,9 @@ namespace WaterTD.Meta
         public static string IslandOf(IList<SkillNode> nodes, string nodeId)
         {
             var n = Find(nodes, nodeId);
-            var seen = new HashSet<string>();
-            while (n != null && n.role != NodeRole.Hub && !string.IsNullOrEmpty(n.prereqId))
+            for (int climbed = 0; n != null && n.role != NodeRole.Hub && !string.IsNullOrEmpty(n.prereqId); climbed++)
             {
-                if (!seen.Add(n.id))
+                if (climbed == nodes.Count) // a climb longer than the tree has nodes has come round again
                     throw new InvalidOperationException($"SkillTreeIslands: {nodeId} climbs a loop of prerequisites through {n.id}");
                 n = Find(nodes, n.prereqId);
             }
